@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace NorvoDex.Plugin.UI.Views;
+
+public partial class CoversView : UserControl
+{
+    /// <summary>
+    /// Sets no DataContext; it comes from the parent.
+    /// </summary>
+    public CoversView()
+    {
+        InitializeComponent();
+    }
+}

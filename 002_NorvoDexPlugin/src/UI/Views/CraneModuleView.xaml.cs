@@ -1,0 +1,16 @@
+using NorvoDex.Plugin.UI.ViewModels;
+
+using System.Windows.Controls;
+
+namespace NorvoDex.Plugin.UI.Views;
+
+public partial class CraneModuleView : UserControl
+{
+	/// <summary>
+	/// Sets no DataContext; it comes from the parent.
+	/// </summary>
+	public CraneModuleView()
+	{
+		InitializeComponent();
+	}
+}

@@ -1,0 +1,10 @@
+namespace NorvoDex.Core.Dto.LayoutPrintDto;
+
+/// <summary>
+/// Page orientation for layout printing.
+/// </summary>
+public enum LayoutOrientation
+{
+    Portrait,
+    Landscape
+}

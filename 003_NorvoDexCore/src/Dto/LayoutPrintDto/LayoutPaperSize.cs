@@ -1,0 +1,10 @@
+namespace NorvoDex.Core.Dto.LayoutPrintDto;
+
+/// <summary>
+/// Paper size: A4, or the layout page's own size.
+/// </summary>
+public enum LayoutPaperSize
+{
+    A4,
+    Layout
+}

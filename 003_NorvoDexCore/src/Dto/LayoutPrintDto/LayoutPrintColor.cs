@@ -1,0 +1,10 @@
+namespace NorvoDex.Core.Dto.LayoutPrintDto;
+
+/// <summary>
+/// Print in display colours or black and white.
+/// </summary>
+public enum LayoutPrintColor
+{
+    DisplayColor,
+    BlackAndWhite
+}
