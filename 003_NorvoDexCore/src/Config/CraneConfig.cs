@@ -1,5 +1,6 @@
 using Rhino.Geometry;
 using NorvoDex.Core.Dto;
+using CraneDto = NorvoDex.Core.Dto.CraneDto;
 using System.Text.Json.Serialization;
 
 namespace NorvoDex.Core.Config

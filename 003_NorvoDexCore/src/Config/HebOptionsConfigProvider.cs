@@ -1,4 +1,5 @@
 using NorvoDex.Core.Dto;
+using LashingDto = NorvoDex.Core.Dto.LashingDto;
 using NorvoDex.Core.Utils;
 
 namespace NorvoDex.Core.Config;

@@ -13,6 +13,21 @@ namespace NorvoDex.Core.Config
         public List<SpreaderOptionConfig> Options { get; set; } = new List<SpreaderOptionConfig>();
     }
 
+    public sealed class SpreaderOptionConfig
+    {
+        public string Key { get; set; } = string.Empty;
+        public string DisplayLabel { get; set; } = string.Empty;
+        public string BlockName { get; set; } = string.Empty;
+        public string BlockFileName { get; set; } = string.Empty;
+        public string Folder { get; set; } = string.Empty;
+        public double TopPointDropMm { get; set; }
+        public double BottomPointRaiseMm { get; set; }
+        public double WeightTons { get; set; }
+        public List<double> TopPointsMm { get; set; } = new List<double>();
+        public List<double> BottomPointsMm { get; set; } = new List<double>();
+        public List<string> SupportedVessels { get; set; } = new List<string>();
+    }
+
     public static class SpreaderOptionsConfigProvider
     {
         private const string ConfigRelativePath = "Config\\SpreaderOptionsConfig.json";

@@ -14,7 +14,7 @@ namespace NorvoDex.Core.Service;
 /// </summary>
 public sealed class PackingListPreviewReaderService : IPackingListPreviewReader
 {
-    public (bool Success, PackingListPreviewData? Data, string? Error) ReadFile(string filePath)
+    public (bool Success, PackingListPreviewData? PackingListPreview, string? Message) ReadFile(string filePath)
     {
         var validationError = ValidateFilePath(filePath);
         if (validationError != null)

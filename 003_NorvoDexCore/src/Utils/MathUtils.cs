@@ -12,6 +12,7 @@ namespace NorvoDex.Core.Utils
         /// equal.
         /// </summary>
         public const double Zero = 1e-06;
+        public const double DefaultTolerance = Zero;
         /// <summary>
         /// Gravity is taken as exactly 10, not 9.81, so any load derived from it is about 2%
         /// higher.
@@ -36,10 +37,10 @@ namespace NorvoDex.Core.Utils
         /// <summary>
         /// Strict by more than the tolerance: GreaterThan(1.0000005, 1) is false.
         /// </summary>
-        public static bool GreaterThan(double a, double b, double tolerance = Zero)
+        public static bool GreaterThan(this double a, double b, double tolerance = Zero)
             => a - b > tolerance;
 
-        public static bool LessThan(double a, double b, double tolerance = Zero)
+        public static bool LessThan(this double a, double b, double tolerance = Zero)
             => b - a > tolerance;
 
         /// <summary>
@@ -60,9 +61,9 @@ namespace NorvoDex.Core.Utils
         public static double Round(double value, int decimalDigits = 2)
             => Math.Round(value, decimalDigits, MidpointRounding.AwayFromZero);
 
-        public static bool IsZero(double v) => Math.Abs(v) < Zero;
+        public static bool IsZero(this double v) => Math.Abs(v) < Zero;
 
-        public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
+        public static bool IsFinite(this double value) => !double.IsNaN(value) && !double.IsInfinity(value);
 
         public static bool TryGetUnitVector(Vector3d vector, out Vector3d unitVector)
         {
@@ -113,10 +114,10 @@ namespace NorvoDex.Core.Utils
         #region Angle Conversions
         public static double AngleToRadians(double angleDegrees) => angleDegrees * Math.PI / 180;
 
-        public static double RadiansToAngle(double angleRadians) => angleRadians * 180 / Math.PI;
-        public static double MillimetersToMeters(double millimeters) => millimeters / 1000.0;
+        public static double RadiansToAngle(this double angleRadians) => angleRadians * 180 / Math.PI;
+        public static double MillimetersToMeters(this double millimeters) => millimeters / 1000.0;
 
-        public static double MetersToMillimeters(double meters) => meters * 1000.0;
+        public static double MetersToMillimeters(this double meters) => meters * 1000.0;
 
 
 

@@ -5,6 +5,7 @@ namespace NorvoDex.Core.Dto.LayoutPrintDto;
 /// </summary>
 public enum LayoutOrientation
 {
+    none,
     Portrait,
     Landscape
 }

@@ -5,6 +5,7 @@ namespace NorvoDex.Core.Dto.LayoutPrintDto;
 /// </summary>
 public enum LayoutPaperSize
 {
+    none,
     A4,
     Layout
 }

@@ -1,5 +1,5 @@
 using NorvoDex.Core.Models;
-using NorvoDex.Core.Utility;
+using NorvoDex.Core.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;

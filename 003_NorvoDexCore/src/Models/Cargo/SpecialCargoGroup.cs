@@ -1,5 +1,5 @@
 using NorvoDex.Core.Models.Journey;
-using NorvoDex.Core.Utility;
+using NorvoDex.Core.Utils;
 using Rhino.Geometry;
 using System;
 using System.Collections.ObjectModel;

@@ -31,7 +31,7 @@ namespace NorvoDex.Core.Service.CraneRigging
                 return CalculateTowerSectionBelly(input, sortedLiftingPoints, topOffsets, bottomOffsets);
             }
 
-            if (input.EnableBellySlings && input.CargoType == CargoType.StandardCargo)
+            if (input.EnableBellySlings && input.CargoType == CargoType.Standard)
             {
                 return CalculateStandardCargoBelly(input, sortedLiftingPoints, topOffsets, bottomOffsets);
             }

@@ -37,7 +37,7 @@ namespace NorvoDex.Core.Service.CraneRigging
                 return CalculateTowerSectionBelly(input, input.LiftingPoints);
             }
 
-            if (input.EnableBellySlings && input.CargoType == CargoType.StandardCargo)
+            if (input.EnableBellySlings && input.CargoType == CargoType.Standard)
             {
                 var model = new DualSlingsOnlyStandardBellyModel();
                 return model.Calculate(input, input.LiftingPoints);

@@ -32,7 +32,7 @@ public sealed class SingleCraneOneSpreaderRiggingGeometryCalculator : IRiggingGe
         if (input.EnableBellySlings && input.CargoType == CargoType.TowerSection)
             return CalculateTowerSectionBelly(input, liftingPoints, topOffsets, bottomOffsets);
 
-        if (input.EnableBellySlings && input.CargoType == CargoType.StandardCargo)
+        if (input.EnableBellySlings && input.CargoType == CargoType.Standard)
             return CalculateStandardCargoBelly(input, liftingPoints, topOffsets, bottomOffsets);
 
         return CalculateStandard(input, liftingPoints, topOffsets, bottomOffsets);

@@ -162,7 +162,7 @@ public sealed class SingleCraneSlingsOnlyRiggingGeometryCalculator : IRiggingGeo
         {
             list.Add(new SlingLengthDetail
             {
-                Role = i == 0 ? SlingRole.Cargo : SlingRole.Hook,
+                Role = i == 0 ? SlingRole.BellyNear : SlingRole.BellyFar,
                 LengthMm = PolylinePathLength(slingPolylinePaths[i]),
                 InputLengthMm = inputLengthMm
             });

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using NorvoDex.Core.Dto.CraneDto;
 using NorvoDex.Core.Dto.CraneDto.SlingForceDto;
 using NorvoDex.Core.Service.Abstraction;
 using NorvoDex.Core.Service.CraneRigging.SlingForces.Helper;

@@ -157,7 +157,7 @@ public sealed class ThreeSpreaderEquilibriumSlingForceCalculator : ISlingForceCa
         var checks = new List<EquilibriumCheckResult>(4) { cargoCheck };
         checks.AddRange(lowerChecks);
         var allBalanced = checks.All(c => c.IsBalanced);
-        var firstFailedLevel = checks.FirstOrDefault(c => !c.IsBalanced)?.Warning;
+        var firstFailedLevel = checks.FirstOrDefault(c => !c.IsBalanced).Warning;
 
         return new SlingForceCalculationResult
         {

@@ -147,7 +147,7 @@ public sealed class TwoSpreaderEquilibriumSlingForceCalculator : ISlingForceCalc
         bool isBalanced = equilibriumChecks.All(check => check.IsBalanced);
         // Only the first unbalanced level's warning is reported, in the order cargo, near
         // spreader, far spreader.
-        string warning = equilibriumChecks.FirstOrDefault(check => !check.IsBalanced)?.Warning;
+        string warning = equilibriumChecks.FirstOrDefault(check => !check.IsBalanced).Warning;
 
         return new SlingForceCalculationResult
         {
@@ -323,25 +323,25 @@ public sealed class TwoSpreaderEquilibriumSlingForceCalculator : ISlingForceCalc
         var forces = new List<AppliedForceKn>(1 + input.ShackleLoads.Count + bottomSlings.Count)
         {
             new(
-                point: input.CargoCogMm,
+                positionMm: input.CargoCogMm,
                 forceKn: new Vector3d(0.0, 0.0, -input.CargoWeightKn),
-                label: "Cargo weight")
+                description: "Cargo weight")
         };
 
         foreach (ShackleLoad shackle in input.ShackleLoads)
         {
             forces.Add(new AppliedForceKn(
-                point: input.LiftingPointsMm[shackle.LiftingPointIndex],
+                positionMm: input.LiftingPointsMm[shackle.LiftingPointIndex],
                 forceKn: new Vector3d(0.0, 0.0, -shackle.WeightKn),
-                label: $"Cargo shackle {shackle.LiftingPointIndex + 1}"));
+                description: $"Cargo shackle {shackle.LiftingPointIndex + 1}"));
         }
 
         foreach (SlingForceResult sling in bottomSlings)
         {
             forces.Add(new AppliedForceKn(
-                point: sling.SlingLine.From,
+                positionMm: sling.SlingLine.From,
                 forceKn: sling.ForceOnCargoKn,
-                label: $"Sling {sling.Index}"));
+                description: $"Sling {sling.Index}"));
         }
 
         return forces;
@@ -355,25 +355,25 @@ public sealed class TwoSpreaderEquilibriumSlingForceCalculator : ISlingForceCalc
         var forces = new List<AppliedForceKn>(1 + bottomSlings.Count + topSlings.Count)
         {
             new(
-                point: spreader.SpreaderCenterMm,
+                positionMm: spreader.SpreaderCenterMm,
                 forceKn: new Vector3d(0.0, 0.0, -spreader.SpreaderWeightKn),
-                label: "Spreader weight")
+                description: "Spreader weight")
         };
 
         foreach (SlingForceResult sling in bottomSlings)
         {
             forces.Add(new AppliedForceKn(
-                point: sling.SlingLine.To,
+                positionMm: sling.SlingLine.To,
                 forceKn: -sling.ForceOnCargoKn,
-                label: $"Sling {sling.Index} (spreader side)"));
+                description: $"Sling {sling.Index} (spreader side)"));
         }
 
         foreach (SlingForceResult sling in topSlings)
         {
             forces.Add(new AppliedForceKn(
-                point: sling.SlingLine.From,
+                positionMm: sling.SlingLine.From,
                 forceKn: sling.ForceOnCargoKn,
-                label: $"Sling {sling.Index}"));
+                description: $"Sling {sling.Index}"));
         }
 
         return forces;

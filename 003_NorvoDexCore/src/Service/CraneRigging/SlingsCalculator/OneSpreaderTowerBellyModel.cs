@@ -72,12 +72,12 @@ namespace NorvoDex.Core.Service.CraneRigging.SlingsCalculator
                     nearCircle.Center,
                     nearCircle.Radius,
                     input.SlingLengthToCargoMm,
-                    horizontalOffsetFromXMm: 0.0),
+                    attachmentHalfSpanMm: 0.0),
                 _bellySlingModel.SolveAttachmentZ(
                     farCircle.Center,
                     farCircle.Radius,
                     input.SlingLengthToCargoMm,
-                    horizontalOffsetFromXMm: 0.0));
+                    attachmentHalfSpanMm: 0.0));
 
             // Both circles must lie on one Y line, because the spreader and hook are placed at
             // that Y.
@@ -239,7 +239,7 @@ namespace NorvoDex.Core.Service.CraneRigging.SlingsCalculator
                     bottomNear,
                     nearCircle.Center,
                     nearCircle.Radius,
-                    alpartHeadclearanceMm: 0.0),
+                    attachmentHalfSpanMm: 0.0),
                 InputLengthMm = input.SlingLengthToCargoMm,
             };
 
@@ -250,7 +250,7 @@ namespace NorvoDex.Core.Service.CraneRigging.SlingsCalculator
                     bottomFar,
                     farCircle.Center,
                     farCircle.Radius,
-                    alpartHeadclearanceMm: 0.0),
+                    attachmentHalfSpanMm: 0.0),
                 InputLengthMm = input.SlingLengthToCargoMm,
             };
 
