@@ -25,16 +25,14 @@ namespace NorvoDex.Core.Service.Hydrostatic
                 return GetIndex(array[(int)yIndex], value);
             }
 
-            // yIndex is used both as a row position and as a Y value on line 33, so it only gives
-            // a proper fraction when yList holds 0, 1, 2, ... at those rows.
+            // yIndex is a fractional row position (as GetIndex returns it), so its fractional part
+            // is the share between the two rows.
             int leftListIndex = (int)yIndex;
             int rightListIndex = leftListIndex + 1;
 
-            double yDistance = yIndex - yList[leftListIndex];
-            double totalDistance = yList[rightListIndex] - yList[leftListIndex];
-            // Example: yList {0,1,2}, yIndex 1.25 gives rows 1 and 2 and frac 0.25, so each cell
-            // is row1 + 0.25 * (row2 - row1).
-            double frac = yDistance / totalDistance;
+            // Example: yIndex 1.25 gives rows 1 and 2 and frac 0.25, so each cell is
+            // row1 + 0.25 * (row2 - row1).
+            double frac = yIndex - leftListIndex;
 
             // Zip stops at the shorter row, so both rows should have the same length or the tail
             // of the longer one is dropped.
