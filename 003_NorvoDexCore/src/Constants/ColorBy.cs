@@ -9,4 +9,5 @@ public enum ColorBy
     Pol,
     Pod,
     Reference,
+    Type,
 }

@@ -20,7 +20,7 @@ namespace NorvoDex.Core.Utils
         /// </param>
         /// <returns><c>true</c> on success.</returns>
         public static bool TryParseDoubleInvariant(
-            string value,
+            this string value,
             out double parsedValue,
             NumberStyles style = NumberStyles.Float)
         {
@@ -49,7 +49,7 @@ namespace NorvoDex.Core.Utils
         /// Attempts to parse a string to an int using <see cref="CultureInfo.InvariantCulture"/>.
         /// </summary>
         public static bool TryParseIntInvariant(
-            string value,
+            this string value,
             out int parsedValue,
             NumberStyles style = NumberStyles.Integer)
         {

@@ -27,7 +27,11 @@ namespace Rhino.Geometry
         public double DistanceTo(Point3d other) => (this - other).Length;
         public double DistanceToSquared(Point3d other) => (this - other).SquareLength;
 
-        public void Transform(Transform xform) => this = xform * this;
+        public bool Transform(Transform xform)
+        {
+            this = xform * this;
+            return true;
+        }
 
         public bool EpsilonEquals(Point3d other, double epsilon) =>
             RhinoMath.EpsilonEquals(X, other.X, epsilon) && RhinoMath.EpsilonEquals(Y, other.Y, epsilon) && RhinoMath.EpsilonEquals(Z, other.Z, epsilon);
@@ -110,7 +114,12 @@ namespace Rhino.Geometry
         }
 
         public bool Reverse() { X = -X; Y = -Y; Z = -Z; return true; }
-        public void Transform(Transform xform) => this = xform * this;
+
+        public bool Transform(Transform xform)
+        {
+            this = xform * this;
+            return true;
+        }
 
         /// <summary>Rotates the vector by angleRadians about rotationAxis (right-hand rule).</summary>
         public bool Rotate(double angleRadians, Vector3d rotationAxis)

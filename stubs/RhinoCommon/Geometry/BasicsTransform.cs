@@ -254,9 +254,9 @@ namespace Rhino.Geometry
         public Vector3d YAxis { get; set; }
         public Vector3d ZAxis { get; set; }
         public Vector3d Normal => ZAxis;
-        public double OriginX => Origin.X;
-        public double OriginY => Origin.Y;
-        public double OriginZ => Origin.Z;
+        public double OriginX { get => Origin.X; set => Origin = new Point3d(value, Origin.Y, Origin.Z); }
+        public double OriginY { get => Origin.Y; set => Origin = new Point3d(Origin.X, value, Origin.Z); }
+        public double OriginZ { get => Origin.Z; set => Origin = new Point3d(Origin.X, Origin.Y, value); }
 
         public static Plane WorldXY => new() { Origin = Point3d.Origin, XAxis = Vector3d.XAxis, YAxis = Vector3d.YAxis, ZAxis = Vector3d.ZAxis };
         public static Plane WorldYZ => new() { Origin = Point3d.Origin, XAxis = Vector3d.YAxis, YAxis = Vector3d.ZAxis, ZAxis = Vector3d.XAxis };
