@@ -13,7 +13,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Rhino;
 using Rhino.PlugIns;
 using Rhino.UI;
-using Rhino.UI.Panels;
 using System.Diagnostics;
 using System.IO;
 using IClientService = NorvoDex.Plugin.Services.Abstraction.IClientService;

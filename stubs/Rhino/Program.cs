@@ -23,7 +23,10 @@ internal static class Program
         }
 
         var plugInAssembly = Assembly.LoadFrom(Path.GetFullPath(args[0]));
-        var plugInType = plugInAssembly.GetTypes().FirstOrDefault(t => !t.IsAbstract && typeof(PlugIn).IsAssignableFrom(t));
+        Type[] types;
+        try { types = plugInAssembly.GetTypes(); }
+        catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray()!; }
+        var plugInType = types.FirstOrDefault(t => !t.IsAbstract && typeof(PlugIn).IsAssignableFrom(t));
         if (plugInType == null)
         {
             Console.Error.WriteLine($"No plug-in class in {args[0]}.");

@@ -189,7 +189,7 @@ public sealed partial class AutoGravityService : IAutoGravityService, IDisposabl
     /// 1. Rotation, scale, shear and mirror all fail it. The translation column M03, M13, M23 is
     /// never checked.
     /// </summary>
-    private static bool IsPureTranslation(Rhino.Geometry.Transform t, double tol)
+    private static bool IsPureTranslation(global::Rhino.Geometry.Transform t, double tol)
     {
         // The tolerance has a floor of 1e-6, so a zero or tiny model tolerance still accepts
         // rounding noise in the matrix.

@@ -30,7 +30,7 @@ namespace NorvoDex.Rhino.Service
             _projectSettingService = projectSettingService ?? throw new ArgumentNullException(nameof(projectSettingService));
         }
 
-        public (bool Success, Guid InstanceId, string? ErrorMessage) Create(RhinoDoc doc, CargoCreateUpdateDto cargoDto, Transform instanceTransform, bool redraw = false)
+        public (bool, Guid, string?) Create(RhinoDoc doc, CargoCreateUpdateDto cargoDto, Transform instanceTransform, bool redraw = false)
         {
             Guid instanceId = Guid.Empty;
             // -1 and Guid.Empty mean "not created yet", so the rollback skips those steps.
@@ -164,7 +164,7 @@ namespace NorvoDex.Rhino.Service
                 double localWidthM = MathUtils.MillimetersToMeters(prep.Geometry.WidthMm);
                 double localHeightM = MathUtils.MillimetersToMeters(prep.Geometry.HeightMm);
                 UpdateGroupCargoData(doc1, instanceDefinition, targetLayerIndex, cargoDto, localLengthM, localWidthM, localHeightM);
-                if (colorPreference.Equals(ColorBy.Layer))
+                if (colorPreference.Equals(ColorBy.Type))
                 {
                     Logger.Warn("Reassign cargo layer manually for correct color!", true);
                 }
@@ -190,7 +190,7 @@ namespace NorvoDex.Rhino.Service
             }
         }
 
-        public (bool Success, string? ErrorMessage) Update(RhinoDoc doc, Guid cargoId, CargoCreateUpdateDto cargoDto, bool isRedraw = false)
+        public (bool, string?) Update(RhinoDoc doc, Guid cargoId, CargoCreateUpdateDto cargoDto, bool isRedraw = false)
         {
             int linkedDefinitionIndex = -1;
             var linkedDefinitionCreated = false;
@@ -375,22 +375,21 @@ namespace NorvoDex.Rhino.Service
 
                 var importResult = BlockUtils.ImportLinkedBlockDefinition(
                     doc: doc!,
-                    sourcePath: sourcePath!,
+                    blockSourcePath: sourcePath!,
                     blockName: sourcePath,
-                    layerIndex: layerContext.CargoLayer,
-                    enableLinkedFileReference: true);
+                    layerIndex: layerContext.CargoLayer);
 
-                if (!importResult.Success)
+                if (!importResult.success)
                 {
-                    return (false, null, importResult.ErrorMessage);
+                    return (false, null, importResult.failureReason);
                 }
 
                 // Created is recorded before the null check, so the caller's rollback can still
                 // find a newly imported definition.
-                linkedDefinitionIndex = importResult.Definition?.Index ?? -1;
-                linkedDefinitionCreated = importResult.Created;
+                linkedDefinitionIndex = importResult.definition?.Index ?? -1;
+                linkedDefinitionCreated = importResult.created;
 
-                var def = importResult.Definition;
+                var def = importResult.definition;
 
                 if (def == null)
                 {
@@ -409,8 +408,8 @@ namespace NorvoDex.Rhino.Service
                 attrs.Add(attr);
 
                 var blockBoundingBox = BlockUtils.GetBoundingBoxBlockDefinition(
-                    blockDef: importResult.Definition!,
-                    strict: true
+                    definition: importResult.definition!,
+                    isSkipText: true
                 );
 
                 if (!blockBoundingBox.IsValid)
@@ -480,14 +479,14 @@ namespace NorvoDex.Rhino.Service
 
                 switch (cargoDto.CargoType)
                 {
-                    case CargoType.Tower:
+                    case CargoType.TowerSection:
                         var towerResult = TowerGeometryBuilder.Build(doc, cargoDto, layerContext);
-                        if (!towerResult.Success)
+                        if (!towerResult.success)
                         {
-                            return (false, null, towerResult.ErrorMessage);
+                            return (false, null, towerResult.errorMessage);
                         }
 
-                        geometries.AddRange(towerResult.Geometry!.Geometry);
+                        geometries.AddRange(towerResult.result!.Geometry);
                         attrs.AddRange(CargoAttributesUtils.BuildDefinitionAttributes(geometries, layerContext.CargoLayer, layerContext.BoxLayer, layerContext.HatchLayer));
                         break;
                     case CargoType.Pipe:
@@ -497,13 +496,13 @@ namespace NorvoDex.Rhino.Service
                             return (false, null, pipeResult.ErrorMessage);
                         }
 
-                        geometries.AddRange(pipeResult.Geometry!.Geometry);
-                        attrs.AddRange(CargoAttributesUtils.BuildDefinitionAttributes(pipeResult.Geometry!.Geometry, layerContext.CargoLayer, layerContext.BoxLayer, layerContext.HatchLayer));
+                        geometries.AddRange(pipeResult.Result!.Geometry);
+                        attrs.AddRange(CargoAttributesUtils.BuildDefinitionAttributes(pipeResult.Result!.Geometry, layerContext.CargoLayer, layerContext.BoxLayer, layerContext.HatchLayer));
                         // The pipe builder reports its own final sizes, and those replace the
                         // requested ones for labels and CoG.
-                        lengthMm = pipeResult.Geometry!.LengthMm;
-                        widthMm = pipeResult.Geometry.WidthMm;
-                        heightMm = pipeResult.Geometry.HeightMm;
+                        lengthMm = pipeResult.Result!.LengthMm;
+                        widthMm = pipeResult.Result.WidthMm;
+                        heightMm = pipeResult.Result.HeightMm;
                         break;
                     default:
                         var box = BoxGeometryBuilder.Build(doc, lengthMm, widthMm, heightMm).ToList();

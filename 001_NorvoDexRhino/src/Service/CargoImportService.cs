@@ -25,23 +25,23 @@ namespace NorvoDex.Rhino.Service
             _cargoService = cargoService ?? throw new ArgumentNullException(nameof(cargoService));
         }
 
-        public (bool success, CargoImportSummary summary, string error) ImportCargoList(
+        public (bool, CargoImportSummary, string) ImportCargoList(
             RhinoDoc doc,
             PackingListPreviewData previewData,
             IReadOnlyDictionary<StandardCargoImportField, string> columnMapping,
             CargoType cargoType)
         {
             var readResult = PackingListConverter.ReadCargo(previewData, columnMapping, cargoType);
-            if (!readResult.success)
-                return (false, null, readResult.error);
+            if (!readResult.Success)
+                return (false, null, readResult.Error);
 
-            var records = readResult.records ?? new List<PackingListCargoRecord>();
+            var records = readResult.Records ?? new List<PackingListCargoRecord>();
             var summary = new CargoImportSummary { ImportedRows = records.Count };
             if (records.Count == 0)
                 return (false, summary, "No valid cargo rows were found in the selected file.");
 
             var colorPreference = _cargoService.GetActiveLayer(doc);
-            if (colorPreference == ColorBy.None)
+            if (colorPreference == ColorBy.Undefined)
                 colorPreference = ColorBy.Type;
 
             // The whole import is a single undo record, so one undo removes every block and copy
@@ -105,7 +105,7 @@ namespace NorvoDex.Rhino.Service
             var insertionTransform = record.BuildInsertionTransform(createDto.LocalCog);
             // An identity insertion transform means the row gave no placement, so the block goes
             // to the document's ashore starboard position instead.
-            var cargoResult = _cargoBuilderService.Create(doc, createDto, insertionTransform.IsIdentity ? transformStarboardPosition : insertionTransform);
+            (bool success, Guid cargoId, string error) cargoResult = _cargoBuilderService.Create(doc, createDto, insertionTransform.IsIdentity ? transformStarboardPosition : insertionTransform);
             if (!cargoResult.success || cargoResult.cargoId == Guid.Empty)
             {
                 Logger.Warn($"Skip '{record?.Items}': {cargoResult.error}", true);

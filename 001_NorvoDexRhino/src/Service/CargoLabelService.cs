@@ -4,6 +4,7 @@ using NorvoDex.Core.Service.Cargo;
 using NorvoDex.Core.Utils;
 using NorvoDex.Rhino.Service.Abstraction;
 using NorvoDex.Rhino.Utils;
+using NorvoDex.Rhino.Utils.CargoUtils;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
@@ -281,7 +282,7 @@ namespace NorvoDex.Rhino.Service
                 return false;
             }
 
-            var labels = CargoUtils.CargoLabelHelper.BuildSideTexts(
+            var labels = CargoLabelHelper.BuildSideTexts(
                 doc,
                 target.LabelText,
                 target.LengthMm,

@@ -1,4 +1,3 @@
-using NorvoDex.Core.Extensions;
 using NorvoDex.Core.Models.Cargo;
 using NorvoDex.Core.Utils;
 using NorvoDex.Rhino.Service.Abstraction;
@@ -51,7 +50,7 @@ namespace NorvoDex.Rhino.Service
             if (_selectionService.GetBlocksWithAnyUserTextKey(
                     doc,
                     BlockSelectionUtils.AnyMassBlockKeys,
-                    Core.Constants.SearchScope.Document,
+                    Core.Constants.SearchScope.InstanceOnly,
                     out var selectedCargoRefList,
                     "Please select Cargo") != Result.Success
                 || selectedCargoRefList.Count != 1)

@@ -176,7 +176,7 @@ namespace NorvoDex.Rhino.Service
         /// </summary>
         private static List<Layer> FindCargoLayers(RhinoDoc doc) =>
             CargoLayerPaths
-                .Select(path => LayerUtils.FindLayerByFullPath(doc, path, creation: false, quiet: false))
+                .Select(path => LayerUtils.FindLayerByFullPath(doc, path, createIfMissing: false))
                 .Where(layer => layer != null && layer.Index >= 0)
                 .Cast<Layer>()
                 .ToList();

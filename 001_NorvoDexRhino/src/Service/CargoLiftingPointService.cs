@@ -6,21 +6,20 @@ using NorvoDex.Rhino.Utils;
 using Rhino;
 using Rhino.DocObjects;
 using System;
-using IEllarixRhinoCargoService = NorvoDex.Rhino.Service.Abstraction.ICargoService;
-using IEllarixRhinoCargoLiftingPointService = NorvoDex.Rhino.Service.Abstraction.ICargoLiftingPointService;
+using NorvoDex.Rhino.Service.Abstraction;
 
 namespace NorvoDex.Rhino.Service
 {
     /// <summary>
-    /// Rhino implementation of <see cref="IEllarixRhinoCargoLiftingPointService"/>.
-    /// Reuses <see cref="IEllarixRhinoCargoService"/> for validation and <see cref="ObjectMapper"/>
+    /// Rhino implementation of <see cref="ICargoLiftingPointService"/>.
+    /// Reuses <see cref="ICargoService"/> for validation and <see cref="ObjectMapper"/>
     /// for the UserString wire format.
     /// </summary>
-    public class CargoLiftingPointService : IEllarixRhinoCargoLiftingPointService
+    public class CargoLiftingPointService : ICargoLiftingPointService
     {
-        private readonly IEllarixRhinoCargoService _cargoService;
+        private readonly ICargoService _cargoService;
 
-        public CargoLiftingPointService(IEllarixRhinoCargoService cargoService)
+        public CargoLiftingPointService(ICargoService cargoService)
         {
             _cargoService = cargoService;
         }
@@ -60,7 +59,7 @@ namespace NorvoDex.Rhino.Service
         /// Points are stored on the block definition, not on the instance, so every instance of the
         /// same block shares them and an edit changes them all.
         /// </summary>
-        public (bool ok, string error) SaveLiftingPoints(RhinoDoc doc, Guid cargoId, LiftingPointSet liftingPointSet)
+        public (bool success, string message) SaveLiftingPoints(RhinoDoc doc, Guid cargoId, LiftingPointSet liftingPointSet)
         {
             if (liftingPointSet == null)
                 return (false, "Lifting points are missing.");

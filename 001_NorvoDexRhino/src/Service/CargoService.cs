@@ -14,11 +14,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using IEllarixRhinoCargoService = NorvoDex.Rhino.Service.Abstraction.ICargoService;
+using NorvoDex.Rhino.Service.Abstraction;
 
 namespace NorvoDex.Rhino.Service
 {
-    public class CargoService : IEllarixRhinoCargoService
+    public class CargoService : ICargoService
     {
         /// <summary>
         /// Unlike the TryBuild-based checks, this throws when the object is not valid cargo.
@@ -37,7 +37,7 @@ namespace NorvoDex.Rhino.Service
         public LashingContext GetLashingLayerContext(RhinoDoc doc)
         {
             if (doc == null) return null;
-            var cargoLayer = LayerUtils.FindLayerByFullPath(doc, "Cargo", creation: false, quiet: false);
+            var cargoLayer = LayerUtils.FindLayerByFullPath(doc, "Cargo", createIfMissing: false);
             var lashingLayer = LayerUtils.FindLayerByFullPath(doc, "Cargo::Lashing");
             var lashingLinesLayer = LayerUtils.FindLayerByFullPath(doc, "Cargo::Lashing::Line");
             if (cargoLayer == null || lashingLayer == null || lashingLinesLayer == null) return null;
@@ -100,17 +100,17 @@ namespace NorvoDex.Rhino.Service
             if (polLayer == null || podLayer == null || refLayer == null)
             {
                 Logger.Error("Root layer not found!");
-                return ColorBy.ByNone;
+                return ColorBy.Undefined;
             }
 
             if (polLayer.IsVisible && !podLayer.IsVisible && !refLayer.IsVisible)
-                return ColorBy.ByPol;
+                return ColorBy.Pol;
             if (!polLayer.IsVisible && podLayer.IsVisible && !refLayer.IsVisible)
-                return ColorBy.ByPod;
+                return ColorBy.Pod;
             if (!polLayer.IsVisible && !podLayer.IsVisible && refLayer.IsVisible)
-                return ColorBy.ByRef;
+                return ColorBy.Reference;
 
-            return ColorBy.ByNone;
+            return ColorBy.Undefined;
         }
 
         public string GetOriginTemplateFile(RhinoDoc doc, Guid cargoId)
@@ -315,7 +315,7 @@ namespace NorvoDex.Rhino.Service
             var topZ = bbox.IsValid ? bbox.Min.Z : decks.First();
 
             // Prefer the highest deck at or below the top view construction plane.
-            return MathUtils.LowerThan(decks, topZ, inclusive: true) ?? topZ;
+            return MathUtils.LowerThan(decks, topZ, includeEqual: true) ?? topZ;
         }
     }
 }

@@ -41,7 +41,7 @@ namespace NorvoDex.Rhino.Service
                 .Select(item => new
                 {
                     Obj = item.Object(),
-                    BBox = RhinoObjectUtils.GetWorldBoundingBox(item.Object(), ignoreHiddenObjects: false, ignoreLockedObjects: false)
+                    BBox = RhinoObjectUtils.GetWorldBoundingBox(item.Object(), skipHidden: false)
                 })
                 .Where(item => item.Obj != null && item.BBox.IsValid)
                 .ToList();
@@ -105,7 +105,7 @@ namespace NorvoDex.Rhino.Service
                 .Select(itemObj => new
                 {
                     Obj = itemObj.Object(),
-                    BBox = RhinoObjectUtils.GetWorldBoundingBox(itemObj.Object(), ignoreHiddenObjects: false, ignoreLockedObjects: false)
+                    BBox = RhinoObjectUtils.GetWorldBoundingBox(itemObj.Object(), skipHidden: false)
                 })
                 .Where(item => item.Obj != null && item.BBox.IsValid)
                 .ToList();
@@ -170,7 +170,7 @@ namespace NorvoDex.Rhino.Service
                 .Select(itemObj => new
                 {
                     Obj = itemObj.Object(),
-                    BBox = RhinoObjectUtils.GetWorldBoundingBox(itemObj.Object(), ignoreHiddenObjects: false, ignoreLockedObjects: false)
+                    BBox = RhinoObjectUtils.GetWorldBoundingBox(itemObj.Object(), skipHidden: false)
                 })
                 .Where(item => item.Obj != null && item.BBox.IsValid)
                 .ToList();
@@ -229,7 +229,7 @@ namespace NorvoDex.Rhino.Service
                 // ignored.
                 if (rhinoObj is not InstanceObject inst) continue;
                 
-                var bbox = RhinoObjectUtils.GetWorldBoundingBox(inst, ignoreHiddenObjects: false, ignoreLockedObjects: false);
+                var bbox = RhinoObjectUtils.GetWorldBoundingBox(inst, skipHidden: false);
                 if (!bbox.IsValid) continue;
 
                 var minZ = bbox.Min.Z;
@@ -265,7 +265,7 @@ namespace NorvoDex.Rhino.Service
 
                 if (rhinoObj is not InstanceObject inst) continue;
                 
-                var bbox = RhinoObjectUtils.GetWorldBoundingBox(inst, ignoreHiddenObjects: false, ignoreLockedObjects: false);
+                var bbox = RhinoObjectUtils.GetWorldBoundingBox(inst, skipHidden: false);
                 if (!bbox.IsValid) continue;
 
                 var minZ = bbox.Min.Z;
@@ -304,7 +304,7 @@ namespace NorvoDex.Rhino.Service
                 var mass = _cargoService.GetCargo(doc, inst);
                 if (mass.Loaded) continue;
                 
-                var bbox = RhinoObjectUtils.GetWorldBoundingBox(inst, ignoreHiddenObjects: false, ignoreLockedObjects: false);
+                var bbox = RhinoObjectUtils.GetWorldBoundingBox(inst, skipHidden: false);
                 if (!bbox.IsValid) continue;
 
                 // The cargo's underside is set to the given deck height, whatever deck it
@@ -316,7 +316,7 @@ namespace NorvoDex.Rhino.Service
 
                 var transform = Transform.Translation(0, 0, delta);
                 
-                doc.Objects.Transform(obj, transform, createHistory: true);
+                doc.Objects.Transform(obj, transform, true);
                 movedCount++;
             }
 
@@ -345,7 +345,7 @@ namespace NorvoDex.Rhino.Service
             // 固定对象（排除集合）
             var fixedSelections = selections
                 .Where(o => o is not null)
-                .Select(o => (Obj: o, BBox:  RhinoObjectUtils.GetWorldBoundingBox(o, ignoreHiddenObjects: false, ignoreLockedObjects: false)))
+                .Select(o => (Obj: o, BBox:  RhinoObjectUtils.GetWorldBoundingBox(o, skipHidden: false)))
                 .Where(x => x.BBox.IsValid)
                 .ToList();
 
@@ -358,12 +358,12 @@ namespace NorvoDex.Rhino.Service
             );
 
             // 扫描场景中可能阻挡的候选（质量块，排除目标对象）
-            var candidates = BlockSelectionUtils.FindBlockMatchAnyKeys(doc, BlockSelectionUtils.AnyMassBlockKeys, SearchScope.All)
+            var candidates = BlockSelectionUtils.FindBlockMatchAnyKeys(doc, BlockSelectionUtils.AnyMassBlockKeys, SearchScope.Both)
                 .Where(o => o is not null && !targetIds.Contains(o.Id))
                 .Select(o => new
                 {
                     Obj = o,
-                    BBox = RhinoObjectUtils.GetWorldBoundingBox(o, ignoreHiddenObjects: false, ignoreLockedObjects: false)
+                    BBox = RhinoObjectUtils.GetWorldBoundingBox(o, skipHidden: false)
                 })
                 .Where(x => x.BBox.IsValid)
                 .ToList();

@@ -19,7 +19,7 @@ public sealed class CoverService : ICoverService
         var coverInstances = BlockSelectionUtils.FindBlockMatchAllKeys(
             doc,
             BlockSelectionUtils.CoverKeys,
-            SearchScope.FullDocument
+            SearchScope.InstanceOnly
         );
 
         if (coverInstances.Count == 0)
@@ -28,8 +28,7 @@ public sealed class CoverService : ICoverService
         DocumentUtils.GetVesselMinMaxPointCoordinate(doc, out var minPoint, out var maxPoint);
 
         var results = new List<Cover>(coverInstances.Count);
-        // Reused across iterations; TryResolve takes the resolved type by ref, so a failed resolve
-        // leaves the previous value, but that instance is skipped anyway.
+        // Reused across iterations; a failed resolve skips that instance.
         var rawCoverType = string.Empty;
         var resolvedCoverType = default(CoverType);
         foreach (var inst in coverInstances)
@@ -38,11 +37,11 @@ public sealed class CoverService : ICoverService
 
             if (!CoverTypeResolver.TryResolve(
                 rawCoverType,
-                ref resolvedCoverType))
+                out resolvedCoverType))
                 continue;
 
-            // CoverType.Unknown acts as a wildcard and returns covers of every resolved type.
-            if (requestCoverType != CoverType.Unknown &&
+            // CoverType.All acts as a wildcard and returns covers of every resolved type.
+            if (requestCoverType != CoverType.All &&
                 resolvedCoverType != requestCoverType) continue;
 
             var cog = inst.GetWorldCog();

@@ -54,7 +54,7 @@ public sealed class CraneInfoService : ICraneInfoService
         var cranePartsById = CranePartResolver.LoadPartsById(doc);
         if (cranePartsById.Count == 0)
         {
-            Logger.Warn($"Not find any crane for this vessel!", showMessageBox: true);
+            Logger.Warn($"Not find any crane for this vessel!", showInRhino: true);
             return Array.Empty<CraneInfo>();
         }
 
@@ -301,8 +301,7 @@ public sealed class CraneInfoService : ICraneInfoService
                 ["RiggingCraneId"] = craneId.ToString(),
                 ["RiggingPartType"] = "CraneHook"
             },
-            matchAll: true,
-            filterType: ObjectType.InstanceReference).FirstOrDefault();
+            objectType: ObjectType.InstanceReference).FirstOrDefault();
     }
 
     private static double ReadHookLoad(RhinoObject? hookObj)

@@ -215,7 +215,7 @@ public sealed class CraneOperationService : ICraneOperationService
         }
     }
 
-    public (bool Success, string Message) Execute(
+    public (bool success, string errorMessage) Execute(
         RhinoDoc doc,
         CraneMovePlan plan,
         bool redrawImmediately = true)
@@ -228,7 +228,7 @@ public sealed class CraneOperationService : ICraneOperationService
     /// A missing crane is reported with its id; plan failures are left for Execute to report
     /// through the plan's own message.
     /// </summary>
-    public (bool Success, string Message) Apply(RhinoDoc doc, CraneMoveRequest request)
+    public (bool success, string errorMessage) Apply(RhinoDoc doc, CraneMoveRequest request)
     {
         var context = Capture(doc, request);
         if (context == null)

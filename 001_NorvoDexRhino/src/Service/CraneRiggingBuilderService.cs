@@ -39,7 +39,7 @@ namespace NorvoDex.Rhino.Service
             _spreaderLiftingPointService = spreaderLiftingPointService ?? throw new ArgumentNullException(nameof(spreaderLiftingPointService));
         }
 
-        public (bool success, string message) CreateRigging(RhinoDoc doc, Guid cargoId, IReadOnlyList<int> craneIds, RiggingInput input)
+        public (bool success, string errorMessage) CreateRigging(RhinoDoc doc, Guid cargoId, IReadOnlyList<int> craneIds, RiggingInput input)
         {
             Logger.Info(
                 $"CreateRigging started: " +
@@ -93,7 +93,7 @@ namespace NorvoDex.Rhino.Service
             // The workflow shape depends on how many cranes are lifting (one, or two in tandem)
             // and on the rigging input.
             var workflow = CraneRiggingWorkflowFactory.Create(
-                CraneRiggingWorkflowKind.Create,
+                CraneRiggingWorkflowKind.CreateRigging,
                 craneIds.Count,
                 input);
 
@@ -113,7 +113,7 @@ namespace NorvoDex.Rhino.Service
             return (result.Success, result.Message);
         }
 
-        public (bool success, string message) ClearRigging(RhinoDoc doc)
+        public (bool success, string errorMessage) ClearRigging(RhinoDoc doc)
         {
             Logger.Info("ClearRigging started: clearing all rigging regardless of CargoId");
 
@@ -126,7 +126,7 @@ namespace NorvoDex.Rhino.Service
                 doc,
                 Guid.Empty,
                 new int[1],
-                CargoType.Block,
+                CargoType.Standard,
                 new RiggingInput(),
                 new RiggingContextBuilder().Build(),
                 _cargoService,
@@ -136,7 +136,7 @@ namespace NorvoDex.Rhino.Service
                 _spreaderLiftingPointService);
 
             var workflow = CraneRiggingWorkflowFactory.Create(
-                CraneRiggingWorkflowKind.Clear,
+                CraneRiggingWorkflowKind.ClearRigging,
                 context.CraneIds.Count,
                 context.Input);
 

@@ -39,9 +39,9 @@ public sealed class CraneRiggingUpdateService : ICraneRiggingUpdateService
 
     /// <summary>
     /// The catch turns any unexpected exception into a failed result, so a caller only ever has to
-    /// check Success.
+    /// check success.
     /// </summary>
-    public (bool Success, string Message) ApplyCargoAndRigHeight(RhinoDoc doc, Guid cargoId, double heightAboveHatchMm)
+    public (bool success, string errorMessage) ApplyCargoAndRigHeight(RhinoDoc doc, Guid cargoId, double heightAboveHatchMm)
     {
         try
         {
@@ -64,7 +64,7 @@ public sealed class CraneRiggingUpdateService : ICraneRiggingUpdateService
         }
     }
 
-    public (bool Success, string Message) ApplyCargoAndRigAngle(RhinoDoc doc, Guid cargoId, double targetAngleDeg)
+    public (bool success, string errorMessage) ApplyCargoAndRigAngle(RhinoDoc doc, Guid cargoId, double targetAngleDeg)
     {
         try
         {
@@ -104,7 +104,7 @@ public sealed class CraneRiggingUpdateService : ICraneRiggingUpdateService
             "Applied cargo angle.",
             "No cargo angle change.",
             "Failed to apply cargo angle");
-        if (!motionResult.Success)
+        if (!motionResult.succeeded)
         {
             return motionResult;
         }
@@ -191,7 +191,7 @@ public sealed class CraneRiggingUpdateService : ICraneRiggingUpdateService
             $"Moved cargo and {riggingParts.Count} rigging part(s).",
             "No cargo height change.",
             "Failed to apply cargo height");
-        if (!motionResult.Success)
+        if (!motionResult.succeeded)
         {
             return motionResult;
         }

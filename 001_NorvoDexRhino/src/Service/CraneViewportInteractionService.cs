@@ -60,7 +60,7 @@ namespace NorvoDex.Rhino.Service
         public CraneActionResult Enable(
             RhinoDoc doc,
             int preferredCraneId = 0,
-            RiggingMoveAngle moveAngle = RiggingMoveAngle.Forward,
+            RiggingMoveAngle moveAngle = RiggingMoveAngle.FixedAngle,
             bool keepRigAtCurrentHeight = true)
         {
             if (doc == null)
@@ -68,7 +68,7 @@ namespace NorvoDex.Rhino.Service
                 return CraneActionResult.Fail("Document is not available.");
             }
 
-            IReadOnlyList<CraneInfo> cranes = _craneInfoService.LoadCranes(doc, includeMissingPartWarnings: false);
+            IReadOnlyList<CraneInfo> cranes = _craneInfoService.LoadCranes(doc, checkValidCranes: false);
             if (cranes.Count == 0)
             {
                 return CraneActionResult.Fail("No crane blocks found.");
@@ -110,7 +110,7 @@ namespace NorvoDex.Rhino.Service
         public CraneActionResult Toggle(
             RhinoDoc doc,
             int preferredCraneId = 0,
-            RiggingMoveAngle moveAngle = RiggingMoveAngle.Forward,
+            RiggingMoveAngle moveAngle = RiggingMoveAngle.FixedAngle,
             bool keepRigAtCurrentHeight = true)
         {
             return IsEnabled()
@@ -275,7 +275,7 @@ namespace NorvoDex.Rhino.Service
             public RhinoDoc Doc { get; }
             public int ActiveCraneId;
             public CraneInfo Crane;
-            public RiggingMoveAngle MoveAngle = RiggingMoveAngle.Forward;
+            public RiggingMoveAngle MoveAngle = RiggingMoveAngle.FixedAngle;
             public bool KeepRigAtCurrentHeight = true;
             public bool IsDragging;
             public bool MouseConsumed;
@@ -561,8 +561,7 @@ namespace NorvoDex.Rhino.Service
 
             (bool ok, string message) = _craneOperationService.Execute(
                 _session.Doc,
-                committedPlan,
-                dryRun: false);
+                committedPlan);
             if (!ok)
             {
                 Logger.Error($"[Crane] commit failed: {message}");
@@ -699,7 +698,7 @@ namespace NorvoDex.Rhino.Service
         private bool TryPickCrane(RhinoView view, RhinoViewportPoint screenPoint, out CraneInfo pickedCrane)
         {
             pickedCrane = null;
-            IReadOnlyList<CraneInfo> cranes = _craneInfoService.LoadCranes(view.Document, includeMissingPartWarnings: false);
+            IReadOnlyList<CraneInfo> cranes = _craneInfoService.LoadCranes(view.Document, checkValidCranes: false);
             foreach (CraneInfo crane in cranes)
             {
                 // Cranes without a swing base point are skipped, because there is no plane height
@@ -735,7 +734,7 @@ namespace NorvoDex.Rhino.Service
             }
 
             BoundingBox jibBbox = RhinoObjectUtils.GetWorldBoundingBox(
-                doc.Objects.FindId(crane.Jib.ObjectId), ignoreHidden: false, ignoreSubObjects: false);
+                doc.Objects.FindId(crane.Jib.ObjectId), skipHidden: false);
             if (!jibBbox.IsValid)
             {
                 return false;
@@ -748,7 +747,7 @@ namespace NorvoDex.Rhino.Service
         private static BoundingBox GetPartBoundingBox(RhinoDoc doc, Guid objectId, Transform transform)
         {
             return RhinoObjectUtils.GetBoundingBoxInTargetCoordinates(
-                doc.Objects.FindId(objectId), transform, ignoreHidden: false, ignoreSubObjects: false);
+                doc.Objects.FindId(objectId), transform, skipHidden: false);
         }
 
         private IEnumerable<Guid> GetPreviewObjectIds()

@@ -405,14 +405,14 @@ public sealed class DocLayoutService : IDocLayoutService
                 // layer lookup breaks, and a port name that itself contains a comma gets cut
                 // short. If the text has no non-empty part, [0] throws; callers skip blank text
                 // first.
-                var firstParam = cellText.Split(',', StringSplitOptions.RemoveEmptyEntries)[0].Trim();
+                var firstParam = cellText.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)[0].Trim();
                 layerName = string.Format(
                     TableSettings.LayerNamePattern,
                     column == 0 ? "POL" : "POD", 
                     firstParam);
                 break;
             case "CARGO_REF":
-                var refCode = cellText.Split(',', StringSplitOptions.RemoveEmptyEntries)[0].Trim();
+                var refCode = cellText.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)[0].Trim();
                 layerName = string.Format(
                     TableSettings.LayerNamePattern,
                     "Ref", refCode);
@@ -669,7 +669,7 @@ public sealed class DocLayoutService : IDocLayoutService
         var groupBox = BoundingBox.Empty;
         foreach (var groupObject in groupObjects)
         {
-            var bbox = groupObject.GetWorldBoundingBox(accurate: false);
+            var bbox = groupObject.GetWorldBoundingBox();
             if (bbox.IsValid)
                 groupBox.Union(bbox);
         }

@@ -41,8 +41,8 @@ public sealed class HydrostaticRunnerService(IHydrostaticService hydrostaticServ
         hydrostaticCalculator.SetStoreList(storesList);
 
         // Only the side effect matters here: it recomputes the transverse wind area without
-        // committing it, so the area getters below return current values.
-        _ = _hydrostaticService.CalculateTransverseWindArea(doc, recompute: true, commit: false).HasArea;
+        // drawing it, so the area getters below return current values.
+        _ = _hydrostaticService.CalculateTransverseWindArea(doc, drawAreaAndCentroid: false).HasArea;
         hydrostaticCalculator.SetCargoWindArea(
             _hydrostaticService.GetCargoWindArea(doc),
             _hydrostaticService.GetCargoWindAreaZ(doc));

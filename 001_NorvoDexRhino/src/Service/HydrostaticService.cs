@@ -43,7 +43,7 @@ public sealed class HydrostaticService : IHydrostaticService
     /// Returns loaded cargo masses with their centres in metres, leaving out the cargo hanging from
     /// the active cranes, which GetJibAndHookMassesByCrane reports as hook load instead.
     /// </summary>
-    public List<(double Mass, Point3d Cog, bool IsThirdParameterWindInfluenced)> GetLoadedCargoMasses(RhinoDoc doc)
+    public List<(double Mass, Point3d CoG, bool IsHanging)> GetLoadedCargoMasses(RhinoDoc doc)
     {
         var result = new List<(double, Point3d, bool)>();
         var activeLiftingCargoId = Guid.Empty;
@@ -81,10 +81,10 @@ public sealed class HydrostaticService : IHydrostaticService
                 continue;
             }
 
-            // The third tuple value is true only for cargo at deck or integrated height, so the
+            // The third tuple value is true only for cargo at deck or hatch height, so the
             // wind heeling calculation can select it.
             var isWindInfluenced = ((VerticalCargoPosition)CargoUtils.GetVerticalPosition(doc, cargo.WorldCog.Z))
-                                   is VerticalCargoPosition.Deck or VerticalCargoPosition.Integrated;
+                                   is VerticalCargoPosition.Deck or VerticalCargoPosition.Hatch;
 
             // The centre of gravity is divided by 1000, taking document millimetres to metres, so
             // 12500 mm becomes 12.5 m; the weight is passed through unchanged.
@@ -98,7 +98,7 @@ public sealed class HydrostaticService : IHydrostaticService
     /// Returns one entry per crane, active or not; the jib is always present, and the hook is null
     /// when the hook load is zero or its centre is invalid.
     /// </summary>
-    public List<(int CraneId, (double Mass, Point3d Cog) jib, (double Mass, Point3d Cog)? hook)> GetJibAndHookMassesByCrane(RhinoDoc doc)
+    public List<(int CraneId, (double Mass, Point3d CoG) JibMass, (double Mass, Point3d CoG)? HookMass)> GetJibAndHookMassesByCrane(RhinoDoc doc)
     {
         var result = new List<(int CraneId, (double Mass, Point3d Cog) jib, (double Mass, Point3d Cog)? hook)>();
         foreach (var crane in _craneInfoService.LoadCranes(doc))
@@ -153,9 +153,9 @@ public sealed class HydrostaticService : IHydrostaticService
     /// The weight is taken as is; tweendeck centres come from CogWorldMeters and are already in
     /// metres.
     /// </summary>
-    public List<(double Mass, Point3d Cog)> GetTweendeckMasses(RhinoDoc doc)
+    public List<(double Mass, Point3d CoG)> GetTweendeckMasses(RhinoDoc doc)
     {
-        var loadedTweendecks = _coverService.LoadCovers(doc, CoverType.MidDeck);
+        var loadedTweendecks = _coverService.LoadCovers(doc, CoverType.TweenDeck);
         return loadedTweendecks.Select(tweendeck => (tweendeck.Weight, tweendeck.CogWorldMeters)).ToList();
     }
 
@@ -380,13 +380,20 @@ public sealed class HydrostaticService : IHydrostaticService
         RhinoApp.WriteLine(report);
     }
 
+    /// <summary>
+    /// The transverse wind area of the loaded cargo above the highest deck, in m², worked out
+    /// from the document as it is now.
+    /// </summary>
     double IHydrostaticService.GetCargoWindArea(RhinoDoc doc)
     {
-        return 0D;
+        return CalculateTransverseWindArea(doc).AreaSquareMeters;
     }
 
+    /// <summary>
+    /// The height of that area's centroid in metres, 0 when there is no area.
+    /// </summary>
     double IHydrostaticService.GetCargoWindAreaZ(RhinoDoc doc)
     {
-        return 0D;
+        return CalculateTransverseWindArea(doc).CentroidZMeters ?? 0D;
     }
 }

@@ -119,7 +119,7 @@ public sealed class LashingInputVersionService : ILashingInputVersionService
         {
             Logger.Warn(
                 $"Failed to parse lashing versions for cargo {cargoId}: {ex.Message}.",
-                print: true);
+                showInRhino: true);
             return new List<LashingInputVersion>();
         }
     }
@@ -142,8 +142,8 @@ public sealed class LashingInputVersionService : ILashingInputVersionService
         {
             Logger.Error(
                 $"Failed to persist lashing versions for cargo {instance.Id}.",
-                exception: ex,
-                print: true);
+                ex: ex,
+                showInRhino: true);
             return false;
         }
     }

@@ -169,15 +169,15 @@ public sealed class LayoutPrintService : ILayoutPrintService
             settings.SetOffset(UnitSystem.Millimeters, true, 0, 0);
 
             // Fixed uses one Rhino page unit per model unit.
-            if (options.Scale == LayoutPrintScale.ScaleToFit)
+            if (options.Scale == LayoutPrintScale.FitToPage)
                 settings.SetModelScaleToFit(false);
             else
                 settings.SetModelScaleToValue(1.0);
 
             settings.OutputColor = options.Color switch
             {
-                LayoutPrintColor.Display => ViewCaptureSettings.ColorMode.DisplayColor,
-                LayoutPrintColor.Monochrome => ViewCaptureSettings.ColorMode.BlackAndWhite,
+                LayoutPrintColor.DisplayColor => ViewCaptureSettings.ColorMode.DisplayColor,
+                LayoutPrintColor.BlackAndWhite => ViewCaptureSettings.ColorMode.BlackAndWhite,
                 _ => ViewCaptureSettings.ColorMode.PrintColor
             };
 
@@ -269,7 +269,7 @@ public sealed class LayoutPrintService : ILayoutPrintService
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // A stale hidden temporary file should not turn a successful export into a failed command.
-            Logger.Error($"Could not remove temporary PDF '{path}': {ex.Message}", ex, print: false);
+            Logger.Error($"Could not remove temporary PDF '{path}': {ex.Message}", ex, showInRhino: false);
         }
     }
 }

@@ -41,7 +41,7 @@ public sealed class LoadCargoService : ILoadCargoService
             return Result.Failure;
 
         // 1) Get cargo objects (instances)
-        var cargoObjects = BlockSelectionUtils.FindBlockMatchAllKeys(doc, BlockSelectionUtils.CargoKeys, Core.Constants.SearchScope.Document);
+        var cargoObjects = BlockSelectionUtils.FindBlockMatchAllKeys(doc, BlockSelectionUtils.CargoKeys, Core.Constants.SearchScope.InstanceOnly);
         if (!HasAnyCargo(cargoObjects))
             return Result.Nothing;
 
@@ -49,7 +49,7 @@ public sealed class LoadCargoService : ILoadCargoService
         var unloading = GetUnloadedList(doc, cargoObjects);
         if (unloading.Count == 0)
         {
-            Logger.Info("No unloaded cargo found.", shouldMsgBox: true);
+            Logger.Info("No unloaded cargo found.", showInRhino: true);
             return Result.Nothing;
         }
 
@@ -57,7 +57,7 @@ public sealed class LoadCargoService : ILoadCargoService
         var next = SelectNextCargo(doc, unloading);
         if (next is null)
         {
-            Logger.Warn("No unloaded cargo with valid bounding box found.", shouldMsgBox: true);
+            Logger.Warn("No unloaded cargo with valid bounding box found.", showInRhino: true);
             return Result.Nothing;
         }
 
@@ -97,7 +97,7 @@ public sealed class LoadCargoService : ILoadCargoService
         if (cargoObjects is not null && cargoObjects.Count > 0)
             return true;
 
-        Logger.Warn("No cargo found.", shouldMsgBox: true);
+        Logger.Warn("No cargo found.", showInRhino: true);
         return false;
     }
 
@@ -132,7 +132,7 @@ public sealed class LoadCargoService : ILoadCargoService
         }
 
         cargoObject = null!;
-        Logger.Warn($"Cargo object not found in document: {cargoId}", shouldMsgBox: true);
+        Logger.Warn($"Cargo object not found in document: {cargoId}", showInRhino: true);
         return false;
     }
 
@@ -149,7 +149,7 @@ public sealed class LoadCargoService : ILoadCargoService
         var bbox = cargoObject.Geometry.GetBoundingBox(true);
         if (!bbox.IsValid)
         {
-            Logger.Warn($"Invalid bounding box for cargo: {originalId}", shouldMsgBox: true);
+            Logger.Warn($"Invalid bounding box for cargo: {originalId}", showInRhino: true);
             return false;
         }
 
@@ -185,7 +185,7 @@ public sealed class LoadCargoService : ILoadCargoService
             newId = doc.Objects.Transform(cargoObject, xformMove, deleteOriginal: true);
             if (newId == Guid.Empty)
             {
-                Logger.Warn("Move failed (object may be locked / on locked layer).", shouldMsgBox: true);
+                Logger.Warn("Move failed (object may be locked / on locked layer).", showInRhino: true);
                 return false;
             }
 

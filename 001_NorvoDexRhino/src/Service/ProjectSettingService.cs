@@ -66,7 +66,7 @@ public sealed class ProjectSettingService : IProjectSettingService
         }
         catch (Exception ex)
         {
-            Logger.Error("Failed to save project info to the document.", ex, shouldMsgBox: true);
+            Logger.Error("Failed to save project info to the document.", ex, showInRhino: true);
             return false;
         }
     }
@@ -107,15 +107,15 @@ public sealed class ProjectSettingService : IProjectSettingService
         }
         catch (Exception ex)
         {
-            Logger.Error("Failed to save the user profile to the document.", ex, shouldMsgBox: true);
+            Logger.Error("Failed to save the user profile to the document.", ex, showInRhino: true);
             return false;
         }
     }
 
     public CargoLabelField GetCargoLabelFields(RhinoDoc doc)
     {
-        // Without a document the label shows the description only.
-        if (doc is null) return CargoLabelField.Description;
+        // Without a document the label shows the item only.
+        if (doc is null) return CargoLabelField.Item;
 
         return CargoLabelFieldSettingSerialization.Deserialize(
             DocumentUtils.GetDocumentKeyValue(doc, "Custom_CargoLabelFields"));
@@ -136,7 +136,7 @@ public sealed class ProjectSettingService : IProjectSettingService
         }
         catch (Exception ex)
         {
-            Logger.Error("Failed to save cargo label project setting.", ex, shouldMsgBox: true);
+            Logger.Error("Failed to save cargo label project setting.", ex, showInRhino: true);
             return false;
         }
     }
@@ -201,7 +201,7 @@ public sealed class ProjectSettingService : IProjectSettingService
     /// </summary>
     public void ApplyCargoColorBy(RhinoDoc doc, IReadOnlyList<SpecialCargo> cargos, ColorBy colorBy)
     {
-        if (doc is null || cargos is null || colorBy == ColorBy.None) return;
+        if (doc is null || cargos is null || colorBy == ColorBy.Undefined) return;
 
         // Runs before the root lookup so only the active grouping's root layer is shown and the
         // others are hidden.
@@ -213,7 +213,7 @@ public sealed class ProjectSettingService : IProjectSettingService
         var rootLayer = LayerUtils.FindLayerByFullPath(doc, rootPath, out _);
         if (rootLayer is null)
         {
-            Logger.Error("ApplyCargoColorBy: root layer not found: " + rootPath, shouldMsgBox: true);
+            Logger.Error("ApplyCargoColorBy: root layer not found: " + rootPath, showInRhino: true);
             return;
         }
 
@@ -244,22 +244,22 @@ public sealed class ProjectSettingService : IProjectSettingService
         }
 
         doc.Views.Redraw();
-        Logger.Info($"ApplyColorBy={colorBy}, moved={moved}, skipped={skipped}", shouldMsgBox: true);
+        Logger.Info($"ApplyColorBy={colorBy}, moved={moved}, skipped={skipped}", showInRhino: true);
     }
 
     private static string? ResolveRootLayerPath(ColorBy colorBy) => colorBy switch
     {
-        ColorBy.POL => "Cargo::POL",
-        ColorBy.POD => "Cargo::POD",
-        ColorBy.Ref => "Cargo::Ref",
+        ColorBy.Pol => "Cargo::POL",
+        ColorBy.Pod => "Cargo::POD",
+        ColorBy.Reference => "Cargo::Ref",
         _ => null
     };
 
     private static string? GetPortName(SpecialCargo cargo, ColorBy colorBy) => colorBy switch
     {
-        ColorBy.POL => cargo.PortOfLoading?.Name,
-        ColorBy.POD => cargo.PortOfDestination?.Name,
-        ColorBy.Ref => cargo.Reference,
+        ColorBy.Pol => cargo.PortOfLoading?.Name,
+        ColorBy.Pod => cargo.PortOfDestination?.Name,
+        ColorBy.Reference => cargo.Reference,
         _ => null
     };
 
@@ -272,8 +272,8 @@ public sealed class ProjectSettingService : IProjectSettingService
         var podLayer = LayerUtils.FindLayerByFullPath(doc, "Cargo::POD", out _);
         var refLayer = LayerUtils.FindLayerByFullPath(doc, "Cargo::Ref", out _);
 
-        LayerUtils.ApplyLayerAttributes(doc, polLayer, on: active == ColorBy.POL, locked: false);
-        LayerUtils.ApplyLayerAttributes(doc, podLayer, on: active == ColorBy.POD, locked: false);
-        LayerUtils.ApplyLayerAttributes(doc, refLayer, on: active == ColorBy.Ref, locked: false);
+        LayerUtils.ApplyLayerAttributes(doc, polLayer, isVisible: active == ColorBy.Pol, isLock: false);
+        LayerUtils.ApplyLayerAttributes(doc, podLayer, isVisible: active == ColorBy.Pod, isLock: false);
+        LayerUtils.ApplyLayerAttributes(doc, refLayer, isVisible: active == ColorBy.Reference, isLock: false);
     }
 }

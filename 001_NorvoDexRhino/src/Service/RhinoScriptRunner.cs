@@ -17,7 +17,7 @@ public sealed class RhinoScriptRunner:IRhinoScriptRunner
 
         if (!result)
         {
-            Logger.Error("Running script command: "+scriptCommand+" failed", shouldMsgBox: true);
+            Logger.Error("Running script command: "+scriptCommand+" failed", showInRhino: true);
         }
 
         return result;

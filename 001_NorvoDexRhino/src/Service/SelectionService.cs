@@ -34,5 +34,5 @@ public sealed class SelectionService : ISelectionService
         => CommandUtils.GetBlocksWithAnyUserTextKey(doc, keys, scope, out matches, out isPreSelected, prompt);
 
     public bool AskToggle(string prompt, bool initialValue) =>
-        CommandUtils.AskToggle(prompt, initialValue);
+        CommandUtils.AskToggle(prompt, initialValue, true, false);
 }

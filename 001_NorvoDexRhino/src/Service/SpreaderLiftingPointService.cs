@@ -61,7 +61,7 @@ namespace NorvoDex.Rhino.Service
         }
 
         /// <inheritdoc/>
-        public (bool Success, string Message) SaveSelectedLiftingPoints(
+        public (bool success, string errorMessage) SaveSelectedLiftingPoints(
             RhinoDoc doc,
             SpreaderOptionItem spreader,
             SpreaderLiftingSelection selection,

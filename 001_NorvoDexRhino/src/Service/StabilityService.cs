@@ -167,15 +167,15 @@ namespace NorvoDex.Rhino.Service
         }
 
         /// <summary>
-        /// Checked in order: Y near ±90° gives Landscape, else any X or Y tilt above tolerance
-        /// gives Upright, else Z near ±90° gives Portrait, else Upright.
+        /// Checked in order: Y near ±90° gives BULKHEAD, else any X or Y tilt above tolerance
+        /// gives PANEL_TRANSVERSE, else Z near ±90° gives PANEL_LONGITUDINAL, else PANEL_TRANSVERSE.
         /// </summary>
         private static CoverOrientation GetCoverOrientation(InstanceObject coverObj, string coverId)
         {
             if (!TryGetCoverRotationAnglesDegrees(coverObj.InstanceXform, out var rotationAngles))
             {
-                Logger.Warn($"Cover {coverId} rotation is invalid. Default to {CoverOrientation.Upright}.");
-                return CoverOrientation.Upright;
+                Logger.Warn($"Cover {coverId} rotation is invalid. Default to {CoverOrientation.PANEL_TRANSVERSE}.");
+                return CoverOrientation.PANEL_TRANSVERSE;
             }
 
             // With a tolerance of 10, a Y angle of 85 or -95 counts as a quarter turn.
@@ -185,20 +185,20 @@ namespace NorvoDex.Rhino.Service
 
             if (yMatch)
             {
-                return CoverOrientation.Landscape;
+                return CoverOrientation.BULKHEAD;
             }
 
             if (xMatch)
             {
-                return CoverOrientation.Upright;
+                return CoverOrientation.PANEL_TRANSVERSE;
             }
 
             if (!zMatch)
             {
-                return CoverOrientation.Upright;
+                return CoverOrientation.PANEL_TRANSVERSE;
             }
 
-            return CoverOrientation.Portrait;
+            return CoverOrientation.PANEL_LONGITUDINAL;
         }
 
         private static bool TryGetCoverRotationAnglesDegrees(Transform transform, out RotationAngles rotationAngles)

@@ -34,7 +34,7 @@ namespace NorvoDex.Rhino.Service
             int selectedHebQuantityPerSide)
         {
             // These key names must match the keys the heb workflow reads from the context state.
-            return Execute(doc, targetCargoIds, CargoLashingWorkflowKind.UpsertHeb, new Dictionary<string, object>
+            return Execute(doc, targetCargoIds, CargoLashingWorkflowKind.InsertHeb, new Dictionary<string, object>
             {
                 ["SelectedHebOption"] = selectedHebOption,
                 ["SelectedHebDirection"] = selectedHebDirection,
@@ -50,7 +50,7 @@ namespace NorvoDex.Rhino.Service
             StandardCargoStopperDirection selectedStopperDirection,
             int selectedStopperQuantityPerSide)
         {
-            return Execute(doc, targetCargoIds, CargoLashingWorkflowKind.UpsertStopper, new Dictionary<string, object>
+            return Execute(doc, targetCargoIds, CargoLashingWorkflowKind.InsertStopper, new Dictionary<string, object>
             {
                 ["SelectedStopperOption"] = selectedStopperOption,
                 ["SelectedStopperDirection"] = selectedStopperDirection,
@@ -66,7 +66,7 @@ namespace NorvoDex.Rhino.Service
             StandardCargoLashingDirection selectedLashingDirection,
             int selectedLashingNumber)
         {
-            return Execute(doc, targetCargoIds, CargoLashingWorkflowKind.UpsertLashing, new Dictionary<string, object>
+            return Execute(doc, targetCargoIds, CargoLashingWorkflowKind.CreateLashing, new Dictionary<string, object>
             {
                 ["SelectedLashingPattern"] = selectedLashingPattern,
                 ["SelectedLashingDirection"] = selectedLashingDirection,
@@ -107,7 +107,7 @@ namespace NorvoDex.Rhino.Service
             var context = new CargoLashingWorkflowContext(
                 doc,
                 lashingLayerContext,
-                CargoType.StandardCargo,
+                CargoType.Standard,
                 _cargoService,
                 targetIds);
 
@@ -116,7 +116,7 @@ namespace NorvoDex.Rhino.Service
             ApplyState(context, state);
 
             var step = CargoLashingWorkflowRunner.Run(
-                CargoLashingWorkflowFactory.Create(CargoType.StandardCargo, workflowKind),
+                CargoLashingWorkflowFactory.Create(CargoType.Standard, workflowKind),
                 context);
 
             if (step.Success)

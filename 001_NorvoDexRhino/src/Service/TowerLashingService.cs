@@ -1,6 +1,5 @@
 using NorvoDex.Core.Dto.LashingDto;
 using NorvoDex.Core.Dto.LayerDto;
-using NorvoDex.Core.Dto.ShipDto;
 using NorvoDex.Core.Dto.WorkflowDto;
 using NorvoDex.Core.Constants;
 using NorvoDex.Rhino.Service.Abstraction;
@@ -36,8 +35,8 @@ namespace NorvoDex.Rhino.Service
             // key strings must match what the matching workflow reads.
             return Execute(
                 doc,
-                CargoType.Tower,
-                CargoLashingWorkflowKind.Strength,
+                CargoType.TowerSection,
+                CargoLashingWorkflowKind.CreateLashingPoints,
                 targetCargoIds,
                 new Dictionary<string, object>
                 {
@@ -53,8 +52,8 @@ namespace NorvoDex.Rhino.Service
         {
             return Execute(
                 doc,
-                CargoType.Tower,
-                CargoLashingWorkflowKind.Hebs,
+                CargoType.TowerSection,
+                CargoLashingWorkflowKind.InsertHeb,
                 targetCargoIds,
                 new Dictionary<string, object>
                 {
@@ -71,8 +70,8 @@ namespace NorvoDex.Rhino.Service
         {
             return Execute(
                 doc,
-                CargoType.Tower,
-                CargoLashingWorkflowKind.Stoppers,
+                CargoType.TowerSection,
+                CargoLashingWorkflowKind.InsertStopper,
                 targetCargoIds,
                 new Dictionary<string, object>
                 {
@@ -89,8 +88,8 @@ namespace NorvoDex.Rhino.Service
         {
             return Execute(
                 doc,
-                CargoType.Tower,
-                CargoLashingWorkflowKind.Chains,
+                CargoType.TowerSection,
+                CargoLashingWorkflowKind.InsertChains,
                 targetCargoIds,
                 new Dictionary<string, object>
                 {

@@ -1,16 +1,9 @@
 using NorvoDex.Core.Constants;
-using NorvoDex.Core.Constants.Layer;
 using NorvoDex.Core.Dto;
-using NorvoDex.Core.Dto.CameraDto;
 using NorvoDex.Core.Dto.LayerDto;
-using NorvoDex.Core.Dto.ShipDto;
-using NorvoDex.Core.Dto.VisibilityDto;
 using NorvoDex.Rhino.Service.Abstraction;
 using Rhino;
 using Rhino.Geometry;
-using Rhino.Render;
-using Rhino.Render.Fields;
-using Rhino.Render.ChangeQueue;
 using Rhino.DocObjects;
 using Serilog;
 using System.Collections.Generic;

@@ -30,7 +30,7 @@ public static class BlockUtils
     }
 
     public static bool TryResolveLinkedBlockDefinition(
-        RhinoDoc doc,
+        this RhinoDoc doc,
         string? folder,
         string blockName,
         string fileName,

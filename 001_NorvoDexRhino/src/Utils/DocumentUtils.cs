@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using NorvoDex.Core.Results;
 using NorvoDex.Core.Utils;
 using Rhino;
 using Rhino.DocObjects;
@@ -104,7 +103,7 @@ public static class DocumentUtils
     /// comma-separated string of numeric values representing the deck heights of the vessel. 
     /// Any empty or invalid entries in the string will be ignored.</remarks>
     /// <param name="doc">The Rhino document from which to retrieve the deck heights.</param>
-    public static IEnumerable<double> GetVesselDecks(RhinoDoc doc)
+    public static IEnumerable<double> GetVesselDecks(this RhinoDoc doc)
     {
         var deckHeights = new List<double>();
         var deckValues = GetDocumentKeyValue(doc, "Ship_DeckHeights");

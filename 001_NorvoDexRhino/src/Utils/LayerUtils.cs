@@ -45,7 +45,7 @@ public static class LayerUtils
     /// <param name="createIfMissing"></param>
     /// <returns>Layer</returns>
     public static Layer? FindLayerByFullPath(
-        RhinoDoc doc,
+        this RhinoDoc doc,
         string? fullLayerName,
         bool createIfMissing = false,
         bool assignColor = false

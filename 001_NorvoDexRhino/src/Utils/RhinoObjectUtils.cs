@@ -22,7 +22,7 @@ namespace NorvoDex.Rhino.Utils
         /// <param name="worldCog">Optional pre-computed world COG.</param>
         /// <returns>True if the object is onboard, false otherwise.</returns>
         public static bool ValidateObjectsOnboard(
-            RhinoObject rhinoObject,
+            this RhinoObject rhinoObject,
             Point3d minPoint,
             Point3d maxPoint,
             Point3d? worldCog = null)
@@ -54,7 +54,7 @@ namespace NorvoDex.Rhino.Utils
         /// <param name="skipTextEntity">Whether to skip text entities (annotations, text dots).</param>
         /// <param name="skipHidden">Whether to skip hidden objects.</param>
         /// <returns>The world bounding box of the object.</returns>
-        public static BoundingBox GetWorldBoundingBox(RhinoObject documentObject, bool skipTextEntity = false, bool skipHidden = false)
+        public static BoundingBox GetWorldBoundingBox(this RhinoObject documentObject, bool skipTextEntity = false, bool skipHidden = false)
         {
             // The identity transform keeps the box in world coordinates; nested blocks are still
             // transformed through their own instance transforms.
@@ -69,7 +69,7 @@ namespace NorvoDex.Rhino.Utils
         /// <param name="skipTextEntity">Whether to skip text entities.</param>
         /// <param name="skipHidden">Whether to skip hidden objects.</param>
         /// <returns>The transformed bounding box of the object.</returns>
-        public static BoundingBox GetBoundingBoxInTargetCoordinates(RhinoObject obj, Transform parentToTarget, bool skipTextEntity = false, bool skipHidden = false)
+        public static BoundingBox GetBoundingBoxInTargetCoordinates(this RhinoObject obj, Transform parentToTarget, bool skipTextEntity = false, bool skipHidden = false)
         {
             // Skipped objects yield an empty box, which callers can tell apart by its IsValid
             // being false.
@@ -182,7 +182,7 @@ namespace NorvoDex.Rhino.Utils
         /// </summary>
         /// <param name="root">The block instance.</param>
         /// <returns>The world COG in millimeters, or Unset if not available.</returns>
-        public static Point3d GetWorldCog(RhinoObject root)
+        public static Point3d GetWorldCog(this RhinoObject root)
         {
             // Non-block objects have no COG, so the result is Unset.
             if (!(root is InstanceObject instanceObject))
@@ -234,7 +234,7 @@ namespace NorvoDex.Rhino.Utils
             return Math.Atan2(xAxis.Y, xAxis.X).RadiansToAngle();
         }
 
-        public static string GetObjectName(RhinoObject rhinoObject)
+        public static string GetObjectName(this RhinoObject rhinoObject)
         {
             if (rhinoObject == null)
                 return string.Empty;
@@ -249,7 +249,7 @@ namespace NorvoDex.Rhino.Utils
         /// <param name="key">The key to look up.</param>
         /// <param name="defaultValue">Default value if key not found.</param>
         /// <returns>The value or default.</returns>
-        public static string GetString(RhinoObject obj, string key, string defaultValue = "")
+        public static string GetString(this RhinoObject obj, string key, string defaultValue = "")
         {
             if (obj?.Attributes == null)
                 return defaultValue;
@@ -262,7 +262,7 @@ namespace NorvoDex.Rhino.Utils
         /// <summary>
         /// Gets an integer value from a Rhino object's user attributes.
         /// </summary>
-        public static int GetInt(RhinoObject obj, string key, int defaultValue = int.MinValue)
+        public static int GetInt(this RhinoObject obj, string key, int defaultValue = int.MinValue)
         {
             if (obj?.Attributes == null)
                 return defaultValue;
@@ -274,7 +274,7 @@ namespace NorvoDex.Rhino.Utils
         /// <summary>
         /// Gets a double value from a Rhino object's user attributes.
         /// </summary>
-        public static double GetDouble(RhinoObject obj, string key, double defaultValue = double.MinValue)
+        public static double GetDouble(this RhinoObject obj, string key, double defaultValue = double.MinValue)
         {
             if (obj?.Attributes == null)
                 return defaultValue;
@@ -286,7 +286,7 @@ namespace NorvoDex.Rhino.Utils
         /// <summary>
         /// Gets a Guid value from a Rhino object's user attributes.
         /// </summary>
-        public static Guid GetGuid(RhinoObject obj, string key)
+        public static Guid GetGuid(this RhinoObject obj, string key)
         {
             if (obj?.Attributes == null)
                 return Guid.Empty;

@@ -1,4 +1,5 @@
 using System.Drawing;
+using Point = System.Drawing.Point;
 using Rhino.Display;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;

@@ -21,7 +21,7 @@ namespace NorvoDex.Plugin.Commands
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             // Create logs and reports its own errors, so only the success flag is mapped here.
-            return _creationService.Value.Create(doc).success ? Result.Success : Result.Failure;
+            return _creationService.Value.Create(doc).Success ? Result.Success : Result.Failure;
         }
     }
 }

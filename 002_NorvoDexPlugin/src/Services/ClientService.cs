@@ -116,10 +116,10 @@ namespace NorvoDex.Plugin.Services
             {
                 switch (cover.Orientation)
                 {
-                    case CoverOrientation.Bulkhead:
+                    case CoverOrientation.BULKHEAD:
                         bulkheadCount++;
                         break;
-                    case CoverOrientation.Longitudinal:
+                    case CoverOrientation.PANEL_LONGITUDINAL:
                         longitudinalCount++;
                         break;
                     // Unknown or new orientation values fall here and are counted as transverse.

@@ -25,7 +25,7 @@ namespace NorvoDex.Plugin.Services
         /// </summary>
         public static void Prepare(
             Window dialog,
-            DialogPlacement placement = DialogPlacement.CurrentMonitor,
+            DialogPlacement placement = DialogPlacement.CenterOnMouseScreen,
             Point? screenPoint = null,
             bool clampToWorkingArea = true,
             bool setRhinoOwner = true)
@@ -64,15 +64,15 @@ namespace NorvoDex.Plugin.Services
             Screen screen;
             switch (placement)
             {
-                case DialogPlacement.MouseMonitor:
-                    // MouseMonitor uses the given screen point when there is one and otherwise the
-                    // cursor position. CurrentMonitor always uses the cursor.
+                case DialogPlacement.CenterOnScreenOfPoint:
+                    // CenterOnScreenOfPoint uses the given screen point when there is one and
+                    // otherwise the cursor position. CenterOnMouseScreen always uses the cursor.
                     screen = Screen.FromPoint(screenPoint ?? Cursor.Position);
                     break;
-                case DialogPlacement.PrimaryMonitor:
+                case DialogPlacement.CenterOnPrimaryScreen:
                     screen = Screen.PrimaryScreen;
                     break;
-                case DialogPlacement.CurrentMonitor:
+                case DialogPlacement.CenterOnMouseScreen:
                 default:
                     screen = Screen.FromPoint(Cursor.Position);
                     break;

@@ -123,8 +123,8 @@ public sealed class LayoutPrintWorkflowService : ILayoutPrintWorkflowService
                     () => _documentService.EnableRedraw(
                         doc,
                         enable: false,
-                        activeViewOnly: false,
-                        restoreCursor: false));
+                        redrawDocument: false,
+                        redrawLayers: false));
             }
 
             // A null scope is turned into an error so later steps never run on still-locked
@@ -153,8 +153,8 @@ public sealed class LayoutPrintWorkflowService : ILayoutPrintWorkflowService
                         _documentService.EnableRedraw(
                             doc,
                             enable: true,
-                            activeViewOnly: false,
-                            restoreCursor: false);
+                            redrawDocument: true,
+                            redrawLayers: false);
                         redrawWasDisabled = false;
                     });
             }
@@ -193,8 +193,8 @@ public sealed class LayoutPrintWorkflowService : ILayoutPrintWorkflowService
                         () => _documentService.EnableRedraw(
                             doc,
                             enable: true,
-                            activeViewOnly: true,
-                            restoreCursor: true));
+                            redrawDocument: true,
+                            redrawLayers: true));
                 }
             }
             catch (Exception exception)

@@ -38,7 +38,7 @@ namespace NorvoDex.Plugin.Services
         /// Runs the checks in a fixed order and returns the first failure, so the user fixes one
         /// missing value at a time. Every failure is logged and returned, never thrown.
         /// </summary>
-        public (bool success, string filePath, string error) Create(RhinoDoc doc)
+        public (bool Success, string ProjectFilePath, string ErrorMessage) Create(RhinoDoc doc)
         {
             try
             {
@@ -159,7 +159,7 @@ namespace NorvoDex.Plugin.Services
         /// <summary>
         /// The path is empty by default, so failures before the path is built report no file.
         /// </summary>
-        private static (bool success, string filePath, string error) Failure(
+        private static (bool Success, string ProjectFilePath, string ErrorMessage) Failure(
             string error,
             string filePath = "",
             Exception exception = null)

@@ -25,7 +25,7 @@ public interface ICraneViewportInteractionService : IDisposable
     CraneActionResult Enable(
         RhinoDoc doc,
         int preferredCraneId = 0,
-        RiggingMoveAngle moveAngle = RiggingMoveAngle.Swing,
+        RiggingMoveAngle moveAngle = RiggingMoveAngle.FixedAngle,
         bool keepRigAtCurrentHeight = true);
 
     CraneActionResult Disable();
@@ -36,7 +36,7 @@ public interface ICraneViewportInteractionService : IDisposable
     CraneActionResult Toggle(
         RhinoDoc doc,
         int preferredCraneId = 0,
-        RiggingMoveAngle moveAngle = RiggingMoveAngle.Swing,
+        RiggingMoveAngle moveAngle = RiggingMoveAngle.FixedAngle,
         bool keepRigAtCurrentHeight = true);
 
     /// <summary>

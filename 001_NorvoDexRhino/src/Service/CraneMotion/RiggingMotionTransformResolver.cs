@@ -17,9 +17,9 @@ public static class RiggingMotionTransformResolver
         // keepRigAtCurrentHeight drops only the Z change; the rig still follows the hook in XY.
         var verticalShift = keepRigAtCurrentHeight ? 0.0 : hook.HookEnd.Z - hook.HookStart.Z;
         var translate = Transform.Translation(hook.HookEnd.X - hook.HookStart.X, hook.HookEnd.Y - hook.HookStart.Y, verticalShift);
-        // Only the Upper angle copies the swing. Any other angle, or zero swing, gives a pure
+        // Only the free angle copies the swing. The fixed angle, or zero swing, gives a pure
         // translation.
-        if (moveAngle != RiggingMoveAngle.Upper || MathUtils.IsZero(hook.SwingDeltaDeg))
+        if (moveAngle != RiggingMoveAngle.FreeAngle || MathUtils.IsZero(hook.SwingDeltaDeg))
             return translate;
 
         // Apply the starting XY translation first, then rotate in the ending

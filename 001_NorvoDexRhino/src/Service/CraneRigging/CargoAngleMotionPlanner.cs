@@ -222,8 +222,8 @@ namespace NorvoDex.Rhino.Service.CraneRigging
             motions.AddRange(_craneRiggingService.SolveRiggingMotion(
                 snapshot,
                 hookStates,
-                RiggingMoveAngle.Main,
-                preserveRigHeight: true));
+                RiggingMoveAngle.FixedAngle,
+                keepRigAtCurrentHeight: true));
 
             return CargoAngleMotionPlan.Ready(motions, riggingPartCount, targetAngleDeg, deltaAngleDeg);
         }

@@ -24,7 +24,6 @@ namespace NorvoDex.Rhino.Service.CraneRigging
             return BlockSelectionUtils.FindByUserStrings(
                 doc,
                 criteria,
-                requireAllKeys: true,
                 objectType: ObjectType.AnyObject);
         }
     }

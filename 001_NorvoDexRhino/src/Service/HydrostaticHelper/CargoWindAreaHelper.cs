@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 using NorvoDex.Core.Dto.CraneDto;
 using NorvoDex.Core.Dto.Hydrostatic;
-using NorvoDex.Core.Enum;
 using NorvoDex.Core.Models.Cargo;
 using NorvoDex.Core.Service.Hydrostatic;
 using NorvoDex.Core.Utils;
@@ -87,10 +86,10 @@ namespace NorvoDex.Rhino.Service.HydrostaticHelper
             {
                 // Only cargo whose centre of gravity sits at deck or hatch level is counted; any
                 // other vertical position is skipped.
-                switch(CargoUtils.GetVerticalPosition(doc, cargo.WorldCog.Z))
+                switch((VerticalCargoPosition)CargoUtils.GetVerticalPosition(doc, cargo.WorldCog.Z))
                 {
-                    case VerticalPositionEnum.Deck:
-                    case VerticalPositionEnum.Hatch:
+                    case VerticalCargoPosition.Deck:
+                    case VerticalCargoPosition.Hatch:
                         break;
                     default:
                         continue;
@@ -211,7 +210,7 @@ namespace NorvoDex.Rhino.Service.HydrostaticHelper
                 return;
             }
 
-            var layer = LayerUtils.FindLayerByFullPath(doc, "Temp::WindArea", createIfNotExist: true, restoreDeleted: false);
+            var layer = LayerUtils.FindLayerByFullPath(doc, "Temp::WindArea", createIfMissing: true);
             // When the layer cannot be found or created, index -1 is passed on unchanged.
             int layerIndex = layer?.Index ?? -1;
             int groupIndex = GroupUtils.GetOrCreateGroupIndex(doc, "WindAreaGroup");

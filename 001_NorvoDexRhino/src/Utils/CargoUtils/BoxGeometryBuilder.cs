@@ -1,3 +1,7 @@
+using Rhino;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+
 namespace NorvoDex.Rhino.Utils.CargoUtils
 {
     internal static class BoxGeometryBuilder

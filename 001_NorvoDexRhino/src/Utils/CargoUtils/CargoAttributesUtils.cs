@@ -1,8 +1,11 @@
 using NorvoDex.Core.Constants;
 using NorvoDex.Core.Dto;
+using NorvoDex.Core.Dto.CargoDto;
 using NorvoDex.Core.Utils;
 using Rhino.DocObjects;
 using System.Globalization;
+using Rhino;
+using Rhino.Geometry;
 
 namespace NorvoDex.Rhino.Utils.CargoUtils
 {
@@ -80,7 +83,7 @@ namespace NorvoDex.Rhino.Utils.CargoUtils
             return result;
         }
 
-        public static void ApplyCargoInstanceAttributes(ObjectAttributes? attributes, CargoDto.CargoCreateUpdateDto? cargoDto, CargoInstanceDimensions dimensions, int? layerIndex)
+        public static void ApplyCargoInstanceAttributes(ObjectAttributes? attributes, CargoCreateUpdateDto? cargoDto, CargoInstanceDimensions dimensions, int? layerIndex)
         {
             // Any missing required value makes the whole call a no-op with only a warning, so no
             // partial set of keys is ever written.
@@ -124,7 +127,7 @@ namespace NorvoDex.Rhino.Utils.CargoUtils
             attributes.SetUserString("CargoType", cargoDto.CargoType.ToString());
             // Tower-only keys are written only when present. Keys left from an earlier write are
             // not removed here.
-            if (cargoDto.CargoType == CargoType.Tower)
+            if (cargoDto.CargoType == CargoType.TowerSection)
             {
                 if (cargoDto.OriginalLocalCog != null)
                     attributes.SetUserString("OriginalCog", FormatPoint(cargoDto.OriginalLocalCog.Value));

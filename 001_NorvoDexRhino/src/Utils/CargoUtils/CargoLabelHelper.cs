@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Rhino;
+using Rhino.DocObjects;
+using Rhino.Geometry;
 
 namespace NorvoDex.Rhino.Utils.CargoUtils
 {

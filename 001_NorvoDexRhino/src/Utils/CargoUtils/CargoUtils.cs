@@ -1,7 +1,6 @@
 using NorvoDex.Core.Constants;
 using NorvoDex.Core.Dto.CargoDto;
 using NorvoDex.Core.Dto.LayerDto;
-using NorvoDex.Core.Enums;
 using NorvoDex.Core.Models.Cargo;
 using NorvoDex.Core.Service.Cargo;
 using Rhino;
@@ -109,7 +108,7 @@ namespace NorvoDex.Rhino.Utils.CargoUtils
                 case CargoType.Standard:
                     ResolveStandardCargoBbox(definition, result);
                     break;
-                case CargoType.TowerFrame:
+                case CargoType.TowerSection:
                     ResolveTowerFrameBbox(definition, result);
                     break;
             }

@@ -196,7 +196,7 @@ namespace NorvoDex.Rhino.Utils.CargoUtils
             }
 
 
-            int hatchIndex = HatchesUtils.GetOrCreateSolidHatchIndex(doc);
+            int hatchIndex = HatchesUtils.GetOrCreateSolidHatchIndex(doc, HatchPatternFillType.Solid);
             var hatches = Hatch.Create(validLoops, hatchIndex, 0, 1, doc.ModelAbsoluteTolerance);
 
             if (hatches == null || hatches.Length == 0)

@@ -1,6 +1,9 @@
 using NorvoDex.Core.Constants;
 using NorvoDex.Core.Dto.CraneDto;
 using NorvoDex.Rhino.Utils.SelectionUtils;
+using Rhino;
+using Rhino.DocObjects;
+using Rhino.Geometry;
 
 namespace NorvoDex.Rhino.Utils.CraneUtils
 {
@@ -60,7 +63,7 @@ namespace NorvoDex.Rhino.Utils.CraneUtils
         {
             // int.MinValue is the fallback when the key is missing, so it fails the positive check
             // below.
-            craneId = instance.GetInt(nameof(CraneDto.Id), int.MinValue);
+            craneId = instance.GetInt(nameof(CraneInfo.Id), int.MinValue);
             if (craneId > 0)
                 return true;
 

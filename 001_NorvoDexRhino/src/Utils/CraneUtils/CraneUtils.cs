@@ -1,4 +1,7 @@
 using NorvoDex.Core.Dto.CraneDto;
+using Rhino;
+using Rhino.DocObjects;
+using Rhino.Geometry;
 
 namespace NorvoDex.Rhino.Utils.CraneUtils
 {

@@ -46,9 +46,9 @@ public static class BlockSelectionUtils
     /// A block matches when every non-blank key is present on it, whatever the values are.
     /// </summary>
     public static IReadOnlyList<InstanceObject> FindBlockMatchAllKeys(
-        RhinoDoc doc,
+        this RhinoDoc doc,
         IReadOnlyCollection<string> keys,
-        SearchScope scope = SearchScope.Default)
+        SearchScope scope = SearchScope.InstanceOnly)
     {
         if (doc == null)
             throw new System.ArgumentNullException(nameof(doc));
@@ -81,7 +81,7 @@ public static class BlockSelectionUtils
             bool matches = false;
 
             // Any other scope value leaves matches false, so nothing is returned.
-            if (scope == SearchScope.Default || scope == SearchScope.UserStrings)
+            if (scope == SearchScope.InstanceOnly || scope == SearchScope.Both)
             {
                 matches |= HasAllKey(instanceObject, filteredKeys);
             }
@@ -99,7 +99,7 @@ public static class BlockSelectionUtils
     public static IEnumerable<InstanceObject> FindBlockMatchAnyKeys(
         RhinoDoc doc,
         IReadOnlyCollection<string> keys,
-        SearchScope scope = SearchScope.UserStrings)
+        SearchScope scope = SearchScope.InstanceOnly)
     {
         if (keys == null || keys.Count == 0) yield break;
         // A null doc throws only when enumeration starts, not at the call.
@@ -108,7 +108,7 @@ public static class BlockSelectionUtils
         {
             bool matches = false;
 
-            if (scope == SearchScope.Default || scope == SearchScope.UserStrings)
+            if (scope == SearchScope.InstanceOnly || scope == SearchScope.Both)
             {
                 matches |= HasAnyKey(obj, keys);
             }

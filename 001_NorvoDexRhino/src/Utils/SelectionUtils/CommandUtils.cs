@@ -1,4 +1,9 @@
 using NorvoDex.Core.Constants;
+using Rhino;
+using Rhino.Commands;
+using Rhino.DocObjects;
+using Rhino.Input;
+using Rhino.Input.Custom;
 
 namespace NorvoDex.Rhino.Utils.SelectionUtils
 {
@@ -37,9 +42,9 @@ namespace NorvoDex.Rhino.Utils.SelectionUtils
                     if (rhinoObj is not InstanceObject)
                         return false;
 
-                    // Scopes other than All and InstanceOnly match nothing here, so the selection
+                    // Scopes other than Both and InstanceOnly match nothing here, so the selection
                     // falls through to the prompt.
-                    if ((scope == SearchScope.All || scope == SearchScope.InstanceOnly) && BlockSelectionUtils.HasAnyKey(rhinoObj, keys))
+                    if ((scope == SearchScope.Both || scope == SearchScope.InstanceOnly) && BlockSelectionUtils.HasAnyKey(rhinoObj, keys))
                         return true;
                     return false;
                 })
@@ -80,7 +85,7 @@ namespace NorvoDex.Rhino.Utils.SelectionUtils
                 if (rhinoObj is not InstanceObject)
                     return false;
 
-                if ((scope == SearchScope.All || scope == SearchScope.InstanceOnly) && BlockSelectionUtils.HasAnyKey(rhinoObj, keys))
+                if ((scope == SearchScope.Both || scope == SearchScope.InstanceOnly) && BlockSelectionUtils.HasAnyKey(rhinoObj, keys))
                     return true;
                 return false;
             }).ToList();

@@ -16,31 +16,31 @@ public static class CraneRiggingWorkflowFactory
     /// </summary>
     public static ICraneRiggingWorkflow? Create(CraneRiggingWorkflowKind kind, int craneCount, RiggingInput input)
     {
-        if (kind == CraneRiggingWorkflowKind.Clear)
+        if (kind == CraneRiggingWorkflowKind.ClearRigging)
             return new ClearRiggingWorkflow();
 
-        if (kind == CraneRiggingWorkflowKind.CreateOrUpdate && craneCount == 1 && input.RiggingType == Core.Constants.RiggingType.SlingsOnly)
+        if (kind == CraneRiggingWorkflowKind.CreateRigging && craneCount == 1 && input.RiggingType == Core.Constants.RiggingType.SlingsOnly)
             return new SingleCraneSlingsOnlyRiggingWorkflow();
 
-        if (kind == CraneRiggingWorkflowKind.CreateOrUpdate && craneCount == 1 && input.RiggingType == Core.Constants.RiggingType.OneSpreader)
+        if (kind == CraneRiggingWorkflowKind.CreateRigging && craneCount == 1 && input.RiggingType == Core.Constants.RiggingType.OneSpreader)
             return new SingleCraneOneSpreaderRiggingWorkflow();
 
-        if (kind == CraneRiggingWorkflowKind.CreateOrUpdate && craneCount == 1 && input.RiggingType == Core.Constants.RiggingType.ThreeSpreader)
+        if (kind == CraneRiggingWorkflowKind.CreateRigging && craneCount == 1 && input.RiggingType == Core.Constants.RiggingType.ThreeSpreaders)
             return new SingleCraneThreeSpreaderRiggingWorkflow();
 
-        if (kind == CraneRiggingWorkflowKind.CreateOrUpdate && craneCount == 1 && input.RiggingType == Core.Constants.RiggingType.TwoSpreader)
+        if (kind == CraneRiggingWorkflowKind.CreateRigging && craneCount == 1 && input.RiggingType == Core.Constants.RiggingType.TwoSpreaders)
             return new SingleCraneTwoSpreaderRiggingWorkflow();
 
-        if (kind == CraneRiggingWorkflowKind.CreateOrUpdate && craneCount == 2 && input.RiggingType == Core.Constants.RiggingType.SlingsOnly)
+        if (kind == CraneRiggingWorkflowKind.CreateRigging && craneCount == 2 && input.RiggingType == Core.Constants.RiggingType.SlingsOnly)
             return new DualCraneSlingsOnlyRiggingWorkflow();
 
-        if (kind == CraneRiggingWorkflowKind.CreateOrUpdate && craneCount == 2 && input.RiggingType == Core.Constants.RiggingType.OneSpreader)
+        if (kind == CraneRiggingWorkflowKind.CreateRigging && craneCount == 2 && input.RiggingType == Core.Constants.RiggingType.OneSpreader)
             return new DualCraneOneSpreaderRiggingWorkflow();
 
-        if (kind == CraneRiggingWorkflowKind.CreateOrUpdate && craneCount == 2 && input.RiggingType == Core.Constants.RiggingType.TwoSpreader)
+        if (kind == CraneRiggingWorkflowKind.CreateRigging && craneCount == 2 && input.RiggingType == Core.Constants.RiggingType.TwoSpreaders)
             return new DualCraneTwoSpreaderRiggingWorkflow();
 
-        if (kind == CraneRiggingWorkflowKind.CreateOrUpdate && craneCount == 2 && input.RiggingType == Core.Constants.RiggingType.ThreeSpreader)
+        if (kind == CraneRiggingWorkflowKind.CreateRigging && craneCount == 2 && input.RiggingType == Core.Constants.RiggingType.ThreeSpreaders)
             return new DualCraneThreeSpreaderRiggingWorkflow();
 
         // Reached when no kind, count and rigging type combination matches.

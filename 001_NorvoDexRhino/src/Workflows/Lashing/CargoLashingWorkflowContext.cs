@@ -134,7 +134,7 @@ namespace NorvoDex.Rhino.Workflows.Lashing
 						CargoLashingWorkflowKind.CreateLashingPoints => new Flows.TowerSectionCreateLashingPointsWorkflow(),
 						CargoLashingWorkflowKind.InsertHeb => new Flows.TowerSectionInsertHebWorkflow(),
 						CargoLashingWorkflowKind.InsertStopper => new Flows.TowerSectionInsertStopperWorkflow(),
-						CargoLashingWorkflowKind.InsertWithDummyLashing => new Flows.TowerSectionInsertChainsWorkflow(),
+						CargoLashingWorkflowKind.InsertChains => new Flows.TowerSectionInsertChainsWorkflow(),
 						_ => null
 					};
 
@@ -143,7 +143,7 @@ namespace NorvoDex.Rhino.Workflows.Lashing
 					{
 						CargoLashingWorkflowKind.InsertHeb => new Flows.StandardCargoInsertHebWorkflow(),
 						CargoLashingWorkflowKind.InsertStopper => new Flows.StandardCargoInsertStopperWorkflow(),
-						CargoLashingWorkflowKind.CreateWorkflowWithLashing => new Flows.StandardCargoCreateLashingWorkflow(),
+						CargoLashingWorkflowKind.CreateLashing => new Flows.StandardCargoCreateLashingWorkflow(),
 						_ => null
 					};
 

@@ -1,5 +1,4 @@
 using System;
-using NorvoDex.Core.Models.Configuration;
 using NorvoDex.Plugin.Services;
 using System.Linq;
 using Rhino;
@@ -50,7 +49,7 @@ public class CargoDown : Command
         var getSelectionResult = _selectionService.Value.GetBlocksWithAnyUserTextKey(
             doc,
             BlockSelectionUtils.AnyMassBlockKeys,
-            SearchScope.VisibleOnly,
+            SearchScope.InstanceOnly,
             out var masses,
             "Please select Cargo");
 

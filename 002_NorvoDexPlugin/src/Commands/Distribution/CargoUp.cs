@@ -1,5 +1,4 @@
 using System;
-using NorvoDex.Core.Models.Configuration;
 using NorvoDex.Plugin.Services;
 using Rhino;
 using Rhino.Commands;
@@ -47,7 +46,7 @@ public class CargoUp : Command
         var getSelectionResult = _selectionService.Value.GetBlocksWithAnyUserTextKey(
             doc,
             BlockSelectionUtils.AnyMassBlockKeys,
-            SearchScope.VisibleOnly,
+            SearchScope.InstanceOnly,
             out var masses,
             "Please select Cargo");
 

@@ -1,5 +1,4 @@
 using System;
-using NorvoDex.Core.Models.Configuration;
 using NorvoDex.Plugin.Services;
 using Rhino;
 using Rhino.Commands;
@@ -45,7 +44,7 @@ public class DistributionStack : Command
         var getSelectionResult = _selectionService.Value.GetBlocksWithAnyUserTextKey(
             doc,
             BlockSelectionUtils.AnyMassBlockKeys,
-            SearchScope.VisibleOnly,
+            SearchScope.InstanceOnly,
             out var masses,
             out var hasCargoInSelection,
             "Please select cargo/cover");

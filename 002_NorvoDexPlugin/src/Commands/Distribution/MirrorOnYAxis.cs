@@ -1,5 +1,4 @@
 using System;
-using NorvoDex.Core.Models.Configuration;
 using NorvoDex.Plugin.Services;
 using Rhino;
 using Rhino.Commands;
@@ -46,7 +45,7 @@ public class MirrorOnYAxis : Command
         var getSelectionResult = _selectionService.Value.GetBlocksWithAnyUserTextKey(
             doc,
             BlockSelectionUtils.AnyMassBlockKeys,
-            SearchScope.VisibleOnly,
+            SearchScope.InstanceOnly,
             out var masses,
             "Please select cargo/cover");
 

@@ -5,7 +5,6 @@ using Rhino.Commands;
 using Rhino.DocObjects;
 using NorvoDex.Rhino.Service.Abstraction;
 using NorvoDex.Rhino.Utils.SelectionUtils;
-using NorvoDex.Core.Models.Configuration;
 using Rhino.Geometry;
 using NorvoDex.Core.Constants;
 

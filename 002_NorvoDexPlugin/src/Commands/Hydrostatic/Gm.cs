@@ -1,7 +1,6 @@
 using System;
 using NorvoDex.Core.Constants;
 using NorvoDex.Core.Models;
-using NorvoDex.Core.Models.Configuration;
 using NorvoDex.Plugin.Services;
 using NorvoDex.Rhino.Service.Abstraction;
 using NorvoDex.Rhino.Utils;

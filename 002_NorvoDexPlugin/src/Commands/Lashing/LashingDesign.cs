@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using NorvoDex.Core.Constants;
-using NorvoDex.Core.Models.Configuration;
 using NorvoDex.Plugin.Services;
 using NorvoDex.Rhino.Service.Abstraction;
 using NorvoDex.Rhino.Utils.SelectionUtils;
@@ -65,7 +64,7 @@ public sealed class LashingDesign : Command
 
         // Clearing the field on close lets the next run open a fresh window.
         view.Closed += (_, _) => _activeView = null;
-        DialogPositionService.Prepare(view, DialogPlacement.CenterOnActiveViewport);
+        DialogPositionService.Prepare(view, DialogPlacement.CenterOnMouseScreen);
         // Stored before Show so the field already points at the window once it is on screen.
         _activeView = view;
         view.Show();
@@ -78,10 +77,10 @@ public sealed class LashingDesign : Command
         CargoType cargoType,
         IReadOnlyList<Guid> selectedCargoIds)
     {
-        // Only Cargo and TowerSection have a design view; every other type falls through to null.
+        // Only Standard and TowerSection have a design view; every other type falls through to null.
         return cargoType switch
         {
-            CargoType.Cargo => new StandardCargoLashingDesignView(
+            CargoType.Standard => new StandardCargoLashingDesignView(
                 new StandardCargoLashingDesignViewModel(doc, selectedCargoIds, _standardLashingService.Value)),
 
             CargoType.TowerSection => new TowerSectionLashingDesignView(
@@ -101,14 +100,14 @@ public sealed class LashingDesign : Command
         out CargoType selectedCargoType)
     {
         // The out values are set first so that every early return leaves an empty list and the
-        // Cargo type.
+        // Standard type.
         selectedCargoIds = new List<Guid>();
-        selectedCargoType = CargoType.Cargo;
+        selectedCargoType = CargoType.Standard;
 
         var selectionResult = _selectionService.Value.GetBlocksWithAnyUserTextKey(
             doc,
             BlockSelectionUtils.CargoKeys,
-            SearchScope.VisibleOnly,
+            SearchScope.InstanceOnly,
             out var selection,
             "Please select cargo(s) of a same type for lashing design");
 
@@ -140,7 +139,7 @@ public sealed class LashingDesign : Command
             .ToList();
 
         // Mixed types are refused, since one design window handles just one type; for example,
-        // Cargo plus TowerSection gives 2 distinct types.
+        // Standard plus TowerSection gives 2 distinct types.
         if (distinctTypes.Count != 1)
         {
             RhinoApp.WriteLine("Please select cargo objects of the same type for lashing design.");

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Immutable;
-using NorvoDex.Core.Interface.Services;
-using NorvoDex.Core.Models.Configuration;
 using NorvoDex.Plugin.Services;
 using NorvoDex.Rhino.Service.Abstraction;
 using NorvoDex.Rhino.Utils;
-using NorvoDex.Rhino.Utils.Layers;
 using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;

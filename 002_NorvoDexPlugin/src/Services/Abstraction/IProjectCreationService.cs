@@ -1,4 +1,3 @@
-using NorvoDex.Core.Result;
 using Rhino;
 
 namespace NorvoDex.Plugin.Services.Abstraction;
@@ -11,5 +10,5 @@ public interface IProjectCreationService
     /// <summary>
     /// 创建船舶项目模型，并将结果写入 Rhino 文档记录。
     /// </summary>
-    ValueTuple<bool, string, string> Create(RhinoDoc doc);
+    (bool Success, string ProjectFilePath, string ErrorMessage) Create(RhinoDoc doc);
 }

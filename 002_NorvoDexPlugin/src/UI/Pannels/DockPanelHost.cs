@@ -20,6 +20,16 @@ namespace NorvoDex.Plugin.UI.Pannels
     {
         private MainView _view;
 
+        /// <summary>
+        /// Rhino creates the host when the panel is shown; the view's DataContext is set on the
+        /// first idle after that, when the active document is known.
+        /// </summary>
+        public DockPanelHost() : base(CreateView(out var view))
+        {
+            _view = view;
+            RhinoApp.Idle += OnFirstIdle;
+        }
+
         private static FrameworkElement CreateView(out MainView view)
         {
             view = new MainView();

@@ -62,10 +62,10 @@ public sealed class CargoConfigurationViewModel : ModelBase
         _projectSettingService = projectSettingService ?? throw new ArgumentNullException(nameof(projectSettingService));
         _cargoService = cargoService ?? throw new ArgumentNullException(nameof(cargoService));
 
-        // Applying is disabled for None because that mode has no port list to colour by.
+        // Applying is disabled for Undefined because that mode has no port list to colour by.
         ApplyColorByCommand = new RelayCommand(
             ApplyColorByExecute,
-            () => SelectedColorBy != ColorBy.None);
+            () => SelectedColorBy != ColorBy.Undefined);
         PickColorCommand = new RelayCommand<Port>(PickColorExecute);
 
         // Set through the property, not the field, so the port table is filled and the command
@@ -141,8 +141,8 @@ public sealed class CargoConfigurationViewModel : ModelBase
     {
         return colorBy switch
         {
-            ColorBy.Loading => _dataProvider.PortOfLoading,
-            ColorBy.Destination => _dataProvider.PortOfDes,
+            ColorBy.Pol => _dataProvider.PortOfLoading,
+            ColorBy.Pod => _dataProvider.PortOfDes,
             ColorBy.Reference => _dataProvider.PortRef,
             _ => Array.Empty<string>()
         };

@@ -243,7 +243,7 @@ namespace NorvoDex.Plugin.UI.ViewModels
                 _cargoBuilderService,
                 _cargoService,
                 templateCargo,
-                loadTemplateCargo: templateCargo != null,
+                isSelected: templateCargo != null,
                 isUpdateMode: isUpdateMode);
             AttachCloseHandler(editorViewModel);
 

@@ -38,7 +38,7 @@ namespace NorvoDex.Plugin.UI.ViewModels
         /// Set to the service message after each command, or to an error text when a command fails.
         /// </summary>
         private string _statusText = "Ready";
-        private RiggingMoveAngle _selectedRiggingMoveAngle = RiggingMoveAngle.ToCrane;
+        private RiggingMoveAngle _selectedRiggingMoveAngle = RiggingMoveAngle.FreeAngle;
         private bool _keepRigAtCurrentHeight = true;
         private RiggingType _selectedRiggingType;
         /// <summary>
@@ -104,10 +104,10 @@ namespace NorvoDex.Plugin.UI.ViewModels
                 .ToList();
             RiggingTypes = new ObservableCollection<RiggingType>
             {
-                RiggingType.None,
-                RiggingType.Normal,
-                RiggingType.Inverted,
-                RiggingType.Header
+                RiggingType.SlingsOnly,
+                RiggingType.OneSpreader,
+                RiggingType.TwoSpreaders,
+                RiggingType.ThreeSpreaders
             };
             var vesselIdentifier = GetVesselIdentifier();
             // Only spreaders that support the current vessel are offered. If the vessel lookup
@@ -253,11 +253,12 @@ namespace NorvoDex.Plugin.UI.ViewModels
                     // These three flags and the spreader availability all follow from the rigging
                     // type, so they are recomputed together each time it changes. Leaving one out
                     // would let the panel show fields that do not match the chosen type.
-                    IsSpreaderFieldsEnabled = value != RiggingType.None;
-                    IsThreeSpreaderFieldsEnabled = value == RiggingType.Header;
-                    // Tolerance is editable only for None and Normal rigging; for Inverted and
-                    // Header the field is disabled, and ApplyRigging then skips its validation.
-                    IsSlingLengthToleranceEnabled = value == RiggingType.None || value == RiggingType.Normal;
+                    IsSpreaderFieldsEnabled = value != RiggingType.SlingsOnly;
+                    IsThreeSpreaderFieldsEnabled = value == RiggingType.ThreeSpreaders;
+                    // Tolerance is editable only for SlingsOnly and OneSpreader rigging; for
+                    // TwoSpreaders and ThreeSpreaders the field is disabled, and ApplyRigging then
+                    // skips its validation.
+                    IsSlingLengthToleranceEnabled = value == RiggingType.SlingsOnly || value == RiggingType.OneSpreader;
                     // This must run after the type is stored, because UpdateSpreaderAvailability
                     // reads SelectedRiggingType to decide which spreaders are required.
                     UpdateSpreaderAvailability();
@@ -376,17 +377,18 @@ namespace NorvoDex.Plugin.UI.ViewModels
                     return false;
                 }
 
-                // Normal and Header rigging need a top spreader.
-                if ((SelectedRiggingType == RiggingType.Normal
-                     || SelectedRiggingType == RiggingType.Header)
+                // OneSpreader and ThreeSpreaders rigging need a top spreader.
+                if ((SelectedRiggingType == RiggingType.OneSpreader
+                     || SelectedRiggingType == RiggingType.ThreeSpreaders)
                     && SelectedTopSpreader == null)
                 {
                     return false;
                 }
 
-                // Inverted and Header rigging need a crane spreader, so Header needs both.
-                if ((SelectedRiggingType == RiggingType.Inverted
-                     || SelectedRiggingType == RiggingType.Header)
+                // TwoSpreaders and ThreeSpreaders rigging need a crane spreader, so ThreeSpreaders
+                // needs both.
+                if ((SelectedRiggingType == RiggingType.TwoSpreaders
+                     || SelectedRiggingType == RiggingType.ThreeSpreaders)
                     && SelectedCraneSpreader == null)
                 {
                     return false;
@@ -428,10 +430,10 @@ namespace NorvoDex.Plugin.UI.ViewModels
 
         private void UpdateSpreaderAvailability()
         {
-            var requiresTop = SelectedRiggingType == RiggingType.Normal
-                              || SelectedRiggingType == RiggingType.Header;
-            var requiresLower = SelectedRiggingType == RiggingType.Inverted
-                                || SelectedRiggingType == RiggingType.Header;
+            var requiresTop = SelectedRiggingType == RiggingType.OneSpreader
+                              || SelectedRiggingType == RiggingType.ThreeSpreaders;
+            var requiresLower = SelectedRiggingType == RiggingType.TwoSpreaders
+                                || SelectedRiggingType == RiggingType.ThreeSpreaders;
 
             IsTopSpreaderEnabled = requiresTop;
             IsLowerSpreaderEnabled = requiresLower;
@@ -539,7 +541,7 @@ namespace NorvoDex.Plugin.UI.ViewModels
                 var result = _selectionService.GetBlocksWithAnyUserTextKey(
                     _documentContext.Doc,
                     BlockSelectionUtils.CargoKeys,
-                    Core.Constants.SearchScope.DefaultLayersOnly,
+                    Core.Constants.SearchScope.InstanceOnly,
                     out var picked,
                     prompt: "Please select a cargo for rigging");
 
@@ -647,9 +649,9 @@ namespace NorvoDex.Plugin.UI.ViewModels
             }
 
             // If the text does not parse, the out value is zero, so with any rigging type other
-            // than None an unparsable length fails the "<= 0" check in the same way as zero.
+            // than SlingsOnly an unparsable length fails the "<= 0" check in the same way as zero.
             _ = SlingLengthSpreaderToHookMm.TryParseDoubleInvariant(out var spreaderLength);
-            if (SelectedRiggingType != RiggingType.None
+            if (SelectedRiggingType != RiggingType.SlingsOnly
                 && spreaderLength <= 0)
             {
                 StatusText = "Invalid sling length spreader to hook.";
@@ -657,9 +659,9 @@ namespace NorvoDex.Plugin.UI.ViewModels
             }
 
             _ = SlingLengthTopToLowerMm.TryParseDoubleInvariant(out var thirdLength);
-            // The top-to-lower length is required only for Header rigging; for other types it
+            // The top-to-lower length is required only for ThreeSpreaders rigging; for other types it
             // passes through as parsed, or as zero if it does not parse.
-            if (SelectedRiggingType == RiggingType.Header
+            if (SelectedRiggingType == RiggingType.ThreeSpreaders
                 && thirdLength <= 0)
             {
                 StatusText = "Invalid sling length top to lower.";

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Input;
 using NorvoDex.Core.Constants;
 using NorvoDex.Core.Dto.CargoDto;
-using NorvoDex.Core.Helpers;
 using NorvoDex.Core.Models;
 using NorvoDex.Core.Models.Cargo;
 using NorvoDex.Core.Validators;
@@ -87,8 +86,8 @@ public sealed class CreateUpdateCargoViewModel : ModelBase
         // receives the null document.
         ColorBy = _cargoService.GetActiveLayer(Doc);
         // A drawing whose active layer reports no colour mode falls back to colouring by type, so
-        // the DTO never carries ColorBy.None.
-        if (ColorBy.Equals(ColorBy.None)) ColorBy = ColorBy.Type;
+        // the DTO never carries ColorBy.Undefined.
+        if (ColorBy.Equals(ColorBy.Undefined)) ColorBy = ColorBy.Type;
 
         // Recompute button enabled state whenever a numeric input changes.
         Weight.PropertyChanged += (_, _) => UpdateCreateCommandState();

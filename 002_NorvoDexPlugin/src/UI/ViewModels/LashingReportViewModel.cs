@@ -9,6 +9,7 @@ using System.Windows.Input;
 using Eto.Forms;
 using NorvoDex.Core.Config;
 using NorvoDex.Core.Constants;
+using UserTextKeys = NorvoDex.Core.Constants.UserTextKeys;
 using NorvoDex.Core.Dto;
 using NorvoDex.Core.Dto.LashingDto;
 using NorvoDex.Core.Models;

@@ -1,6 +1,5 @@
 using NorvoDex.Core.Models;
 using NorvoDex.Plugin.Services.Abstraction;
-using NorvoDex.Plugin.UI.Dialogs;
 using NorvoDex.Plugin.UI.Views;
 using Eto.Forms;
 

@@ -1,7 +1,6 @@
 using System.Windows.Input;
 using NorvoDex.Core.Models;
 using NorvoDex.Plugin.Services.Abstraction;
-using NorvoDex.Plugin.UI.Dialogs;
 using NorvoDex.Plugin.UI.Views;
 using Eto.Forms;
 

@@ -134,7 +134,7 @@ public sealed class PrintLayoutsViewModel : ModelBase
     public PrintChoice<LayoutPaperSize>[] PaperSizes { get; } =
     [
         new(LayoutPaperSize.A4, "A4"),
-        new(LayoutPaperSize.LayoutSize, "Layout size")
+        new(LayoutPaperSize.Layout, "Layout size")
     ];
 
     public PrintChoice<LayoutOrientation>[] Orientations { get; } =
@@ -151,7 +151,7 @@ public sealed class PrintLayoutsViewModel : ModelBase
 
     public PrintChoice<LayoutPrintColor>[] Colors { get; } =
     [
-        new(LayoutPrintColor.DisplayColors, "Display colors"),
+        new(LayoutPrintColor.DisplayColor, "Display colors"),
         new(LayoutPrintColor.BlackAndWhite, "Black and white")
     ];
 

@@ -468,22 +468,18 @@ namespace NorvoDex.Plugin.UI.ViewModels
 
             // The cargo window and the label dialog are both opened modally with the shared
             // initial location and size, so these calls block until the window closes.
-            DialogPositionService.Prepare(
-                cargoConfigWindow,
-                appliesInitialLocation: true,
-                appliesInitialSize: true);
+            DialogPositionService.Prepare(cargoConfigWindow);
             cargoConfigWindow.ShowDialog();
         }
         private void OpenCargoLabelConfigurationWindow()
         {
             // The label dialog may be applied with nothing selected. The values pinned in the
-            // dialog are the names of CargoLabelField.All.
+            // dialog's Standard preset are the names of CargoLabelFields.StandardFields.
             var dialogViewModel = new MultiSelectDialogViewModel(
                 CargoLabelTitle,
                 CargoLabelFields.Names.ToArray(),
                 CargoLabelFields.ToNames(ResolveInitialLabelFields()),
-                requireAtLeastOne: false,
-                pinnedValues: CargoLabelFields.ToNames(CargoLabelField.All));
+                standardValues: CargoLabelFields.ToNames(CargoLabelFields.StandardFields));
             var dialog = new MultiSelectDialog(dialogViewModel);
             // The handler unsubscribes itself so one close request is handled only once. The
             // Closed handler also unsubscribes when the window is closed without a request, so the
@@ -503,10 +499,7 @@ namespace NorvoDex.Plugin.UI.ViewModels
             dialogViewModel.RequestClose += OnRequestClose;
             dialog.Closed += (_, _) => dialogViewModel.RequestClose -= OnRequestClose;
 
-            DialogPositionService.Prepare(
-                dialog,
-                appliesInitialLocation: true,
-                appliesInitialSize: true);
+            DialogPositionService.Prepare(dialog);
             dialog.ShowDialog();
         }
 

@@ -7,9 +7,7 @@ using NorvoDex.Core.Models;
 using NorvoDex.Core.Constants;
 using NorvoDex.Core.Dto.LashingDto;
 using NorvoDex.Core.Dto.WorkflowDto;
-using NorvoDex.Core.Helpers;
 using NorvoDex.Core.Config;
-using NorvoDex.Core.Helpers.Execution;
 using NorvoDex.Rhino.Service.Abstraction;
 
 namespace NorvoDex.Plugin.UI.ViewModels;
@@ -56,18 +54,18 @@ public sealed class StandardCargoLashingDesignViewModel : ModelBase
     private static readonly IReadOnlyList<int> SupportedStopperQuantities = [0, 1, 2, 3, 4, 5, 6, 7, 8, 9];
     private static readonly IReadOnlyList<StandardCargoLashingDirection> SupportedLashingDirections =
     [
-        StandardCargoLashingDirection.SouthToNorth,
-        StandardCargoLashingDirection.NorthToSouth
+        StandardCargoLashingDirection.PortsideStarboard,
+        StandardCargoLashingDirection.AftFwd
     ];
     private static readonly IReadOnlyList<StandardCargoHebDirection> SupportedHebDirections =
     [
-        StandardCargoHebDirection.InwardToOutward,
-        StandardCargoHebDirection.OutwardToInward
+        StandardCargoHebDirection.Longitudinal,
+        StandardCargoHebDirection.Transverse
     ];
     private static readonly IReadOnlyList<StandardCargoStopperDirection> SupportedStopperDirections =
     [
-        StandardCargoStopperDirection.InwardToOutward,
-        StandardCargoStopperDirection.OutwardToInward
+        StandardCargoStopperDirection.Longitudinal,
+        StandardCargoStopperDirection.Transverse
     ];
 
     private readonly RhinoDoc _doc;
@@ -107,11 +105,11 @@ public sealed class StandardCargoLashingDesignViewModel : ModelBase
         // The "none" entry is preferred as the default. Without one, the first entry is used, and
         // an empty config list makes HebOptions[0] throw.
         _selectedHebOption = HebOptions.FirstOrDefault(option => option.IsNone) ?? HebOptions[0];
-        _selectedHebDirection = StandardCargoHebDirection.InwardToOutward;
+        _selectedHebDirection = StandardCargoHebDirection.Longitudinal;
         StopperOptions = StopperOptionsConfigProvider.Get();
         _selectedStopperOption = StopperOptions.FirstOrDefault(option => option.IsNone) ?? StopperOptions[0];
-        _selectedStopperDirection = StandardCargoStopperDirection.InwardToOutward;
-        _selectedLashingDirection = StandardCargoLashingDirection.SouthToNorth;
+        _selectedStopperDirection = StandardCargoStopperDirection.Longitudinal;
+        _selectedLashingDirection = StandardCargoLashingDirection.PortsideStarboard;
 
         ApplyHebCommand = new RelayCommand(ApplyHeb, CanApplyHeb);
         ApplyStopperCommand = new RelayCommand(ApplyStopper, CanApplyStopper);

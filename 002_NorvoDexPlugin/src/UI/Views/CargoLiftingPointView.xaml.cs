@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using Path = System.Windows.Shapes.Path;
 using NorvoDex.Core.Dto.CargoDto;
 using NorvoDex.Core.Models.Cargo;
 using NorvoDex.Core.Utils;

@@ -6,7 +6,6 @@ using Rhino;
 
 using System.Windows.Controls;
 
-using UnitConverter = NorvoDex.Core.LashingEngine.UnitConverter;
 namespace NorvoDex.Plugin.UI.Views;
 
 public partial class CargoListView : UserControl
@@ -158,9 +157,8 @@ public partial class CargoListView : UserControl
     {
         var dialogViewModel = new UI.ViewModels.MultiSelectDialogViewModel(
             title: title,
-            availableValues: allValues,
-            selectedValues: initiallySelected,
-            showSelectAll: true);
+            allValues: allValues,
+            initiallySelected: initiallySelected);
 
         var dialog = new MultiSelectDialog(dialogViewModel);
 
@@ -184,7 +182,7 @@ public partial class CargoListView : UserControl
         // Also unsubscribes when the window is closed another way, so the view model does not keep
         // the dialog alive.
         dialog.Closed += (_, _) => dialogViewModel.RequestClose -= OnRequestClose;
-        DialogPositionService.Prepare(dialog, dialogPlacement: DialogPlacement.CursorBased);
+        DialogPositionService.Prepare(dialog, DialogPlacement.CenterOnMouseScreen);
 
         // Blocks until the dialog closes, so the filter is updated before this handler returns.
         dialog.ShowDialog();

@@ -320,6 +320,26 @@ public partial class PrintLayoutsView
         _dropTarget = null;
     }
 
+    /// <summary>
+    /// Depth-first search of the visual tree below parent; returns the first descendant of type T.
+    /// </summary>
+    private static T? FindVisualChild<T>(DependencyObject parent)
+        where T : DependencyObject
+    {
+        for (var i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+        {
+            var child = VisualTreeHelper.GetChild(parent, i);
+            if (child is T match)
+                return match;
+
+            var descendant = FindVisualChild<T>(child);
+            if (descendant is not null)
+                return descendant;
+        }
+
+        return null;
+    }
+
     private static DependencyObject? GetParent(DependencyObject node) =>
         node is System.Windows.FrameworkContentElement content
             ? content.Parent

@@ -32,6 +32,6 @@ public sealed class DualCraneThreeSpreaderRiggingWorkflow : ICraneRiggingWorkflo
     };
 
     public string Name => "DualCrane.ThreeSpreader.CreateRigging";
-    public NorvoDex.Core.Constants.RiggingType? RiggingType => Core.Constants.RiggingType.ThreeSpreader;
+    public NorvoDex.Core.Constants.RiggingType? RiggingType => Core.Constants.RiggingType.ThreeSpreaders;
     public IReadOnlyList<ICraneRiggingWorkflowStep> Steps => StepList;
 }

@@ -29,6 +29,6 @@ public sealed class DualCraneTwoSpreaderRiggingWorkflow : ICraneRiggingWorkflow
     };
 
     public string Name => "DualCrane.TwoSpreader.CreateRigging";
-    public NorvoDex.Core.Constants.RiggingType? RiggingType => Core.Constants.RiggingType.TwoSpreader;
+    public NorvoDex.Core.Constants.RiggingType? RiggingType => Core.Constants.RiggingType.TwoSpreaders;
     public IReadOnlyList<ICraneRiggingWorkflowStep> Steps => StepList;
 }

@@ -31,6 +31,6 @@ public sealed class SingleCraneThreeSpreaderRiggingWorkflow : ICraneRiggingWorkf
     };
 
     public string Name => "SingleCrane.ThreeSpreader.CreateRigging";
-    public NorvoDex.Core.Constants.RiggingType? RiggingType => Core.Constants.RiggingType.ThreeSpreader;
+    public NorvoDex.Core.Constants.RiggingType? RiggingType => Core.Constants.RiggingType.ThreeSpreaders;
     public IReadOnlyList<ICraneRiggingWorkflowStep> Steps => StepList;
 }

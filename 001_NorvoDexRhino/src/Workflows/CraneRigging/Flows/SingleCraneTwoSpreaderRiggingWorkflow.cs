@@ -28,6 +28,6 @@ public sealed class SingleCraneTwoSpreaderRiggingWorkflow : ICraneRiggingWorkflo
     };
 
     public string Name => "SingleCrane.TwoSpreader.CreateRigging";
-    public NorvoDex.Core.Constants.RiggingType? RiggingType => Core.Constants.RiggingType.TwoSpreader;
+    public NorvoDex.Core.Constants.RiggingType? RiggingType => Core.Constants.RiggingType.TwoSpreaders;
     public IReadOnlyList<ICraneRiggingWorkflowStep> Steps => StepList;
 }

@@ -83,9 +83,9 @@ public sealed class AdjustCraneToHookPointStep : ICraneRiggingWorkflowStep
             var plan = context.CraneOperationService.Plan(context.Doc, moveContext, newSwingAngle, newJibLength);
             // A failed move stops the loop; cranes already moved keep their new position within
             // the same undo record.
-            var execution = context.CraneOperationService.Execute(context.Doc, plan, includeAuxiliaryGeometry: true);
-            if (!execution.Success)
-                return CraneRiggingStepResult.Fail(execution.Message);
+            var execution = context.CraneOperationService.Execute(context.Doc, plan);
+            if (!execution.success)
+                return CraneRiggingStepResult.Fail(execution.errorMessage);
 
             // Re-read sheave point after crane moved
             var updatedCrane = context.CraneInfoService.FindCraneById(context.Doc, craneId);

@@ -83,7 +83,7 @@ public sealed class CalculateSlingForcesStep : ICraneRiggingWorkflowStep {
             error = string.Empty;
             return true;
 
-        case RiggingType.Straight:
+        case RiggingType.SlingsOnly:
             if (!context.Input.EnableBellySlings)
                 return TryCreateStraightSlingInput(context, geometry, cargoCog, cargoWeightKn, out input, out error);
             return TryCreateBellySlingInput(context, geometry, cargoCog, cargoWeightKn, out input, out error);

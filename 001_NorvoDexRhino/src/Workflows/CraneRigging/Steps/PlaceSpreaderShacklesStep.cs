@@ -2,6 +2,7 @@ using System.Globalization;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
+using NorvoDex.Core.Constants;
 using NorvoDex.Core.Dto.CraneDto;
 using NorvoDex.Core.Dto.WorkflowDto;
 using NorvoDex.Rhino.Utils;
@@ -19,8 +20,8 @@ namespace NorvoDex.Rhino.Workflows.CraneRigging.Steps
 
         public CraneRiggingStepResult Execute(CraneRiggingWorkflowContext context)
         {
-            var topDefinitions = GetDefinitions(context, CraneRiggingStateKeys.TopSpreaderRiggingData);
-            var lowerDefinitions = GetDefinitions(context, CraneRiggingStateKeys.LowerSpreaderRiggingData);
+            var topDefinitions = GetDefinitions(context, CraneRiggingContextKeys.TopSpreaderRiggingData);
+            var lowerDefinitions = GetDefinitions(context, CraneRiggingContextKeys.LowerSpreaderRiggingData);
 
             if (topDefinitions.Count == 0 && lowerDefinitions.Count == 0)
             {
@@ -28,13 +29,13 @@ namespace NorvoDex.Rhino.Workflows.CraneRigging.Steps
             }
 
             if (!context.TryGetState<RiggingGeometryResult>(
-                    CraneRiggingStateKeys.RiggingGeometryResult,
+                    CraneRiggingContextKeys.RiggingGeometryResult,
                     out var geo))
             {
                 return CraneRiggingStepResult.Fail("Local rigging geometry not calculated.");
             }
 
-            if (!context.TryGetState<Transform>(CraneRiggingStateKeys.CargoTransform, out var cargoXform))
+            if (!context.TryGetState<Transform>(CraneRiggingContextKeys.CargoTransform, out var cargoXform))
             {
                 return CraneRiggingStepResult.Fail("Cargo instance transform not available.");
             }

@@ -2,6 +2,7 @@ using System.Globalization;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
+using NorvoDex.Core.Constants;
 using NorvoDex.Core.Dto.CraneDto;
 using NorvoDex.Core.Dto.WorkflowDto;
 using NorvoDex.Core.Utils;
@@ -20,19 +21,19 @@ namespace NorvoDex.Rhino.Workflows.CraneRigging.Steps
         public CraneRiggingStepResult Execute(CraneRiggingWorkflowContext context)
         {
             if (!context.TryGetState<RiggingGeometryResult>(
-                    CraneRiggingStateKeys.RiggingGeometryResult,
+                    CraneRiggingContextKeys.RiggingGeometryResult,
                     out var geo))
             {
                 return CraneRiggingStepResult.Fail("Local rigging geometry not calculated.");
             }
 
-            if (!context.TryGetState<Transform>(CraneRiggingStateKeys.CargoTransform, out var cargoXform))
+            if (!context.TryGetState<Transform>(CraneRiggingContextKeys.CargoTransform, out var cargoXform))
             {
                 return CraneRiggingStepResult.Fail("Cargo instance transform not available.");
             }
 
             if (!context.TryGetState<int>(
-                    CraneRiggingStateKeys.SpreaderDefinitionIndex,
+                    CraneRiggingContextKeys.SpreaderDefinitionIndex,
                     out var defIndex))
             {
                 return CraneRiggingStepResult.Fail("Spreader block definition not resolved.");

@@ -64,16 +64,16 @@ namespace NorvoDex.Rhino.Workflows.CraneRigging.Steps
                 return CraneRiggingStepResult.Fail(
                     $"Exactly 4 lifting points are required, but found {fourLp.Count}. Edit lifting points before rigging.");
 
-            context.SetState(CraneRiggingStateKeys.CargoTransform, xform);
+            context.SetState(CraneRiggingContextKeys.CargoTransform, xform);
 
             // Unlike the other checks, missing tower data throws instead of returning a failed
             // result.
-            if (context.CargoType == CargoType.Tower)
+            if (context.CargoType == CargoType.TowerSection)
             {
                 if (!IsValidTowerRiggingData(instance, out var towerData))
                     throw new InvalidOperationException("Could not resolve tower data.");
 
-                context.SetState(CraneRiggingStateKeys.TowerRiggingData, towerData);
+                context.SetState(CraneRiggingContextKeys.TowerRiggingData, towerData);
             }
 
             var shackleKey = lp.ShackleKey;
@@ -94,7 +94,7 @@ namespace NorvoDex.Rhino.Workflows.CraneRigging.Steps
                 }
 
                 context.SetState(
-                    CraneRiggingStateKeys.CargoShackleDefinitionIndex,
+                    CraneRiggingContextKeys.CargoShackleDefinitionIndex,
                     shackleDefIndex);
 
                 var shackleOption = ShackleOptionsConfigProvider.Find(shackleKey);
@@ -102,7 +102,7 @@ namespace NorvoDex.Rhino.Workflows.CraneRigging.Steps
                 // An option missing from config stores a weight of 0. It cannot actually be null
                 // here, because TryResolveShackleDefinition already required Find to succeed.
                 context.SetState(
-                    CraneRiggingStateKeys.CargoShackleWeightTons,
+                    CraneRiggingContextKeys.CargoShackleWeightTons,
                     shackleOption?.WeightTons ?? 0.0);
             }
 
@@ -111,13 +111,13 @@ namespace NorvoDex.Rhino.Workflows.CraneRigging.Steps
             // The centre of gravity comes in metres and is stored in millimetres. For example,
             // 1.25 m becomes 1250 mm.
             context.SetState(
-                CraneRiggingStateKeys.CargoCog,
+                CraneRiggingContextKeys.CargoCog,
                 new Point3d(
                     MathUtils.MetersToMillimeters(cog.X),
                     MathUtils.MetersToMillimeters(cog.Y),
                     MathUtils.MetersToMillimeters(cog.Z)));
-            context.SetState(CraneRiggingStateKeys.LiftingPoints, fourLp);
-            context.SetState(CraneRiggingStateKeys.CargoBBox, bbox);
+            context.SetState(CraneRiggingContextKeys.LiftingPoints, fourLp);
+            context.SetState(CraneRiggingContextKeys.CargoBBox, bbox);
 
             return CraneRiggingStepResult.Ok();
         }

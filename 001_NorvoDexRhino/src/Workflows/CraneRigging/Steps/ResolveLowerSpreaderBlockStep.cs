@@ -37,7 +37,7 @@ public sealed class ResolveLowerSpreaderBlockStep : ICraneRiggingWorkflowStep
 
         // Nested blocks are included so the length and height used for rigging cover the whole
         // spreader assembly.
-        var lowerSpreaderBoundingBox = BlockUtils.GetBoundingBoxBlockDefinition(lowerDef, includeNestedBlocks: true);
+        var lowerSpreaderBoundingBox = BlockUtils.GetBoundingBoxBlockDefinition(lowerDef);
         if (!lowerSpreaderBoundingBox.IsValid)
             return CraneRiggingStepResult.Fail("Invalid lower spreader block bounding box.");
 

@@ -35,7 +35,7 @@ public sealed class ResolveSpreaderBlockStep : ICraneRiggingWorkflowStep
 
         // The bounding box supplies the spreader length, height and center used to measure
         // attachment point offsets.
-        var topSpreaderBoundingBox = BlockUtils.GetBoundingBoxBlockDefinition(spDef, includeNestedBlocks: true);
+        var topSpreaderBoundingBox = BlockUtils.GetBoundingBoxBlockDefinition(spDef);
         if (!topSpreaderBoundingBox.IsValid)
             return CraneRiggingStepResult.Fail("Invalid spreader block bounding box.");
 

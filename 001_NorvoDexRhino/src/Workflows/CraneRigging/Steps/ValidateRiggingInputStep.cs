@@ -24,21 +24,21 @@ public sealed class ValidateRiggingInputStep : ICraneRiggingWorkflowStep
         if (context.Input.SlingLengthToCargoMm <= 0)
             return CraneRiggingStepResult.Fail("Sling length to cargo must be positive.");
 
-        // Slingset and SlingsetComplex hang from a top spreader, so one must be selected.
-        if (context.Input.RiggingType is RiggingType.Slingset or RiggingType.SlingsetComplex && context.Input.TopSpreader == null)
+        // One and three spreader rigging hang from a top spreader, so one must be selected.
+        if (context.Input.RiggingType is RiggingType.OneSpreader or RiggingType.ThreeSpreaders && context.Input.TopSpreader == null)
             return CraneRiggingStepResult.Fail("No top spreader selected.");
 
-        // Every type except Direct has a sling between a spreader and the hook.
-        if (context.Input.RiggingType != RiggingType.Direct && context.Input.SlingLengthSpreaderToHookMm <= 0)
+        // Every type except slings only has a sling between a spreader and the hook.
+        if (context.Input.RiggingType != RiggingType.SlingsOnly && context.Input.SlingLengthSpreaderToHookMm <= 0)
             return CraneRiggingStepResult.Fail("Sling length spreader to hook must be positive.");
 
-        // Only reversed-slingset and complex rigging use a lower spreader.
-        if (context.Input.RiggingType is RiggingType.SpreaderReversedSlingset or RiggingType.SlingsetComplex
+        // Only two and three spreader rigging use a lower spreader.
+        if (context.Input.RiggingType is RiggingType.TwoSpreaders or RiggingType.ThreeSpreaders
             && context.Input.CraneSpreader == null)
             return CraneRiggingStepResult.Fail("No lower spreader selected.");
 
-        // Only complex rigging has a sling between the top and lower spreaders.
-        if (context.Input.RiggingType == RiggingType.SlingsetComplex && context.Input.SlingLengthTopToLowerMm <= 0)
+        // Only three spreader rigging has a sling between the top and lower spreaders.
+        if (context.Input.RiggingType == RiggingType.ThreeSpreaders && context.Input.SlingLengthTopToLowerMm <= 0)
             return CraneRiggingStepResult.Fail("Sling length top to lower must be positive.");
 
         return CraneRiggingStepResult.Ok();

@@ -28,6 +28,6 @@ public sealed class StandardCargoCreateLashingWorkflow : ICargoLashingWorkflow
     /// Workflow identifier, also usable in log messages; keep it unique across workflows.
     /// </summary>
     public string Name => "StandardCargo.UpsertLashings";
-    public CargoType CargoType => CargoType.StandardCargo;
+    public CargoType CargoType => CargoType.Standard;
     public IReadOnlyList<ICargoLashingWorkflowStep> Steps => StepList;
 }

@@ -27,6 +27,6 @@ public sealed class StandardCargoInsertStopperWorkflow : ICargoLashingWorkflow
     /// Workflow identifier; keep it distinct from the other StandardCargo workflows.
     /// </summary>
     public string Name => "StandardCargo.InsertStopper";
-    public CargoType CargoType => CargoType.StandardCargo;
+    public CargoType CargoType => CargoType.Standard;
     public IReadOnlyList<ICargoLashingWorkflowStep> Steps => StepList;
 }

@@ -47,7 +47,7 @@ namespace NorvoDex.Rhino.Workflows.Lashing.Steps
 
 				// Uses the cached, non-accurate box, so the recorded height is the lowest Z of
 				// that box rather than of the exact geometry.
-				var bounds = instance.GetWorldBoundingBox(accurate: false, forceCompute: false);
+				var bounds = instance.GetWorldBoundingBox();
 				if (!bounds.IsValid)
 					continue;
 

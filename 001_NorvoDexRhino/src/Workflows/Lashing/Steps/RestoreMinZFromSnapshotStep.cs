@@ -74,7 +74,7 @@ namespace NorvoDex.Rhino.Workflows.Lashing.Steps
 					continue;
 				}
 
-				var currentBounds = currentInstance.GetWorldBoundingBox(accurate: false, forceCompute: false);
+				var currentBounds = currentInstance.GetWorldBoundingBox();
 
 				if (!currentBounds.IsValid)
 				{

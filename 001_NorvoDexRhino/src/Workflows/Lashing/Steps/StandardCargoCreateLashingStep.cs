@@ -30,19 +30,19 @@ internal sealed class StandardCargoCreateLashingStep : ICargoLashingWorkflowStep
         }
 
         if (!context.TryGetState(
-                WorkflowStateKeys.SelectedLashingPattern,
+                CargoLashingContextKeys.SelectedLashingPattern,
                 out StandardCargoLashingPattern selectedPattern))
         {
             return CargoLashingStepResult.Fail("Selected lashing pattern is missing.");
         }
 
         var selectedDirection = context.TryGetState(
-            WorkflowStateKeys.SelectedLashingDirection,
+            CargoLashingContextKeys.SelectedLashingDirection,
             out StandardCargoLashingDirection selectedDirectionValue)
             ? selectedDirectionValue
-            : StandardCargoLashingDirection.Forward;
+            : StandardCargoLashingDirection.PortsideStarboard;
 
-        var selectedNumberPerSide = context.TryGetState(WorkflowStateKeys.SelectedLashingNumber, out int selectedNumberValue)
+        var selectedNumberPerSide = context.TryGetState(CargoLashingContextKeys.SelectedLashingNumber, out int selectedNumberValue)
             ? selectedNumberValue
             : 0;
 
@@ -163,10 +163,10 @@ internal sealed class StandardCargoCreateLashingStep : ICargoLashingWorkflowStep
             pattern,
             direction,
             numberPerSide,
-            verticalOffsetRatioFromVertexToBoxEdge: 1d / 3d,
-            sideInsetPerSide: 0d,
-            craneInsetBelowCargoTop: 0d,
-            deckZ: deckZForPattern);
+            topAnchorHeightRatio: 1d / 3d,
+            edgeGapAlongLength: 0d,
+            dRingHorizontalOffset: 0d,
+            overrideDeckZ: deckZForPattern);
 
         if (lines.Count == 0)
         {
@@ -230,9 +230,9 @@ internal sealed class StandardCargoCreateLashingStep : ICargoLashingWorkflowStep
 
         // These user strings mark the line as owned by this step. IsLashingLineForDirection uses
         // them to find lines to replace later, so the keys and values must stay in step with it.
-        attributes.SetUserString(StandardCargoLashingUserText.ObjectSourceKey, StandardCargoLashingUserText.CreateLashingStepSourceValue);
-        attributes.SetUserString(StandardCargoLashingUserText.LashingPatternKey, pattern.ToString());
-        attributes.SetUserString(StandardCargoLashingUserText.LashingDirectionKey, direction.ToString());
+        attributes.SetUserString(General.ObjectSourceKey, General.CreateLashingStepName);
+        attributes.SetUserString(General.LashingPatternKey, pattern.ToString());
+        attributes.SetUserString(General.LashingDirectionKey, direction.ToString());
 
         return attributes;
     }
@@ -319,17 +319,17 @@ internal sealed class StandardCargoCreateLashingStep : ICargoLashingWorkflowStep
         }
 
         var attributes = rhinoObject.Attributes;
-        var source = attributes?.GetUserString(StandardCargoLashingUserText.ObjectSourceKey);
+        var source = attributes?.GetUserString(General.ObjectSourceKey);
         var isCommandOwnedLine = string.Equals(
             source,
-            StandardCargoLashingUserText.CreateLashingStepSourceValue,
+            General.CreateLashingStepName,
             StringComparison.Ordinal);
         if (!isCommandOwnedLine)
         {
             return false;
         }
 
-        var directionKey = attributes?.GetUserString(StandardCargoLashingUserText.LashingDirectionKey);
+        var directionKey = attributes?.GetUserString(General.LashingDirectionKey);
         if (string.IsNullOrEmpty(directionKey))
         {
             return false;

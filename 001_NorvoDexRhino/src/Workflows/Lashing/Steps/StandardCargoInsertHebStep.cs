@@ -41,7 +41,7 @@ internal sealed class StandardCargoInsertHebStep : ICargoLashingWorkflowStep
 
         // The result is ignored. On the clear path the option is never read, and the insert path
         // checks its fields below.
-        context.TryGetState(WorkflowStateKeys.SelectedHebOption, out HebOptionItem selectedHebOption);
+        context.TryGetState(CargoLashingContextKeys.SelectedHebOption, out HebOptionItem selectedHebOption);
         var hebCountPerSide = ResolveHebCountPerSide(context);
         // The direction is required even for clearing, because clearing removes only the blocks
         // for that direction, plus untagged blocks from this step.
@@ -111,7 +111,7 @@ internal sealed class StandardCargoInsertHebStep : ICargoLashingWorkflowStep
 
     private static int ResolveHebCountPerSide(CargoLashingWorkflowContext context)
     {
-        return context.TryGetState(WorkflowStateKeys.SelectedHebQuantityPerSide, out int selectedQuantity)
+        return context.TryGetState(CargoLashingContextKeys.SelectedHebQuantityPerSide, out int selectedQuantity)
             ? selectedQuantity
             : ZeroHebCountPerSide;
     }
@@ -121,11 +121,11 @@ internal sealed class StandardCargoInsertHebStep : ICargoLashingWorkflowStep
         out StandardCargoHebDirection hebDirection,
         out string error)
     {
-        hebDirection = StandardCargoHebDirection.LengthDirection;
+        hebDirection = StandardCargoHebDirection.Longitudinal;
         error = null;
 
         if (!context.TryGetState(
-                WorkflowStateKeys.SelectedHebDirection,
+                CargoLashingContextKeys.SelectedHebDirection,
                 out hebDirection))
         {
             error = "Selected HEB direction is missing.";
@@ -397,10 +397,10 @@ internal sealed class StandardCargoInsertHebStep : ICargoLashingWorkflowStep
         }
 
         attributes.SetUserString(
-            StandardCargoLashingUserText.ObjectSourceKey,
-            StandardCargoLashingUserText.InsertHebStepSourceValue);
+            General.ObjectSourceKey,
+            General.InsertHebStepName);
         attributes.SetUserString(
-            StandardCargoLashingUserText.HebDirectionKey,
+            General.HebDirectionKey,
             hebDirection.ToString());
         
         return new DefinitionObjectData(
@@ -482,17 +482,17 @@ internal sealed class StandardCargoInsertHebStep : ICargoLashingWorkflowStep
         }
 
         var attributes = rhinoObject.Attributes;
-        var source = attributes?.GetUserString(StandardCargoLashingUserText.ObjectSourceKey);
+        var source = attributes?.GetUserString(General.ObjectSourceKey);
         var isCommandOwnedHeb = string.Equals(
             source,
-            StandardCargoLashingUserText.InsertHebStepSourceValue,
+            General.InsertHebStepName,
             StringComparison.Ordinal);
         if (!isCommandOwnedHeb)
         {
             return false;
         }
 
-        var directionKey = attributes?.GetUserString(StandardCargoLashingUserText.HebDirectionKey);
+        var directionKey = attributes?.GetUserString(General.HebDirectionKey);
         return string.IsNullOrWhiteSpace(directionKey)
                || string.Equals(directionKey, hebDirection.ToString(), StringComparison.Ordinal);
     }

@@ -6,7 +6,6 @@ using NorvoDex.Core.Service.Lashing;
 using NorvoDex.Core.Dto.WorkflowDto;
 using NorvoDex.Core.Dto.LayerDto;
 using NorvoDex.Rhino.Utils;
-using NorvoDex.Rhino.Utils.Dialog;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
@@ -103,7 +102,7 @@ internal sealed class StandardCargoInsertStopperStep : ICargoLashingWorkflowStep
     private static List<InstanceObject> ResolveStandardCargoInstances(CargoLashingWorkflowContext context)
     {
         return context.ValidateTargetInstances()
-            .Where(item => context.CargoService.IsValidCargoByType(context.Doc, item, CargoType.StandardCargo))
+            .Where(item => context.CargoService.IsValidCargoByType(context.Doc, item, CargoType.Standard))
             .ToList();
     }
 

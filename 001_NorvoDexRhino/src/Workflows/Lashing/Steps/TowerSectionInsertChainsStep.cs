@@ -213,7 +213,7 @@ internal sealed class TowerSectionInsertChainsStep : ICargoLashingWorkflowStep
     private static List<InstanceObject> ResolveTowerInstances(CargoLashingWorkflowContext context)
     {
         return context.ValidateTargetInstances()
-            .Where(item => context.CargoService.IsValidCargoByType(context.Doc, item, CargoType.Tower))
+            .Where(item => context.CargoService.IsValidCargoByType(context.Doc, item, CargoType.TowerSection))
             .ToList();
     }
 
@@ -534,8 +534,8 @@ internal sealed class TowerSectionInsertChainsStep : ICargoLashingWorkflowStep
                 var hebBoundingBox = RhinoObjectUtils.GetBoundingBoxInTargetCoordinates(
                     rhinoObject,
                     definitionToRoot,
-                    useVisibleMeshesOnly: false,
-                    threadSafe: false);
+                    skipTextEntity: false,
+                    skipHidden: false);
 
                 if (hebBoundingBox.IsValid)
                 {
@@ -755,7 +755,7 @@ internal sealed class TowerSectionInsertChainsStep : ICargoLashingWorkflowStep
 
         // RemoveEmptyEntries ignores a trailing or doubled underscore.
         // "LashingBlock_LashingPoint_b_" still yields "b".
-        var parts = normalized.Split('_', StringSplitOptions.RemoveEmptyEntries);
+        var parts = normalized.Split(new[] { '_' }, StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length == 0)
         {
             return false;
@@ -1237,8 +1237,8 @@ internal sealed class TowerSectionInsertChainsStep : ICargoLashingWorkflowStep
                 var frameBoundingBox = RhinoObjectUtils.GetBoundingBoxInTargetCoordinates(
                     rhinoObject,
                     currentTransform,
-                    useVisibleMeshesOnly: false,
-                    threadSafe: false);
+                    skipTextEntity: false,
+                    skipHidden: false);
 
                 if (frameBoundingBox.IsValid)
                 {

@@ -180,7 +180,7 @@ internal sealed class TowerSectionInsertStopperStep : ICargoLashingWorkflowStep
 
         // Nested instances are included so the bounds cover the full visible stopper used for
         // spacing and snapping.
-        stopperDefinitionBoundingBox = Utils.BlockUtils.GetBoundingBoxBlockDefinition(stopperDefinition, includeNestedInstances: true);
+        stopperDefinitionBoundingBox = Utils.BlockUtils.GetBoundingBoxBlockDefinition(stopperDefinition);
 
         if (!stopperDefinitionBoundingBox.IsValid)
         {
@@ -856,8 +856,8 @@ internal sealed class TowerSectionInsertStopperStep : ICargoLashingWorkflowStep
                 BoundingBox objectBoundingBox = Utils.RhinoObjectUtils.GetBoundingBoxInTargetCoordinates(
                     rhinoObject,
                     definitionToRoot,
-                    includeHatches: true,
-                    includeLightsAndClippingPlanes: false);
+                    skipTextEntity: false,
+                    skipHidden: false);
 
                 if (objectBoundingBox.IsValid)
                 {
@@ -1029,8 +1029,8 @@ internal sealed class TowerSectionInsertStopperStep : ICargoLashingWorkflowStep
                 BoundingBox boundingBox = Utils.RhinoObjectUtils.GetBoundingBoxInTargetCoordinates(
                     rhinoObject,
                     currentTransform,
-                    includeHatches: false,
-                    includeLightsAndClippingPlanes: false);
+                    skipTextEntity: false,
+                    skipHidden: false);
 
                 if (boundingBox.IsValid)
                     frames.Add(new FrameInfo(objectName, boundingBox));
