@@ -22,6 +22,14 @@ internal static class Program
             return 2;
         }
 
+        // A plug-in's own dependencies are found in its folder by simple name, as Rhino finds them
+        // (the pre-serialized resources, for one, ask for a System.Resources.Extensions by name).
+        var plugInFolder = Path.GetDirectoryName(Path.GetFullPath(args[0]))!;
+        AppDomain.CurrentDomain.AssemblyResolve += (_, e) =>
+        {
+            var file = Path.Combine(plugInFolder, new AssemblyName(e.Name).Name + ".dll");
+            return File.Exists(file) ? Assembly.LoadFrom(file) : null;
+        };
         var plugInAssembly = Assembly.LoadFrom(Path.GetFullPath(args[0]));
         Type[] types;
         try { types = plugInAssembly.GetTypes(); }

@@ -150,7 +150,8 @@ namespace Rhino
                     catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray()!; }
                     foreach (var t in types)
                     {
-                        if (t.IsAbstract || !typeof(Command).IsAssignableFrom(t) || t.GetConstructor(Type.EmptyTypes) == null)
+                        // IsSubclassOf walks base types only, so a type whose fields can't load is skipped, not thrown.
+                        if (t.IsAbstract || !t.IsSubclassOf(typeof(Command)) || t.GetConstructor(Type.EmptyTypes) == null)
                             continue;
                         if (s_commands.Values.Any(c => c.GetType() == t))
                             continue;

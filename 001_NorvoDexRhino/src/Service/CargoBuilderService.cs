@@ -417,7 +417,7 @@ namespace NorvoDex.Rhino.Service
                     return (false, null, "Failed to compute bounding box from linked block.");
                 }
 
-                var globalScale = RhinoMath.UnitScale(doc.ModelUnitSystem, UnitSystem.Meters);
+                var globalScale = RhinoMath.UnitScale(doc.ModelUnitSystem, UnitSystem.Millimeters);
                 var length = Math.Abs(blockBoundingBox.Max.X - blockBoundingBox.Min.X) * globalScale;
                 var width = Math.Abs(blockBoundingBox.Max.Y - blockBoundingBox.Min.Y) * globalScale;
                 var height = Math.Abs(blockBoundingBox.Max.Z - blockBoundingBox.Min.Z) * globalScale;

@@ -42,13 +42,13 @@ public static class PopupUtils
         }
         else
         {
-            uiDispatcher.Invoke(() =>
+            // The Delegate overload (not Invoke<T>(Func<T>, ...)) is the one Mono's WindowsBase has too.
+            uiDispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
                 MessageBox.Show(
                     message.Trim(),
                     string.IsNullOrWhiteSpace(title) ? DefaultTitle : title.Trim(),
                     MessageBoxButton.OK,
-                    image),
-                DispatcherPriority.Normal);
+                    image)));
         }
     }
 }

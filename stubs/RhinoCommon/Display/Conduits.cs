@@ -125,10 +125,26 @@ namespace Rhino.UI
         Middle = 4,
     }
 
-    /// <summary>Mouse hooks in views; there is no mouse here, so they are only switched on and off.</summary>
+    /// <summary>Mouse hooks in views; there is no mouse here: a click is delivered by RaiseMouseUp
+    /// (as the host would on a click) to every enabled hook.</summary>
     public abstract partial class MouseCallback
     {
-        public bool Enabled { get; set; }
+        private static readonly List<MouseCallback> s_enabled = new();
+
+        public bool Enabled
+        {
+            get { lock (s_enabled) return s_enabled.Contains(this); }
+            set { lock (s_enabled) { s_enabled.Remove(this); if (value) s_enabled.Add(this); } }
+        }
+
+        /// <summary>A mouse button released at a client pixel of the view.</summary>
+        public static void RaiseMouseUp(RhinoView view, Point viewportPoint, MouseButton button)
+        {
+            MouseCallback[] hooks;
+            lock (s_enabled) hooks = s_enabled.ToArray();
+            foreach (var hook in hooks)
+                hook.OnMouseUp(new MouseCallbackEventArgs(view, viewportPoint, button));
+        }
 
         protected virtual void OnMouseDown(MouseCallbackEventArgs e) { }
         protected virtual void OnMouseMove(MouseCallbackEventArgs e) { }

@@ -61,6 +61,9 @@ namespace Rhino.DocObjects
         internal static bool IsValidName(string name) =>
             !string.IsNullOrWhiteSpace(name) && name.IndexOf(PathSeparator, StringComparison.Ordinal) < 0 && name.Trim() == name;
 
+        /// <summary>Visibility in one detail: its override, else the layer's own.</summary>
+        public bool GetPerViewportVisible(Guid viewportId) => _perViewportVisible.TryGetValue(viewportId, out var v) ? v : IsVisible;
+
         public bool SetPerViewportVisible(Guid viewportId, bool visible)
         {
             _perViewportVisible[viewportId] = visible;

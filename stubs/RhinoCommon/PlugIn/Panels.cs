@@ -1,5 +1,7 @@
 // Stand-in for RhinoCommon (Rhino can't be had here): dock panel registration and toolbar files.
-// Rhino's docking UI can't run here, so panels are only registered and marked open or closed.
+// Rhino's docking UI can't run here, so panels are only registered and marked open or closed: the
+// panel host (a WPF view) is not created, as its view models' UI work needs WPF's dispatcher,
+// which Mono lacks.
 using System.Drawing;
 using Rhino.PlugIns;
 

@@ -10,14 +10,15 @@ namespace Refit.Implementation
     [global::NorvoDex.PluginRefitInternalGenerated.Preserve]
     [global::System.Reflection.Obfuscation(Exclude=true)]
     [global::System.ComponentModel.EditorBrowsable(global::System.ComponentModel.EditorBrowsableState.Never)]
-    internal static partial class Generated
+    // Refit 16 finds the client of an interface as Generated<assembly name>+<interface name>.
+    internal static partial class GeneratedNorvoDex_Plugin
     {
         /// <summary>
         /// Module initializer to ensure that the runtime preserves our generated
         /// code even if it looks like it's not used (ha!)
         /// </summary>
         [global::System.Runtime.CompilerServices.ModuleInitializer]
-        [global::System.Diagnostics.CodeAnalysis.DynamicDependency(global::System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.All, typeof(global::Refit.Implementation.Generated))]
+        [global::System.Diagnostics.CodeAnalysis.DynamicDependency(global::System.Diagnostics.CodeAnalysis.DynamicallyAccessedMemberTypes.All, typeof(global::Refit.Implementation.GeneratedNorvoDex_Plugin))]
         public static void Initialize() {}
     
         [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]

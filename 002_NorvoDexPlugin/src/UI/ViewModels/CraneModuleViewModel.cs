@@ -82,7 +82,8 @@ namespace NorvoDex.Plugin.UI.ViewModels
         private void OnCraneViewportStateChanged(object sender, CraneViewportStateChangedEventArgs e)
         {
             IsCraneModeEnabled = e.IsEnabled;
-            StatusText = e.Message;
+            // A load-chart overload of the previewed or refused move is shown before the message.
+            StatusText = (e.ActiveCraneOverload ?? e.PartnerOverload)?.Describe() ?? e.Message;
         }
 
         public void Dispose()

@@ -6,7 +6,7 @@ using Eto.Forms;
 namespace NorvoDex.Plugin.UI.ViewModels;
 
 /// <summary>
-/// View model for the reusable <see cref="NorvoDex.Plugin.UI.Dialogs.MultiSelectDialog"/>.
+/// View model for the reusable <see cref="NorvoDex.Plugin.UI.Views.MultiSelectDialog"/>.
 /// Holds a list of selectable items and exposes commands for bulk selection and dialog closing.
 /// </summary>
 public sealed class MultiSelectDialogViewModel : ModelBase

@@ -33,12 +33,13 @@ public sealed class PrintLayoutRowViewModel : ModelBase
 
     private bool _isSelected = true;
     /// <summary>
-    /// Paper size and colour start at the enums' default value, not a value taken from the layout.
+    /// Paper size and colour start at A4 and display colours (the first printable member; none
+    /// means "not chosen"), not a value taken from the layout.
     /// </summary>
-    private LayoutPaperSize _paperSize;
+    private LayoutPaperSize _paperSize = LayoutPaperSize.A4;
     private LayoutOrientation _orientation;
     private LayoutPrintScale _scale;
-    private LayoutPrintColor _color;
+    private LayoutPrintColor _color = LayoutPrintColor.DisplayColor;
     private bool _rasterMode;
 
     public PrintLayoutRowViewModel(LayoutPrintInfo layout)

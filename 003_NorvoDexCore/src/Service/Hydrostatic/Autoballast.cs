@@ -18,6 +18,7 @@ namespace NorvoDex.Core.Service.Hydrostatic
         private bool heelIsOk = false;
         private bool gmIsOk = false;
         private bool maxDraftIsOk = false;
+        private bool tankFilled = false;
         private BilinearInterpolator hydroInterpolator = new BilinearInterpolator();
         private readonly IHydrostaticCalculator _hydroCalculator;
 
@@ -75,10 +76,6 @@ namespace NorvoDex.Core.Service.Hydrostatic
                 // Sort and create a sorted list of tables by calculating potential for increasing fill level
                 var sortedBallastTankList = balTableList.OrderByDescending(getBallastTankAttractivenessForNextFill);
 
-                // At most one tank gains mass per iteration: the most attractive tank that is not
-                // yet full. If every tank is full, no mass is added.
-                ballastSelectedTanks(sortedBallastTankList);
-
                 // Check criteria
                 double trim = tankFillResults.GetDouble("trim");
                 double heel = tankFillResults.GetDouble("heeling");
@@ -88,16 +85,20 @@ namespace NorvoDex.Core.Service.Hydrostatic
                 double draftForwardsPP = tankFillResults.GetDouble("draft at lpp_2");
                 double maxDraft = tankFillResults.GetDouble("max draft at lpp_2");
 
-                // Criteria are read from results calculated before this iteration's fill step.
                 // Trim must be within -1..0 m and heel within ±1.
                 trimIsOk = trim >= -1 && trim <= 0;
                 heelIsOk = heel >= -1 && heel <= 1;
                 gmIsOk = gm >= gmMin;
                 maxDraftIsOk = draftForwardsPP <= maxDraft;
+
+                // Only while a criterion fails, at most one tank gains mass per iteration: the most
+                // attractive tank that is not yet full. If every tank is full, no mass is added
+                // and the search ends.
+                tankFilled = (trimIsOk == false || heelIsOk == false || gmIsOk == false) && ballastSelectedTanks(sortedBallastTankList);
             }
-            while ((trimIsOk == false || heelIsOk == false || gmIsOk == false) && maxDraftIsOk);
-            if (!maxDraftIsOk)
-                throw new Exception("Autoballast optimization did not converge before reaching max Draft. " +
+            while (tankFilled && maxDraftIsOk);
+            if (!maxDraftIsOk || trimIsOk == false || heelIsOk == false || gmIsOk == false)
+                throw new Exception("Autoballast optimization did not converge before reaching max Draft or filling all ballast tanks. " +
                         "Violated criteria after optimization:" +
                         (trimIsOk ? "" : $"trim={tankFillResults.GetDouble("trim"):F2} not between -1m and 0m, ") +
                         (heelIsOk ? "" : $"heel={tankFillResults.GetDouble("heeling"):F2}not between -1 and +1°, ") +
@@ -154,16 +155,17 @@ namespace NorvoDex.Core.Service.Hydrostatic
             }
 
             tankFillResults.Set("100 TOTAL W.BALLAST Mass [t]", Round(totalMass, 1));
-            tankFillResults.Set("100 TOTAL W.BALLAST LCG [m]", Round((totalLcg / totalMass), 2));
-            tankFillResults.Set("100 TOTAL W.BALLAST VCG [m]", Round((totalVcg / totalMass), 2));
-            tankFillResults.Set("100 TOTAL W.BALLAST TCG [m]", Round((totalTcg / totalMass), 2));
+            // With no ballast the centres are set to 0 instead of dividing by zero.
+            tankFillResults.Set("100 TOTAL W.BALLAST LCG [m]", totalMass > 0 ? Round((totalLcg / totalMass), 2) : 0);
+            tankFillResults.Set("100 TOTAL W.BALLAST VCG [m]", totalMass > 0 ? Round((totalVcg / totalMass), 2) : 0);
+            tankFillResults.Set("100 TOTAL W.BALLAST TCG [m]", totalMass > 0 ? Round((totalTcg / totalMass), 2) : 0);
             tankFillResults.Set("100 TOTAL W.BALLAST MomL [tm]", Round(totalLcg, 1));
             tankFillResults.Set("100 TOTAL W.BALLAST MomV [tm]", Round(totalVcg, 1));
             tankFillResults.Set("100 TOTAL W.BALLAST MomT [tm]", Round(totalTcg, 1));
             tankFillResults.Set("100 TOTAL W.BALLAST FSM [tm]", Round(totalFsm, 1));
 
         }
-        private void ballastSelectedTanks(IEnumerable<TankTable> sortedTankList)
+        private bool ballastSelectedTanks(IEnumerable<TankTable> sortedTankList)
         {
             // 3.4.3 
             foreach (TankTable tank in sortedTankList)
@@ -176,9 +178,10 @@ namespace NorvoDex.Core.Service.Hydrostatic
                 }
                 // Adds one unit of mass per step, capped at capacity.
                 tank.CurrentMass = Min(tank.Mass[^1], tank.CurrentMass + 1); // Min is mass, not 100%
-                break;
+                return true;
             }
 
+            return false;
         }
 
         private double getBallastTankAttractivenessForNextFill(TankTable tank)

@@ -93,7 +93,9 @@ namespace Rhino.DocObjects.Tables
             foreach (var o in _objects)
                 if (o.Id == id && !o.IsDeleted)
                     return o;
-            return null;
+            // Block definition geometry is found by its id too.
+            return _doc.InstanceDefinitions.AllDefinitions.Where(d => !d.IsDeleted)
+                .SelectMany(d => d.GetObjects()).FirstOrDefault(o => o.Id == id);
         }
 
         public RhinoObject? Find(Guid id) => FindId(id);
@@ -261,7 +263,7 @@ namespace Rhino.DocObjects.Tables
             if (obj == null)
                 return false;
             var live = FindId(obj.Id);
-            if (live == null)
+            if (live == null || live.IsInstanceDefinitionGeometry)
                 return false;
             live.SetSelectedQuiet(false);
             live.IsDeleted = true;
