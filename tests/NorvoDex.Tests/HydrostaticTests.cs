@@ -113,7 +113,16 @@ public class HydrostaticTests
         AddCargo(doc, "A", 30, 0);
         AddCargo(doc, "B", forwardCargoX, forwardCargoY);
 
-        // The report page: the chart's origin at (10,10), 70° at x 150, 2 m at y 110.
+        AddReportPage(doc);
+        return doc;
+    }
+
+    /// <summary>
+    /// The GM report page with the Report_Hydrostatics and Report_Compartments blocks: the chart's
+    /// origin at (10,10), 70° at x 150, 2 m at y 110.
+    /// </summary>
+    internal static void AddReportPage(RhinoDoc doc)
+    {
         var page = doc.Views.AddPageView("Report", 297, 210);
         var pageSpace = new ObjectAttributes { Space = ActiveSpace.PageSpace, ViewportId = page.MainViewport.Id };
         var chart = new (string Name, Point3d At)[]
@@ -126,8 +135,6 @@ public class HydrostaticTests
                 chart.Select(p => (GeometryBase)new Point(p.At)), chart.Select(p => new ObjectAttributes { Name = p.Name }));
             doc.Objects.AddInstanceObject(index, Transform.Identity, pageSpace);
         }
-
-        return doc;
     }
 
     /// <summary>A 1025 t box 10 x 10 x 4 m, its centre at (x, y) metres, 10 m up.</summary>

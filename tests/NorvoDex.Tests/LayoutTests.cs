@@ -203,19 +203,8 @@ public class LayoutTests
         var detail = layout.AddDetailView("Top", new Point2d(10, 100), new Point2d(410, 290), DefinedViewportProjection.Top)!;
         detail.DetailGeometry.SetScale(650, UnitSystem.Millimeters, 1, UnitSystem.Millimeters);
 
-        // The GM report blocks (see HydrostaticTests) on their own page.
-        var report = doc.Views.AddPageView("Report", 297, 210);
-        var pageSpace = new ObjectAttributes { Space = ActiveSpace.PageSpace, ViewportId = report.MainViewport.Id };
-        var chart = new (string Name, Point3d At)[]
-        {
-            ("originChart", new Point3d(10, 10, 0)), ("point70degrees", new Point3d(150, 10, 0)), ("point2m", new Point3d(10, 110, 0)),
-        };
-        foreach (var name in new[] { "Report_Hydrostatics", "Report_Compartments" })
-        {
-            var index = doc.InstanceDefinitions.Add(name, string.Empty, Point3d.Origin,
-                chart.Select(p => (GeometryBase)new Point(p.At)), chart.Select(p => new ObjectAttributes { Name = p.Name }));
-            doc.Objects.AddInstanceObject(index, Transform.Identity, pageSpace);
-        }
+        // The GM report blocks on their own page.
+        HydrostaticTests.AddReportPage(doc);
 
         return (doc, layout);
     }

@@ -33,18 +33,18 @@ public sealed class CraneRiggingWorkflowContext
         ICargoLiftingPointService liftingPointService,
         ISpreaderLiftingPointService spreaderLiftingPointService)
     {
-        if (doc is null) throw new ArgumentNullException(nameof(doc));
+        ArgumentNullException.ThrowIfNull(doc);
         // An empty list is rejected because CraneId is read from index 0 below.
         if (craneIds is null || craneIds.Count == 0)
             throw new ArgumentException("At least one crane id is required.", nameof(craneIds));
 
-        if (input is null) throw new ArgumentNullException(nameof(input));
-        if (layerContext is null) throw new ArgumentNullException(nameof(layerContext));
-        if (cargoService is null) throw new ArgumentNullException(nameof(cargoService));
-        if (craneInfoService is null) throw new ArgumentNullException(nameof(craneInfoService));
-        if (craneOperationService is null) throw new ArgumentNullException(nameof(craneOperationService));
-        if (liftingPointService is null) throw new ArgumentNullException(nameof(liftingPointService));
-        if (spreaderLiftingPointService is null) throw new ArgumentNullException(nameof(spreaderLiftingPointService));
+        ArgumentNullException.ThrowIfNull(input);
+        ArgumentNullException.ThrowIfNull(layerContext);
+        ArgumentNullException.ThrowIfNull(cargoService);
+        ArgumentNullException.ThrowIfNull(craneInfoService);
+        ArgumentNullException.ThrowIfNull(craneOperationService);
+        ArgumentNullException.ThrowIfNull(liftingPointService);
+        ArgumentNullException.ThrowIfNull(spreaderLiftingPointService);
 
         Doc = doc;
         CargoId = cargoId;

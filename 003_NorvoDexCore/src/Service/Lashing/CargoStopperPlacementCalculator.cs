@@ -226,7 +226,7 @@ namespace NorvoDex.Core.Service.Lashing
         ///   <item><description>N=9: 3 at each end and 3 at center.</description></item>
         /// </list>
         /// </summary>
-        private static IReadOnlyList<double> GetDistributedPositions(
+        public static IReadOnlyList<double> GetDistributedPositions(
             double min,
             double max,
             double axisCenter,

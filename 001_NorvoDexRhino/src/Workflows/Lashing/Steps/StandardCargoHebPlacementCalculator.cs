@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using NorvoDex.Core.Constants;
+using NorvoDex.Core.Service.Lashing;
 using Rhino.Geometry;
 
 namespace NorvoDex.Rhino.Workflows.Lashing.Steps;
@@ -10,7 +11,8 @@ namespace NorvoDex.Rhino.Workflows.Lashing.Steps;
 /// Longitudinal: one row at the aft end and one at the fore end, beams along X, spread across Y.
 /// Transverse: one row at the port side and one at the starboard side, beams turned to run along
 /// Y, spread along X. Each beam's top touches the cargo bottom minus the vertical gap, and each row
-/// sits inside the cargo footprint, inset by the edge gap.
+/// sits inside the cargo footprint, inset by the edge gap. Beams along a row are spread in the
+/// same groups as the stoppers.
 /// </summary>
 internal static class StandardCargoHebPlacementCalculator
 {
@@ -40,7 +42,7 @@ internal static class StandardCargoHebPlacementCalculator
         {
             // Turned a quarter turn, the beam's length lies along Y and its width along X.
             const double yaw = Math.PI / 2.0;
-            var positions = GetDistributedPositions(
+            var positions = StandardCargoStopperPlacementCalculator.GetDistributedPositions(
                 cargoBounds.Min.X, cargoBounds.Max.X, cargoBounds.Center.X,
                 hebCountPerSide, hebWidth, gapBetweenHebs, gapFromCargoEdge);
             var portY = cargoBounds.Min.Y + gapFromCargoEdge + hebLength / 2.0;
@@ -54,7 +56,7 @@ internal static class StandardCargoHebPlacementCalculator
             return results;
         }
 
-        var longitudinalPositions = GetDistributedPositions(
+        var longitudinalPositions = StandardCargoStopperPlacementCalculator.GetDistributedPositions(
             cargoBounds.Min.Y, cargoBounds.Max.Y, cargoBounds.Center.Y,
             hebCountPerSide, hebWidth, gapBetweenHebs, gapFromCargoEdge);
         var aftX = cargoBounds.Min.X + gapFromCargoEdge + hebLength / 2.0;
@@ -66,55 +68,6 @@ internal static class StandardCargoHebPlacementCalculator
             results.Add(new StandardCargoHebPlacement(new Point3d(foreX, y, centerZ), 0d));
 
         return results;
-    }
-
-    /// <summary>
-    /// Spreads the beam centres of one row along an axis in a start group, a centre group and an
-    /// end group (1: centre; 2: one at each end; 3: one at each end and one at the centre; up to
-    /// 9: three in each group). Neighbours in a group are one beam width plus the gap apart; the
-    /// end groups are inset by the edge gap.
-    /// </summary>
-    private static List<double> GetDistributedPositions(
-        double min,
-        double max,
-        double axisCenter,
-        int count,
-        double itemSize,
-        double gapBetweenItems,
-        double gapFromEdge)
-    {
-        var (startCount, centerCount, endCount) = count switch
-        {
-            1 => (0, 1, 0),
-            2 => (1, 0, 1),
-            3 => (1, 1, 1),
-            4 => (2, 0, 2),
-            5 => (2, 1, 2),
-            6 => (2, 2, 2),
-            7 => (2, 3, 2),
-            8 => (4, 0, 4),
-            9 => (3, 3, 3),
-            _ => (0, 0, 0),
-        };
-
-        var margin = itemSize / 2.0 + gapFromEdge;
-        var spacing = itemSize + gapBetweenItems;
-        var positions = new List<double>(count);
-
-        AddGroup(positions, startCount, min + margin + (startCount - 1) * spacing / 2.0, spacing);
-        AddGroup(positions, centerCount, axisCenter, spacing);
-        AddGroup(positions, endCount, max - margin - (endCount - 1) * spacing / 2.0, spacing);
-
-        positions.Sort();
-        return positions;
-    }
-
-    private static void AddGroup(ICollection<double> positions, int count, double groupCenter, double spacing)
-    {
-        for (var i = 0; i < count; i++)
-        {
-            positions.Add(groupCenter + (i - (count - 1) / 2.0) * spacing);
-        }
     }
 }
 
