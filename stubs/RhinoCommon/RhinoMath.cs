@@ -6,12 +6,9 @@ namespace Rhino
         public const double ZeroTolerance = 2.3283064365386962890625e-10;
         public const double SqrtEpsilon = 1.490116119385000000e-8;
         public const double UnsetValue = -1.23432101234321e+308;
-        public const double DefaultAngleTolerance = System.Math.PI / 180.0;
 
         public static double ToRadians(double degrees) => degrees * System.Math.PI / 180.0;
-        public static double ToDegrees(double radians) => radians * 180.0 / System.Math.PI;
         public static bool IsValidDouble(double x) => x != UnsetValue && !double.IsNaN(x) && !double.IsInfinity(x);
-        public static bool EpsilonEquals(double x, double y, double epsilon) => System.Math.Abs(x - y) <= epsilon;
         public static double Clamp(double value, double bound1, double bound2) =>
             System.Math.Max(System.Math.Min(bound1, bound2), System.Math.Min(System.Math.Max(bound1, bound2), value));
 

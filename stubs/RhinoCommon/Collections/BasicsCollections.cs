@@ -16,25 +16,6 @@ namespace Rhino.Collections
 
         public void Add(double x, double y, double z) => Add(new Point3d(x, y, z));
 
-        public int ClosestIndex(Point3d testPoint) => ClosestIndexInList(this, testPoint);
-
-        public static int ClosestIndexInList(IList<Point3d> list, Point3d testPoint)
-        {
-            var best = -1; var bestDistance = double.MaxValue;
-            for (var i = 0; i < list.Count; i++)
-            {
-                var d = list[i].DistanceToSquared(testPoint);
-                if (d < bestDistance) { bestDistance = d; best = i; }
-            }
-            return best;
-        }
-
-        public static Point3d ClosestPointInList(IEnumerable<Point3d> list, Point3d testPoint)
-        {
-            var points = list.ToList();
-            return points[ClosestIndexInList(points, testPoint)];
-        }
-
         public void Transform(Transform xform)
         {
             for (var i = 0; i < Count; i++) this[i] = xform * this[i];
@@ -81,10 +62,8 @@ namespace Rhino.Collections
 
         public double GetDouble(string key) => Convert.ToDouble(values[key], System.Globalization.CultureInfo.InvariantCulture);
         public double GetDouble(string key, double defaultValue) => values.ContainsKey(key) ? GetDouble(key) : defaultValue;
-        public int GetInteger(string key) => Convert.ToInt32(values[key], System.Globalization.CultureInfo.InvariantCulture);
         public string GetString(string key) => Convert.ToString(values[key], System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty;
         public string GetString(string key, string defaultValue) => values.ContainsKey(key) ? GetString(key) : defaultValue;
-        public bool GetBool(string key) => Convert.ToBoolean(values[key]);
 
         public bool TryGetDouble(string key, out double value)
         {
@@ -94,35 +73,11 @@ namespace Rhino.Collections
             return true;
         }
 
-        public bool TryGetInteger(string key, out int value)
-        {
-            value = 0;
-            if (!values.TryGetValue(key, out var o) || o is not int i) return false;
-            value = i;
-            return true;
-        }
-
         public bool TryGetString(string key, out string value)
         {
             value = string.Empty;
             if (!values.TryGetValue(key, out var o) || o is not string s) return false;
             value = s;
-            return true;
-        }
-
-        public bool TryGetBool(string key, out bool value)
-        {
-            value = false;
-            if (!values.TryGetValue(key, out var o) || o is not bool b) return false;
-            value = b;
-            return true;
-        }
-
-        public bool TryGetGuid(string key, out Guid value)
-        {
-            value = Guid.Empty;
-            if (!values.TryGetValue(key, out var o) || o is not Guid g) return false;
-            value = g;
             return true;
         }
 

@@ -8,7 +8,6 @@ namespace Rhino.Geometry
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public Point3d(Point3d point) : this(point.X, point.Y, point.Z) { }
         public Point3d(Vector3d vector) : this(vector.X, vector.Y, vector.Z) { }
-        public Point3d(Point3f point) : this(point.X, point.Y, point.Z) { }
 
         public double X { get; set; }
         public double Y { get; set; }
@@ -25,21 +24,12 @@ namespace Rhino.Geometry
         }
 
         public double DistanceTo(Point3d other) => (this - other).Length;
-        public double DistanceToSquared(Point3d other) => (this - other).SquareLength;
 
         public bool Transform(Transform xform)
         {
             this = xform * this;
             return true;
         }
-
-        public bool EpsilonEquals(Point3d other, double epsilon) =>
-            RhinoMath.EpsilonEquals(X, other.X, epsilon) && RhinoMath.EpsilonEquals(Y, other.Y, epsilon) && RhinoMath.EpsilonEquals(Z, other.Z, epsilon);
-
-        public static Point3d Add(Point3d point, Vector3d vector) => point + vector;
-        public static Vector3d Subtract(Point3d a, Point3d b) => a - b;
-        public static Point3d Multiply(Point3d point, double t) => point * t;
-        public static Point3d Divide(Point3d point, double t) => point / t;
 
         public static Point3d operator +(Point3d a, Vector3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Point3d operator +(Point3d a, Point3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
@@ -53,25 +43,12 @@ namespace Rhino.Geometry
         public static bool operator ==(Point3d a, Point3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Point3d a, Point3d b) => !(a == b);
         public static explicit operator Vector3d(Point3d p) => new(p.X, p.Y, p.Z);
-        public static implicit operator Point3d(Point3f p) => new(p.X, p.Y, p.Z);
 
         public bool Equals(Point3d other) => this == other;
         public override bool Equals(object? obj) => obj is Point3d p && this == p;
         public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 17);
         public int CompareTo(Point3d other) => X != other.X ? X.CompareTo(other.X) : Y != other.Y ? Y.CompareTo(other.Y) : Z.CompareTo(other.Z);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
-
-        public static bool TryParse(string input, out Point3d result)
-        {
-            result = Unset;
-            var parts = (input ?? string.Empty).Split(',');
-            if (parts.Length != 3) return false;
-            var values = new double[3];
-            for (var i = 0; i < 3; i++)
-                if (!double.TryParse(parts[i].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out values[i])) return false;
-            result = new Point3d(values[0], values[1], values[2]);
-            return true;
-        }
     }
 
     public partial struct Vector3d : IEquatable<Vector3d>
@@ -79,7 +56,6 @@ namespace Rhino.Geometry
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public Vector3d(Point3d point) : this(point.X, point.Y, point.Z) { }
         public Vector3d(Vector3d vector) : this(vector.X, vector.Y, vector.Z) { }
-        public Vector3d(Vector3f vector) : this(vector.X, vector.Y, vector.Z) { }
 
         public double X { get; set; }
         public double Y { get; set; }
@@ -95,9 +71,6 @@ namespace Rhino.Geometry
         public double SquareLength => X * X + Y * Y + Z * Z;
         public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
         public bool IsZero => X == 0 && Y == 0 && Z == 0;
-        public bool IsUnitVector => Math.Abs(Length - 1.0) <= RhinoMath.SqrtEpsilon;
-        public bool IsTiny() => IsTiny(RhinoMath.ZeroTolerance);
-        public bool IsTiny(double tolerance) => Math.Abs(X) <= tolerance && Math.Abs(Y) <= tolerance && Math.Abs(Z) <= tolerance;
 
         public double this[int index]
         {
@@ -149,37 +122,8 @@ namespace Rhino.Geometry
             return a != 0.0;
         }
 
-        /// <summary>1 parallel, -1 anti-parallel, 0 neither (angle tolerance in radians).</summary>
-        public int IsParallelTo(Vector3d other) => IsParallelTo(other, RhinoMath.DefaultAngleTolerance);
-
-        public int IsParallelTo(Vector3d other, double angleTolerance)
-        {
-            var ll = Length * other.Length;
-            if (ll <= 0.0) return 0;
-            var cos = (this * other) / ll;
-            var cosTolerance = Math.Cos(angleTolerance);
-            return cos >= cosTolerance ? 1 : cos <= -cosTolerance ? -1 : 0;
-        }
-
-        public bool IsPerpendicularTo(Vector3d other) => IsPerpendicularTo(other, RhinoMath.DefaultAngleTolerance);
-
-        public bool IsPerpendicularTo(Vector3d other, double angleTolerance)
-        {
-            var ll = Length * other.Length;
-            return ll > 0.0 && Math.Abs((this * other) / ll) <= Math.Sin(angleTolerance);
-        }
-
-        public bool EpsilonEquals(Vector3d other, double epsilon) =>
-            RhinoMath.EpsilonEquals(X, other.X, epsilon) && RhinoMath.EpsilonEquals(Y, other.Y, epsilon) && RhinoMath.EpsilonEquals(Z, other.Z, epsilon);
-
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) =>
             new(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
-
-        public static double Multiply(Vector3d a, Vector3d b) => a * b;
-        public static Vector3d Multiply(Vector3d a, double t) => a * t;
-        public static Vector3d Add(Vector3d a, Vector3d b) => a + b;
-        public static Vector3d Subtract(Vector3d a, Vector3d b) => a - b;
-        public static Vector3d Negate(Vector3d a) => -a;
 
         /// <summary>Angle between the vectors in radians (0..pi).</summary>
         public static double VectorAngle(Vector3d a, Vector3d b)
@@ -210,39 +154,11 @@ namespace Rhino.Geometry
         public static bool operator ==(Vector3d a, Vector3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Vector3d a, Vector3d b) => !(a == b);
         public static explicit operator Point3d(Vector3d v) => new(v.X, v.Y, v.Z);
-        public static implicit operator Vector3d(Vector3f v) => new(v.X, v.Y, v.Z);
 
         public bool Equals(Vector3d other) => this == other;
         public override bool Equals(object? obj) => obj is Vector3d v && this == v;
         public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 17);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
-    }
-
-    public partial struct Point3f
-    {
-        public Point3f(float x, float y, float z) { X = x; Y = y; Z = z; }
-        public float X { get; set; }
-        public float Y { get; set; }
-        public float Z { get; set; }
-        public static Point3f Origin => new(0, 0, 0);
-        public double DistanceTo(Point3f other) => ((Point3d)this).DistanceTo(other);
-        public override string ToString() => ((Point3d)this).ToString();
-    }
-
-    public partial struct Vector3f
-    {
-        public Vector3f(float x, float y, float z) { X = x; Y = y; Z = z; }
-        public float X { get; set; }
-        public float Y { get; set; }
-        public float Z { get; set; }
-        public static Vector3f ZAxis => new(0, 0, 1);
-        public bool Unitize()
-        {
-            var v = (Vector3d)this;
-            if (!v.Unitize()) return false;
-            X = (float)v.X; Y = (float)v.Y; Z = (float)v.Z;
-            return true;
-        }
     }
 
     public partial struct Point2d
@@ -252,24 +168,7 @@ namespace Rhino.Geometry
         public double Y { get; set; }
         public static Point2d Origin => new(0, 0);
         public double DistanceTo(Point2d other) => Math.Sqrt((X - other.X) * (X - other.X) + (Y - other.Y) * (Y - other.Y));
-        public static Point2d operator +(Point2d a, Vector2d b) => new(a.X + b.X, a.Y + b.Y);
-        public static Vector2d operator -(Point2d a, Point2d b) => new(a.X - b.X, a.Y - b.Y);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1}", X, Y);
-    }
-
-    public partial struct Point2f
-    {
-        public Point2f(float x, float y) { X = x; Y = y; }
-        public float X { get; set; }
-        public float Y { get; set; }
-    }
-
-    public partial struct Vector2d
-    {
-        public Vector2d(double x, double y) { X = x; Y = y; }
-        public double X { get; set; }
-        public double Y { get; set; }
-        public double Length => Math.Sqrt(X * X + Y * Y);
     }
 
     public partial struct Interval : IEquatable<Interval>
@@ -282,23 +181,8 @@ namespace Rhino.Geometry
         public double Mid => 0.5 * (T0 + T1);
         public double Length => T1 - T0;
         public bool IsValid => RhinoMath.IsValidDouble(T0) && RhinoMath.IsValidDouble(T1);
-        public bool IsIncreasing => T0 < T1;
-        public bool IsDecreasing => T0 > T1;
-        public bool IsSingleton => T0 == T1;
         public static Interval Unset => new(RhinoMath.UnsetValue, RhinoMath.UnsetValue);
         public double ParameterAt(double normalizedParameter) => T0 + normalizedParameter * (T1 - T0);
-        public double NormalizedParameterAt(double parameter) => T1 == T0 ? 0.0 : (parameter - T0) / (T1 - T0);
-        public bool IncludesParameter(double t) => t >= Min && t <= Max;
-        public bool IncludesParameter(double t, bool strict) => strict ? t > Min && t < Max : IncludesParameter(t);
-        public bool IncludesInterval(Interval other) => IncludesParameter(other.T0) && IncludesParameter(other.T1);
-        public void Swap() { (T0, T1) = (T1, T0); }
-        public void MakeIncreasing() { if (T0 > T1) Swap(); }
-        public void Grow(double value)
-        {
-            if (T0 <= T1) { T0 = Math.Min(T0, value); T1 = Math.Max(T1, value); }
-            else { T1 = Math.Min(T1, value); T0 = Math.Max(T0, value); }
-        }
-        public static Interval FromUnion(Interval a, Interval b) => new(Math.Min(a.Min, b.Min), Math.Max(a.Max, b.Max));
         public static bool operator ==(Interval a, Interval b) => a.T0 == b.T0 && a.T1 == b.T1;
         public static bool operator !=(Interval a, Interval b) => !(a == b);
         public bool Equals(Interval other) => this == other;

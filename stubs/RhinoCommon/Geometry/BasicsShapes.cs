@@ -34,20 +34,8 @@ namespace Rhino.Geometry
             get { var d = Diagonal; return IsValid ? d.X * d.Y * d.Z : 0; }
         }
 
-        /// <summary>0 box, 1 rectangle, 2 line, 3 point, 4 invalid (edges shorter than tolerance are degenerate).</summary>
-        public int IsDegenerate(double tolerance)
-        {
-            if (!IsValid) return 4;
-            if (tolerance < 0) tolerance = RhinoMath.ZeroTolerance;
-            var d = Diagonal;
-            var count = (d.X <= tolerance ? 1 : 0) + (d.Y <= tolerance ? 1 : 0) + (d.Z <= tolerance ? 1 : 0);
-            return count;
-        }
-
         public Point3d PointAt(double tx, double ty, double tz) => new(
             (1 - tx) * Min.X + tx * Max.X, (1 - ty) * Min.Y + ty * Max.Y, (1 - tz) * Min.Z + tz * Max.Z);
-
-        public Point3d Corner(bool minX, bool minY, bool minZ) => new(minX ? Min.X : Max.X, minY ? Min.Y : Max.Y, minZ ? Min.Z : Max.Z);
 
         /// <summary>The 8 corners: bottom (min Z) counter-clockwise from Min, then top.</summary>
         public Point3d[] GetCorners()
@@ -60,18 +48,6 @@ namespace Rhino.Geometry
             };
         }
 
-        /// <summary>The 12 edges: bottom 4, top 4, then the 4 verticals.</summary>
-        public Line[] GetEdges()
-        {
-            var c = GetCorners();
-            return new[]
-            {
-                new Line(c[0], c[1]), new Line(c[1], c[2]), new Line(c[2], c[3]), new Line(c[3], c[0]),
-                new Line(c[4], c[5]), new Line(c[5], c[6]), new Line(c[6], c[7]), new Line(c[7], c[4]),
-                new Line(c[0], c[4]), new Line(c[1], c[5]), new Line(c[2], c[6]), new Line(c[3], c[7]),
-            };
-        }
-
         public bool Contains(Point3d point) => Contains(point, false);
 
         public bool Contains(Point3d point, bool strict) => strict
@@ -80,18 +56,6 @@ namespace Rhino.Geometry
 
         public bool Contains(BoundingBox box) => Contains(box, false);
         public bool Contains(BoundingBox box, bool strict) => box.IsValid && Contains(box.Min, strict) && Contains(box.Max, strict);
-
-        public Point3d ClosestPoint(Point3d point) => new(
-            Math.Max(Min.X, Math.Min(Max.X, point.X)), Math.Max(Min.Y, Math.Min(Max.Y, point.Y)), Math.Max(Min.Z, Math.Min(Max.Z, point.Z)));
-
-        public void Inflate(double amount) => Inflate(amount, amount, amount);
-
-        public void Inflate(double xAmount, double yAmount, double zAmount)
-        {
-            if (!IsValid) return;
-            Min = new Point3d(Min.X - xAmount, Min.Y - yAmount, Min.Z - zAmount);
-            Max = new Point3d(Max.X + xAmount, Max.Y + yAmount, Max.Z + zAmount);
-        }
 
         public void Union(Point3d point)
         {
@@ -136,8 +100,6 @@ namespace Rhino.Geometry
             return true;
         }
 
-        public Box ToBox() => new(this);
-
         public override string ToString() => $"{Min} - {Max}";
     }
 
@@ -157,26 +119,15 @@ namespace Rhino.Geometry
 
         public Point3d From { get; set; }
         public Point3d To { get; set; }
-        public double FromX => From.X;
-        public double FromY => From.Y;
-        public double FromZ => From.Z;
-        public double ToX => To.X;
-        public double ToY => To.Y;
-        public double ToZ => To.Z;
 
         public static Line Unset => new(Point3d.Unset, Point3d.Unset);
         public bool IsValid => From.IsValid && To.IsValid && From != To;
         public double Length => From.DistanceTo(To);
         public Vector3d Direction => To - From;
-        public Vector3d UnitTangent
-        {
-            get { var d = Direction; d.Unitize(); return d; }
-        }
 
         public BoundingBox BoundingBox => new(new[] { From, To });
 
         public Point3d PointAt(double t) => From + t * (To - From);
-        public Point3d PointAtLength(double distance) => From + UnitTangent * distance;
 
         public double ClosestParameter(Point3d point)
         {
@@ -193,18 +144,6 @@ namespace Rhino.Geometry
         }
 
         public double DistanceTo(Point3d testPoint, bool limitToFiniteSegment) => ClosestPoint(testPoint, limitToFiniteSegment).DistanceTo(testPoint);
-        public double MinimumDistanceTo(Point3d testPoint) => DistanceTo(testPoint, true);
-
-        public bool Extend(double startLength, double endLength)
-        {
-            var u = UnitTangent;
-            var from = From - u * startLength;
-            To = To + u * endLength;
-            From = from;
-            return true;
-        }
-
-        public void Flip() { (From, To) = (To, From); }
 
         public bool Transform(Transform xform)
         {
@@ -238,22 +177,6 @@ namespace Rhino.Geometry
 
         public Line SegmentAt(int index) => new(this[index], this[index + 1]);
 
-        public Line[] GetSegments()
-        {
-            var segments = new Line[SegmentCount];
-            for (var i = 0; i < segments.Length; i++) segments[i] = SegmentAt(i);
-            return segments;
-        }
-
-        public Point3d CenterPoint()
-        {
-            if (Count == 0) return Point3d.Unset;
-            var n = IsClosed ? Count - 1 : Count;
-            var sum = Point3d.Origin;
-            for (var i = 0; i < n; i++) sum += this[i];
-            return sum / n;
-        }
-
         public Point3d PointAt(double t)
         {
             if (Count == 0) return Point3d.Unset;
@@ -275,9 +198,6 @@ namespace Rhino.Geometry
             }
             return best;
         }
-
-        public Point3d ClosestPoint(Point3d testPoint) => PointAt(ClosestParameter(testPoint));
-
     }
 
     public partial struct Box
@@ -346,8 +266,6 @@ namespace Rhino.Geometry
         public double Radius { get; set; }
         public Point3d Center => Plane.Origin;
         public Vector3d Normal => Plane.ZAxis;
-        public double Diameter => 2 * Radius;
-        public double Circumference => 2 * Math.PI * Radius;
         public bool IsValid => Radius > 0 && Plane.IsValid;
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
         public BoundingBox BoundingBox
@@ -389,8 +307,6 @@ namespace Rhino.Geometry
         public double Length => Math.Abs(Angle * Radius);
         public bool IsValid => Radius > 0 && Plane.IsValid && Angle != 0;
         public Point3d StartPoint => PointAt(AngleDomain.T0);
-        public Point3d EndPoint => PointAt(AngleDomain.T1);
-        public Point3d MidPoint => PointAt(AngleDomain.Mid);
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
     }
 }

@@ -173,15 +173,6 @@ namespace Rhino.Geometry
             return true;
         }
 
-        public Transform Transpose()
-        {
-            var t = new Transform();
-            for (var r = 0; r < 4; r++) for (var c = 0; c < 4; c++) t[r, c] = this[c, r];
-            return t;
-        }
-
-        public static Transform Multiply(Transform a, Transform b) => a * b;
-
         public static Transform operator *(Transform a, Transform b)
         {
             var t = new Transform();
@@ -254,13 +245,9 @@ namespace Rhino.Geometry
         public Vector3d YAxis { get; set; }
         public Vector3d ZAxis { get; set; }
         public Vector3d Normal => ZAxis;
-        public double OriginX { get => Origin.X; set => Origin = new Point3d(value, Origin.Y, Origin.Z); }
-        public double OriginY { get => Origin.Y; set => Origin = new Point3d(Origin.X, value, Origin.Z); }
         public double OriginZ { get => Origin.Z; set => Origin = new Point3d(Origin.X, Origin.Y, value); }
 
         public static Plane WorldXY => new() { Origin = Point3d.Origin, XAxis = Vector3d.XAxis, YAxis = Vector3d.YAxis, ZAxis = Vector3d.ZAxis };
-        public static Plane WorldYZ => new() { Origin = Point3d.Origin, XAxis = Vector3d.YAxis, YAxis = Vector3d.ZAxis, ZAxis = Vector3d.XAxis };
-        public static Plane WorldZX => new() { Origin = Point3d.Origin, XAxis = Vector3d.ZAxis, YAxis = Vector3d.XAxis, ZAxis = Vector3d.YAxis };
         public static Plane Unset => new() { Origin = Point3d.Unset, XAxis = Vector3d.Unset, YAxis = Vector3d.Unset, ZAxis = Vector3d.Unset };
 
         public bool IsValid => Origin.IsValid && ZAxis.IsValid && ZAxis.Length > RhinoMath.ZeroTolerance;
@@ -276,20 +263,8 @@ namespace Rhino.Geometry
             return true;
         }
 
-        public Point3d ClosestPoint(Point3d testPoint)
-        {
-            ClosestParameter(testPoint, out var s, out var t);
-            return PointAt(s, t);
-        }
-
         /// <summary>Signed distance from the plane along its normal.</summary>
         public double DistanceTo(Point3d testPoint) => (testPoint - Origin) * ZAxis;
-
-        public double[] GetPlaneEquation()
-        {
-            var z = ZAxis;
-            return new[] { z.X, z.Y, z.Z, -(z * (Vector3d)Origin) };
-        }
 
         public bool RemapToPlaneSpace(Point3d ptSample, out Point3d ptPlane)
         {
@@ -309,13 +284,6 @@ namespace Rhino.Geometry
 
         public bool Rotate(double angle, Vector3d axis) => Transform(Geometry.Transform.Rotation(angle, axis, Origin));
         public bool Rotate(double angle, Vector3d axis, Point3d centerOfRotation) => Transform(Geometry.Transform.Rotation(angle, axis, centerOfRotation));
-        public bool Translate(Vector3d delta) { Origin += delta; return true; }
-
-        public void Flip()
-        {
-            (XAxis, YAxis) = (YAxis, XAxis);
-            ZAxis = -ZAxis;
-        }
 
         public static bool operator ==(Plane a, Plane b) => a.Origin == b.Origin && a.XAxis == b.XAxis && a.YAxis == b.YAxis && a.ZAxis == b.ZAxis;
         public static bool operator !=(Plane a, Plane b) => !(a == b);
