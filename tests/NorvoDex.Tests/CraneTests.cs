@@ -150,11 +150,12 @@ public class CraneTests
 
     /// <summary>
     /// With the 40 t cargo rigged on crane 1, a swing of 10° moves the crane and its rig (the hook
-    /// follows the sheave); luffing down to the crane's lowest angle would put the load at 31.5 m,
-    /// past the load chart's last radius, so that move is refused and nothing moves.
+    /// follows the sheave). Then, in crane mode, a drag on the jib out to 40 m from the crane
+    /// luffs it down to its lowest angle (the load at 31.5 m), past the load chart's last radius: the overload is shown
+    /// (StateChanged carries it, as the crane page's status) and the move is made.
     /// </summary>
     [Fact]
-    public void CraneMoveBeyondTheLoadChartIsRefused()
+    public void CraneMoveBeyondTheLoadChartIsShownAndMade()
     {
         var (doc, cargoId) = NewShipWithCargo(_fixture);
         var input = new RiggingInput { RiggingType = RiggingType.SlingsOnly, SlingLengthToCargoMm = 8000, SlingLengthToleranceMm = 500 };
@@ -168,11 +169,28 @@ public class CraneTests
         Assert.Equal(10, swung.CurrentSwingDeg, 3);
         Assert.Equal(swung.CurrentSheavePoint.Y, hook.Geometry.GetBoundingBox(true).Center.Y, 0);
 
-        var (success, message) = operations.Apply(doc, new CraneMoveRequest { CraneId = 1, LuffingDeltaDeg = -60 });
+        var craneMode = Get<ICraneViewportInteractionService>();
+        var overloads = new List<CraneOverload>();
+        craneMode.StateChanged += (_, e) => { if (e.ActiveCraneOverload is { } o) overloads.Add(o); };
+        Assert.True(craneMode.Enable(doc, 1).Success);
+        var top = doc.Views.Find("Top", true)!;
+        System.Drawing.Point Pixel(Point3d p)
+        {
+            var pixel = top.ActiveViewport.WorldToClient(p);
+            return new System.Drawing.Point((int)Math.Round(pixel.X), (int)Math.Round(pixel.Y));
+        }
+        var pivot = swung.SwingBasePoint;
+        global::Rhino.UI.MouseCallback.RaiseMouseDown(top, Pixel(swung.CurrentSheavePoint), global::Rhino.UI.MouseButton.Left);
+        var outward = new Vector3d(swung.CurrentSheavePoint.X - pivot.X, swung.CurrentSheavePoint.Y - pivot.Y, 0);
+        outward.Unitize();
+        var far = pivot + outward * 40000;
+        global::Rhino.UI.MouseCallback.RaiseMouseMove(top, Pixel(far));
+        global::Rhino.UI.MouseCallback.RaiseMouseUp(top, Pixel(far), global::Rhino.UI.MouseButton.Left);
+        craneMode.Disable();
 
-        Assert.False(success);
-        Assert.Contains("OVERLOAD", message);
-        Assert.Equal(swung.CurrentLuffingDeg, cranes.FindCraneById(doc, 1)!.CurrentLuffingDeg, 6);
+        Assert.NotEmpty(overloads);
+        Assert.Contains("OVERLOAD", overloads.Last().Describe());
+        Assert.Equal(swung.MinLuffingDeg, cranes.FindCraneById(doc, 1)!.CurrentLuffingDeg, 3);
     }
 
     /// <summary>

@@ -125,8 +125,8 @@ namespace Rhino.UI
         Middle = 4,
     }
 
-    /// <summary>Mouse hooks in views; there is no mouse here: a click is delivered by RaiseMouseUp
-    /// (as the host would on a click) to every enabled hook.</summary>
+    /// <summary>Mouse hooks in views; there is no mouse here: a press, a move and a release are
+    /// delivered by RaiseMouseDown/Move/Up (as the host would) to every enabled hook.</summary>
     public abstract partial class MouseCallback
     {
         private static readonly List<MouseCallback> s_enabled = new();
@@ -137,13 +137,22 @@ namespace Rhino.UI
             set { lock (s_enabled) { s_enabled.Remove(this); if (value) s_enabled.Add(this); } }
         }
 
+        public static void RaiseMouseDown(RhinoView view, Point viewportPoint, MouseButton button) =>
+            Raise((hook, e) => hook.OnMouseDown(e), new MouseCallbackEventArgs(view, viewportPoint, button));
+
+        public static void RaiseMouseMove(RhinoView view, Point viewportPoint) =>
+            Raise((hook, e) => hook.OnMouseMove(e), new MouseCallbackEventArgs(view, viewportPoint, MouseButton.None));
+
         /// <summary>A mouse button released at a client pixel of the view.</summary>
-        public static void RaiseMouseUp(RhinoView view, Point viewportPoint, MouseButton button)
+        public static void RaiseMouseUp(RhinoView view, Point viewportPoint, MouseButton button) =>
+            Raise((hook, e) => hook.OnMouseUp(e), new MouseCallbackEventArgs(view, viewportPoint, button));
+
+        private static void Raise(Action<MouseCallback, MouseCallbackEventArgs> deliver, MouseCallbackEventArgs e)
         {
             MouseCallback[] hooks;
             lock (s_enabled) hooks = s_enabled.ToArray();
             foreach (var hook in hooks)
-                hook.OnMouseUp(new MouseCallbackEventArgs(view, viewportPoint, button));
+                deliver(hook, e);
         }
 
         protected virtual void OnMouseDown(MouseCallbackEventArgs e) { }

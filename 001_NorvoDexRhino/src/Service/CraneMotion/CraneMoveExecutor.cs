@@ -20,11 +20,6 @@ internal static class CraneMoveExecutor
         if (!plan.HasMotion)
             return !string.IsNullOrEmpty(plan.Message) ? (false, plan.Message) : (true, "No crane movement.");
 
-        // A move whose end pose loads a crane beyond its load chart is refused before the
-        // document changes.
-        if ((plan.PrimaryOverload ?? plan.PartnerOverload) is { } overload)
-            return (false, overload.Describe());
-
         return ExecuteMotions(
             doc,
             plan.Motions,

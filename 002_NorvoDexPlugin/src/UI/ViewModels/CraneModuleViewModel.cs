@@ -82,7 +82,7 @@ namespace NorvoDex.Plugin.UI.ViewModels
         private void OnCraneViewportStateChanged(object sender, CraneViewportStateChangedEventArgs e)
         {
             IsCraneModeEnabled = e.IsEnabled;
-            // A load-chart overload of the previewed or refused move is shown before the message.
+            // A load-chart overload of the previewed or made move is shown before the message.
             StatusText = (e.ActiveCraneOverload ?? e.PartnerOverload)?.Describe() ?? e.Message;
         }
 
