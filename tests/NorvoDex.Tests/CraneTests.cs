@@ -32,7 +32,7 @@ public class CraneTests
     /// the luffing hinge; the upper body's "LuffingAnchor" and both bodies' "SwingAnchor" are named
     /// objects inside their definitions, placed where CraneValidationService looks for them.
     /// </summary>
-    private static void AddCrane(RhinoDoc doc, int id, Point3d swingBase, double swingDeg, double luffingDeg)
+    internal static void AddCrane(RhinoDoc doc, int id, Point3d swingBase, double swingDeg, double luffingDeg)
     {
         int Define(string name, params (BoundingBox Box, string Name)[] parts) =>
             doc.InstanceDefinitions.Add(name, string.Empty, Point3d.Origin,

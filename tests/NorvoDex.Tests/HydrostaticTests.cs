@@ -1,5 +1,8 @@
 using System.Globalization;
+using Microsoft.Extensions.DependencyInjection;
+using NorvoDex.Core.Constants;
 using NorvoDex.Plugin.Commands.Hydrostatic;
+using NorvoDex.Rhino.Service.Abstraction;
 using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;
@@ -43,6 +46,38 @@ public class HydrostaticTests
         Assert.Equal("2.5", report["GZ 30"]);
         Assert.Single(doc.Objects, o => o.Attributes.Name == "gzCurve" && o.Attributes.Space == ActiveSpace.PageSpace);
         Assert.Contains("Draft: 2.00 m, Trim: 0.00 m, Heel: 0.00 °, GMc: 5.00 m", output);
+    }
+
+    [Fact]
+    public void Gm_OneCraneLiftingACargo_CountsTheJibAndTheHookLoad()
+    {
+        // Crane 1 (pivot x 35, y 7, z 20 m; 30 m jib of 25 t hinged 2 m out, its CoG half way;
+        // sheave 0.5 m beyond the jib head) lifts a 75 t box whose CoG is 17.5 m out at y 7: the jib
+        // stays at 60°. The box now hangs at the hook, 0.5 m above the sheave: z 20 + 30 sin 60° +
+        // 0.5 = 46.48 m; the jib's CoG is at z 20 + 15 sin 60° = 32.99 m.
+        var doc = ShipDocument(forwardCargoX: 70);
+        CraneTests.AddCrane(doc, 1, new Point3d(35000, 7000, 20000), 0, 60);
+        var lifted = AddCargo(doc, "C", 52.5, 7, weight: 75);
+        var input = new NorvoDex.Core.Dto.CraneDto.RiggingInput
+        {
+            RiggingType = RiggingType.SlingsOnly, SlingLengthToCargoMm = 8000, SlingLengthToleranceMm = 500
+        };
+        var rigged = _fixture.Services.GetRequiredService<ICraneRiggingBuilderService>().CreateRigging(doc, lifted, new[] { 1 }, input);
+        Assert.True(rigged.success, rigged.errorMessage);
+
+        var output = Run(new Gm(), doc, Result.Success);
+
+        // 2050 + 2 x 1025 + 25 + 75 = 4200 t; TCG (25 + 75) x 7 / 4200 = 0.17 m; KG (2050·4 +
+        // 2050·10 + 25·32.99 + 75·46.48) / 4200 = 7.86 m, GM 12 - 7.86 = 4.14 m, heel
+        // atan(0.17 / 4.14) = 2.35°.
+        var report = ReportStrings(doc, "Report_Hydrostatics");
+        Assert.Equal("4200", report["DISPLACEMENT Mass [t]"]);
+        Assert.Equal("100", report["CRANES Mass [t]"]);
+        Assert.Equal("2050", report["CARGO Mass [t]"]);
+        Assert.Equal("0.17", report["DISPLACEMENT TCG [m]"]);
+        Assert.Equal("7.86", report["DISPLACEMENT VCG [m]"]);
+        Assert.Equal("2.35", report["heeling"]);
+        Assert.Contains("Heel: 2.35 °", output);
     }
 
     [Fact]
@@ -137,8 +172,8 @@ public class HydrostaticTests
         }
     }
 
-    /// <summary>A 1025 t box 10 x 10 x 4 m, its centre at (x, y) metres, 10 m up.</summary>
-    private static void AddCargo(RhinoDoc doc, string reference, double xMetres, double yMetres)
+    /// <summary>A box 10 x 10 x 4 m (1025 t unless told), its centre and CoG at (x, y) metres, 10 m up.</summary>
+    private static Guid AddCargo(RhinoDoc doc, string reference, double xMetres, double yMetres, double weight = 1025)
     {
         var box = Brep.CreateFromBox(new Box(new BoundingBox(-5000, -5000, -2000, 5000, 5000, 2000)))!;
         var index = doc.InstanceDefinitions.Add("Cargo" + reference, string.Empty, Point3d.Origin, new GeometryBase[] { box }, null);
@@ -146,8 +181,9 @@ public class HydrostaticTests
         attributes.SetUserString("POL", "Rotterdam");
         attributes.SetUserString("POD", "Houston");
         attributes.SetUserString("Ref", reference);
-        attributes.SetUserString("Weight", "1025");
-        doc.Objects.AddInstanceObject(index, Transform.Translation(xMetres * 1000, yMetres * 1000, 10000), attributes);
+        attributes.SetUserString("Weight", weight.ToString(CultureInfo.InvariantCulture));
+        attributes.SetUserString("Cog", "0,0,0");
+        return doc.Objects.AddInstanceObject(index, Transform.Translation(xMetres * 1000, yMetres * 1000, 10000), attributes);
     }
 
     private static System.Collections.Specialized.NameValueCollection ReportStrings(RhinoDoc doc, string block) =>

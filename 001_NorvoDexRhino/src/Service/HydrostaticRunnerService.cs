@@ -30,6 +30,9 @@ public sealed class HydrostaticRunnerService(IHydrostaticService hydrostaticServ
         var tweendeckList = _hydrostaticService.GetTweendeckMasses(doc);
         hydrostaticCalculator.SetTweendeckList(tweendeckList);
 
+        // cranes
+        hydrostaticCalculator.SetCraneList(CollectCraneMasses(doc));
+
         updateTankSummaries(doc);
 
         // tanks
@@ -87,6 +90,7 @@ public sealed class HydrostaticRunnerService(IHydrostaticService hydrostaticServ
         hydrostaticCalculator.LoadShipData();
         hydrostaticCalculator.SetCargoList(_hydrostaticService.GetLoadedCargoMasses(doc));
         hydrostaticCalculator.SetTweendeckList(_hydrostaticService.GetTweendeckMasses(doc));
+        hydrostaticCalculator.SetCraneList(CollectCraneMasses(doc));
 
         hydrostaticCalculator.SetCargoWindArea(
             _hydrostaticService.GetCargoWindArea(doc),
@@ -116,6 +120,15 @@ public sealed class HydrostaticRunnerService(IHydrostaticService hydrostaticServ
         UpdateHydrostaticTableAndGZCurve(doc, ballastResults);
         WriteCommandLineReport(ballastResults);
     }
+
+    /// <summary>
+    /// One jib mass per crane, and the hook mass of an active crane, which stands in for the cargo
+    /// it lifts.
+    /// </summary>
+    private List<(double, Point3d)> CollectCraneMasses(RhinoDoc doc) =>
+        _hydrostaticService.GetJibAndHookMassesByCrane(doc)
+            .SelectMany(crane => crane.HookMass is { } hook ? new[] { crane.JibMass, hook } : new[] { crane.JibMass })
+            .ToList();
 
     /// <summary>
     /// All stores are passed as one item built from the "700 TOTAL MISC" summary values. A missing

@@ -13,6 +13,7 @@ public interface IHydrostaticCalculator
     void SetStoreList(List<(double Mass, Point3d Position)> stores);
     void SetCargoList(List<(double Mass, Point3d Position, bool IsInHold)> cargoMasses);
     void SetTweendeckList(List<(double Mass, Point3d Position)> tweendecks);
+    void SetCraneList(List<(double Mass, Point3d Position)> craneMasses);
     void SetTankList(List<Tank> tanks);
     /// <summary>
     /// Wind area with the height of its centroid.

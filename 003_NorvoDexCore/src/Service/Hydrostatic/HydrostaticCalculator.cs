@@ -83,6 +83,7 @@ public class HydrostaticCalculator : IHydrostaticCalculator
         _MassAndMomentCalculator.AggregateAndSave("CARGO ON DECK", emptyLoad);
         _MassAndMomentCalculator.AggregateAndSave("CARGO IN HOLD", emptyLoad);
         _MassAndMomentCalculator.AggregateAndSave("TWEENDECK", emptyLoad);
+        _MassAndMomentCalculator.AggregateAndSave("CRANES", emptyLoad);
         _MassAndMomentCalculator.SetTankList(emptyTanks);
     }
 
@@ -112,6 +113,14 @@ public class HydrostaticCalculator : IHydrostaticCalculator
     public void SetTweendeckList(List<(double, Point3d)> tweendecks)
     {
         _MassAndMomentCalculator.AggregateAndSave("TWEENDECK", tweendecks);
+    }
+
+    /// <summary>
+    /// Each crane's jib, and the load on the hook of an active crane, counted like cargo.
+    /// </summary>
+    public void SetCraneList(List<(double, Point3d)> craneMasses)
+    {
+        _MassAndMomentCalculator.AggregateAndSave("CRANES", craneMasses);
     }
 
     public void SetTankList(List<Tank> tanks)

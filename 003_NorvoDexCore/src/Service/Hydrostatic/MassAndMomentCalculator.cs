@@ -64,24 +64,28 @@ namespace NorvoDex.Core.Service.Hydrostatic
            // Sums the stored group totals, so every group key must be written before this runs;
            // GetDouble reads the keys as they stand.
            var displacementMass = hydroResults.GetDouble("CARGO Mass [t]")
+                + hydroResults.GetDouble("CRANES Mass [t]")
                 + hydroResults.GetDouble("COMPARTMENTS Mass [t]")
                 + hydroResults.GetDouble("LIGHTSHIP Mass [t]")
                 + hydroResults.GetDouble("TWEENDECK Mass [t]")
                 + hydroResults.GetDouble("STORES Mass [t]");
 
             var displacementMomL = hydroResults.GetDouble("CARGO MomL [tm]")
+                + hydroResults.GetDouble("CRANES MomL [tm]")
                 + hydroResults.GetDouble("COMPARTMENTS MomL [tm]")
                 + hydroResults.GetDouble("LIGHTSHIP MomL [tm]")
                 + hydroResults.GetDouble("TWEENDECK MomL [tm]")
                 + hydroResults.GetDouble("STORES MomL [tm]");
 
             var displacementMomT = hydroResults.GetDouble("CARGO MomT [tm]")
+                + hydroResults.GetDouble("CRANES MomT [tm]")
                 + hydroResults.GetDouble("COMPARTMENTS MomT [tm]")
                 + hydroResults.GetDouble("LIGHTSHIP MomT [tm]")
                 + hydroResults.GetDouble("TWEENDECK MomT [tm]")
                 + hydroResults.GetDouble("STORES MomT [tm]");
 
             var displacementMomV = hydroResults.GetDouble("CARGO MomV [tm]")
+                + hydroResults.GetDouble("CRANES MomV [tm]")
                 + hydroResults.GetDouble("COMPARTMENTS MomV [tm]")
                 + hydroResults.GetDouble("LIGHTSHIP MomV [tm]")
                 + hydroResults.GetDouble("TWEENDECK MomV [tm]")
@@ -115,18 +119,22 @@ namespace NorvoDex.Core.Service.Hydrostatic
         internal void calculateDeadweightMomentsCogAndFSM()
         {
             var deadweightMass = hydroResults.GetDouble("CARGO Mass [t]")
+                + hydroResults.GetDouble("CRANES Mass [t]")
                 + hydroResults.GetDouble("COMPARTMENTS Mass [t]")
                 + hydroResults.GetDouble("TWEENDECK Mass [t]");
 
             var deadweightMomL = hydroResults.GetDouble("CARGO MomL [tm]")
+                + hydroResults.GetDouble("CRANES MomL [tm]")
                 + hydroResults.GetDouble("COMPARTMENTS MomL [tm]")
                 + hydroResults.GetDouble("TWEENDECK MomL [tm]");
 
             var deadweightMomT = hydroResults.GetDouble("CARGO MomT [tm]")
+                + hydroResults.GetDouble("CRANES MomT [tm]")
                 + hydroResults.GetDouble("COMPARTMENTS MomT [tm]")
                 + hydroResults.GetDouble("TWEENDECK MomT [tm]");
 
             var deadweightMomV = hydroResults.GetDouble("CARGO MomV [tm]")
+                + hydroResults.GetDouble("CRANES MomV [tm]")
                 + hydroResults.GetDouble("COMPARTMENTS MomV [tm]")
                 + hydroResults.GetDouble("TWEENDECK MomV [tm]");
 
