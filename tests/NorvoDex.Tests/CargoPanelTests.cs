@@ -65,7 +65,7 @@ public sealed class CargoPanelTests : IDisposable
         _doc.Objects.OfType<InstanceObject>().Where(o => o.Attributes.GetUserString(CargoKeys.PortOfLoading) != null).ToList();
 
     /// <summary>Runs the dispatcher (the provider's debounce timer ticks on it) until the task ends.</summary>
-    private static void RunDispatcherUntil(Task task)
+    internal static void RunDispatcherUntil(Task task)
     {
         var dispatcher = Dispatcher.CurrentDispatcher;
         var frame = new DispatcherFrame();

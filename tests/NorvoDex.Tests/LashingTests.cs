@@ -67,6 +67,23 @@ public class LashingTests
     }
 
     [Fact]
+    public void StandardCargo_DesignViewModelApplyLashing_DrawsThePatternsLinesThenReplacesThem()
+    {
+        var doc = NewShipDocument();
+        // As br_LashingDesign makes it for a standard cargo, on the container's service.
+        var design = new StandardCargoLashingDesignViewModel(doc, [AddStandardCargo(doc)], Get<IStandardLashingService>());
+        design.SelectedLashingNumber = 2;
+
+        // Pattern 2 crosses two lines per lashing on each side; Pattern 1 draws one.
+        design.SelectedPatternLashing = design.PatternLashingOptions.Single(item => item.PatternKind == StandardCargoLashingPattern.Pattern2);
+        design.ApplyCommand.Execute(null);
+        Assert.Equal(8, Count(doc, [StandardCargoId(doc)], "CreateLashingStep"));
+        design.SelectedPatternLashing = design.PatternLashingOptions.Single(item => item.PatternKind == StandardCargoLashingPattern.Pattern1);
+        design.ApplyCommand.Execute(null);
+        Assert.Equal(4, Count(doc, [StandardCargoId(doc)], "CreateLashingStep"));
+    }
+
+    [Fact]
     public void TowerSection_ApplyPointsHebStopperChains_AddsThenReplaces()
     {
         var doc = NewShipDocument();
@@ -198,6 +215,9 @@ public class LashingTests
     /// <summary>A 6 m x 2 m x 1.5 m box cargo.</summary>
     private static Guid AddStandardCargo(RhinoDoc doc) =>
         AddCargo(doc, "Box6m", CargoType.Standard, (Box(0, -1000, 0, 6000, 1000, 1500), "MainCargoGeometry"));
+
+    private static Guid StandardCargoId(RhinoDoc doc) =>
+        Assert.Single(doc.Objects.OfType<InstanceObject>(), o => o.Attributes.GetUserString("CargoType") == "Standard").Id;
 
     /// <summary>A 10 m tower section (OD 4 m) on two transport frames, lying along X.</summary>
     private static Guid AddTowerSection(RhinoDoc doc) =>

@@ -143,6 +143,7 @@ public class SettingsTests
         var projectSettings = services.GetRequiredService<IProjectSettingService>();
         var dataProvider = services.GetRequiredService<IDataProvider>();
         dataProvider.ReplaceCargos(cargoService.LoadCargos(doc));
+        CargoPanelTests.RunDispatcherUntil(dataProvider.WaitUntilMemberListsStableAsync());
         // Opened as SettingViewModel opens it.
         var vm = new CargoConfigurationViewModel(services.GetRequiredService<DocumentContext>(), dataProvider, projectSettings, cargoService);
 
@@ -153,10 +154,17 @@ public class SettingsTests
         Assert.Equal("Cargo::POD::Oslo", layer.FullPath);
         Assert.Equal(ColorBy.Pod, cargoService.GetActiveLayer(doc));
 
-        // The colour picker hands its choice to the same call.
-        Assert.True(projectSettings.UpdatePortColor(doc, ColorBy.Pod, "Oslo", 10, 20, 30));
+        // The colour picker hands its choice to the same call, then shows it on the port; the
+        // second pick replaces the first one's brush.
+        var port = vm.Ports.Single(p => p.Name == "Oslo");
+        foreach (var (r, g, b) in new (byte, byte, byte)[] { (10, 20, 30), (40, 50, 60) })
+        {
+            Assert.True(projectSettings.UpdatePortColor(doc, ColorBy.Pod, "Oslo", r, g, b));
+            port.SetColor(System.Windows.Media.Color.FromRgb(r, g, b));
+        }
         var colour = doc.Layers[layer.Index].Color;
-        Assert.Equal((10, 20, 30), (colour.R, colour.G, colour.B));
+        Assert.Equal((40, 50, 60), (colour.R, colour.G, colour.B));
+        Assert.Equal("#28323C", port.ColorText);
     }
 
     [Fact]

@@ -1,6 +1,6 @@
 // Runtime-only stand-in for WPF (PresentationCore) under Mono, which has no WPF: colours and the
-// solid brush that the cargo ports carry, as plain values (nothing is drawn). Never referenced at
-// compile time; see PresentationCore.csproj.
+// solid brush that the cargo ports carry, and the geometry that the lashing pattern icons parse, as
+// plain values (nothing is drawn). Never referenced at compile time; see PresentationCore.csproj.
 namespace System.Windows.Media
 {
     public struct Color
@@ -14,7 +14,9 @@ namespace System.Windows.Media
         public static Color FromRgb(byte r, byte g, byte b) => FromArgb(255, r, g, b);
     }
 
-    public abstract class Brush : Freezable
+    /// <summary>A plain object, so brushes compare by reference as in WPF (Mono's Freezable, a
+    /// DependencyObject, throws from Equals, which Port.Color's setter calls).</summary>
+    public abstract class Brush
     {
     }
 
@@ -23,7 +25,11 @@ namespace System.Windows.Media
         public SolidColorBrush(Color color) => Color = color;
 
         public Color Color { get; set; }
+    }
 
-        protected override Freezable CreateInstanceCore() => new SolidColorBrush(Color);
+    /// <summary>Path data is kept unread: no icon is drawn here.</summary>
+    public class Geometry
+    {
+        public static Geometry Parse(string source) => new();
     }
 }
