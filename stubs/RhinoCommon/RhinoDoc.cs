@@ -42,11 +42,13 @@ namespace Rhino
             return doc;
         }
 
-        /// <summary>Reads a .3dm file into a new document that becomes the active one.</summary>
+        /// <summary>Reads a .3dm file into a new document that becomes the active one; null when there is no such file.</summary>
         public static RhinoDoc? Open(string filePath, out bool wasAlreadyOpen)
         {
             wasAlreadyOpen = false;
             var full = System.IO.Path.GetFullPath(filePath);
+            if (!File.Exists(full))
+                return null;
             lock (s_openDocs)
             {
                 var open = s_openDocs.FirstOrDefault(d => string.Equals(d.Path, full, StringComparison.OrdinalIgnoreCase));

@@ -71,6 +71,8 @@ public class LashingTests
     {
         var doc = NewShipDocument();
         var towerId = AddTowerSection(doc);
+        // On a saved file opened again, where the OD circles are read back from the file.
+        doc = _fixture.SaveAndOpen(doc);
         var service = Get<ITowerLashingService>();
         var heb = HebOptionsConfigProvider.Get().First(option => !option.IsNone);
         var stopper = StopperOptionsConfigProvider.Get().First(option => !option.IsNone);

@@ -34,6 +34,8 @@ public class LayoutTests
 
         Assert.Equal(Result.Success, Run(new MakeLayout(), doc));
         Assert.Equal(Result.Success, Run(new MakeLayout(), doc));
+        // The tables keep their groups through a save.
+        (doc, layout) = SaveAndOpen(doc);
 
         var tables = doc.Objects.Where(o => o.Attributes.Name.StartsWith("TABLE_")).ToList();
         Assert.All(tables, o => Assert.Equal(layout.MainViewport.Id, o.Attributes.ViewportId));
@@ -67,6 +69,7 @@ public class LayoutTests
     {
         var (doc, layout) = LayoutDocument();
         var frame = AddFrame(doc, layout);
+        (doc, layout) = SaveAndOpen(doc);
 
         Assert.Equal(Result.Success, Run(new ScaleLayout(), doc, "500"));
 
@@ -135,14 +138,20 @@ public class LayoutTests
     public void SetCargoLayerVisibility_ShowsEachParallelDetailItsCargoLayersInOneUndo()
     {
         var (doc, layout) = LayoutDocument();
-        var details = new[] { DefinedViewportProjection.Front, DefinedViewportProjection.Right, DefinedViewportProjection.Perspective }
-            .ToDictionary(p => p, p => layout.AddDetailView(p.ToString(), new Point2d(0, 0), new Point2d(100, 50), p)!.Id);
-        details[DefinedViewportProjection.Top] = layout.GetDetailViews().Single(d => d.Attributes.Name == "Top").Id;
-        doc.Views.ActiveView = layout;
+        foreach (var p in new[] { DefinedViewportProjection.Front, DefinedViewportProjection.Right, DefinedViewportProjection.Perspective })
+            layout.AddDetailView(p.ToString(), new Point2d(0, 0), new Point2d(100, 50), p);
+        // On a saved file opened again; what it sets is kept when that is saved and opened again.
+        (doc, layout) = SaveAndOpen(doc);
+        var details = layout.GetDetailViews().ToDictionary(d => (DefinedViewportProjection)Enum.Parse(typeof(DefinedViewportProjection), d.Attributes.Name), d => d.Id);
         bool Visible(string layer, DefinedViewportProjection p) =>
             LayerUtils.FindLayerByFullPath(doc, layer)!.GetPerViewportVisible(details[p]);
 
         Assert.Equal(Result.Success, Run(new SetCargoLayerVisibility(), doc));
+        Assert.True(doc.Undo());
+        Assert.True(Visible("Cargo::Box", DefinedViewportProjection.Top));
+        Assert.True(Visible("Cargo::SideView", DefinedViewportProjection.Right));
+        Assert.Equal(Result.Success, Run(new SetCargoLayerVisibility(), doc));
+        (doc, _) = SaveAndOpen(doc);
 
         Assert.True(Visible("Cargo::TopView", DefinedViewportProjection.Top));
         Assert.False(Visible("Cargo::TopView", DefinedViewportProjection.Front));
@@ -153,10 +162,6 @@ public class LayoutTests
         Assert.False(Visible("Cargo::Box", DefinedViewportProjection.Top));
         // The perspective detail keeps the layers' own visibility.
         Assert.True(Visible("Cargo::Box", DefinedViewportProjection.Perspective));
-
-        Assert.True(doc.Undo());
-        Assert.True(Visible("Cargo::Box", DefinedViewportProjection.Top));
-        Assert.True(Visible("Cargo::SideView", DefinedViewportProjection.Right));
     }
 
     private static Result Run(Command command, RhinoDoc doc, params string[] answers)
@@ -181,6 +186,15 @@ public class LayoutTests
         attributes.AddToGroup(doc.Groups.Add("DefaultLayout"));
         doc.Views.ActiveView = layout;
         return doc.Objects.AddCurve(new Rectangle3d(Plane.WorldXY, new Point3d(10, 10, 0), new Point3d(110, 60, 0)).ToPolyline().ToPolylineCurve(), attributes);
+    }
+
+    /// <summary>The document saved and opened again, with its "Layout" page as the active view.</summary>
+    private (RhinoDoc Doc, RhinoPageView Layout) SaveAndOpen(RhinoDoc doc)
+    {
+        doc = _fixture.SaveAndOpen(doc);
+        var layout = doc.Views.GetPageViews().Single(page => page.PageName == "Layout");
+        doc.Views.ActiveView = layout;
+        return (doc, layout);
     }
 
     private (RhinoDoc Doc, RhinoPageView Layout) LayoutDocument()

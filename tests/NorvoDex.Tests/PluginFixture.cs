@@ -1,6 +1,7 @@
 using System.Reflection;
 using NorvoDex.Plugin;
 using Rhino;
+using Rhino.FileIO;
 using Rhino.PlugIns;
 using Xunit;
 
@@ -17,6 +18,9 @@ public sealed class PluginCollection : ICollectionFixture<PluginFixture>
 /// </summary>
 public sealed class PluginFixture : IDisposable
 {
+    /// <summary>Where SaveAndOpen writes its files; removed when the tests end.</summary>
+    private readonly string _files = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "norvodex-tests-" + Guid.NewGuid().ToString("N"))).FullName;
+
     public PluginFixture()
     {
         Plugin = new NorvoDexPlugin();
@@ -34,7 +38,20 @@ public sealed class PluginFixture : IDisposable
     /// <summary>A fresh stand-in document; it becomes RhinoDoc.ActiveDoc.</summary>
     public RhinoDoc NewDocument() => RhinoDoc.Create(null);
 
-    public void Dispose() => Invoke("OnShutdown", Array.Empty<object?>());
+    /// <summary>As a user does: saves the document as a new .3dm, closes it and opens the file again.</summary>
+    public RhinoDoc SaveAndOpen(RhinoDoc doc)
+    {
+        var path = Path.Combine(_files, Guid.NewGuid().ToString("N") + ".3dm");
+        Assert.True(doc.WriteFile(path, new FileWriteOptions()));
+        doc.Dispose();
+        return RhinoDoc.Open(path, out _)!;
+    }
+
+    public void Dispose()
+    {
+        Invoke("OnShutdown", Array.Empty<object?>());
+        Directory.Delete(_files, true);
+    }
 
     private object? Invoke(string name, object?[] args) =>
         typeof(PlugIn).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!

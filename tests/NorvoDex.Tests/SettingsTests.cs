@@ -163,7 +163,10 @@ public class SettingsTests
     public void LabelFields_ChosenInTheDialog_AreStoredAndTheCargoLabelsRewritten()
     {
         var (vm, doc, scope) = OpenSettingsWithScope();
-        AddCargo(doc, out var definitionIndex);
+        AddCargo(doc, out _);
+        // On a saved file opened again; the labels are kept when that is saved and opened again.
+        doc = _plugin.SaveAndOpen(doc);
+        scope.ServiceProvider.GetRequiredService<DocumentContext>().Doc = doc;
         var projectSettings = scope.ServiceProvider.GetRequiredService<IProjectSettingService>();
         // Built as SettingViewModel builds it, from the document's current fields.
         var dialog = new MultiSelectDialogViewModel(
@@ -177,9 +180,10 @@ public class SettingsTests
         var fields = CargoLabelFields.FromNames(dialog.GetSelectedValues());
         typeof(SettingViewModel).GetMethod("ApplyLabelFields", BindingFlags.Instance | BindingFlags.NonPublic)!
             .Invoke(vm, new object[] { fields });
+        doc = _plugin.SaveAndOpen(doc);
 
         Assert.Equal(CargoLabelField.Item | CargoLabelField.PortOfDestination, projectSettings.GetCargoLabelFields(doc));
-        var labels = doc.InstanceDefinitions[definitionIndex].GetObjects().Where(obj => obj.Name == "Cargo Label").ToArray();
+        var labels = doc.InstanceDefinitions.Find("Crate")!.GetObjects().Where(obj => obj.Name == "Cargo Label").ToArray();
         Assert.Equal(6, labels.Length);
         Assert.All(labels, label => Assert.Equal("Item: Crate POD: Oslo", ((TextEntity)label.Geometry).PlainText));
     }

@@ -60,10 +60,30 @@ public class StartTests
     }
 
     [Fact]
-    public void RhinoExe_LoadsThePlugInAndRefusesAnUnknownCommand()
+    public void RhinoExe_OpensTheFileItSaved_RefusesAnUnknownCommandAndAMissingFile()
+    {
+        var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".3dm");
+        try
+        {
+            Assert.Contains($"Saved {file}", RhinoExe($"_SaveAs {file}\n_Exit\n").Output);
+
+            var (exitCode, output) = RhinoExe("br_NoSuchCommand\n_Exit\n", file);
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Unknown command: br_NoSuchCommand", output);
+            Assert.DoesNotContain("[ERRO]", output);
+
+            (exitCode, output) = RhinoExe("_Exit\n", file + ".missing.3dm");
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Unable to open", output);
+        }
+        finally { File.Delete(file); }
+    }
+
+    /// <summary>Runs the start exe on the plug-in (and a file) with the input lines; its exit code and output (with errors).</summary>
+    private static (int ExitCode, string Output) RhinoExe(string input, string file = "")
     {
         var dir = Path.GetDirectoryName(typeof(StartTests).Assembly.Location)!;
-        var start = new ProcessStartInfo("mono", $"\"{Path.Combine(dir, "Rhino.exe")}\" \"{typeof(NorvoDexPlugin).Assembly.Location}\"")
+        var start = new ProcessStartInfo("mono", $"\"{Path.Combine(dir, "Rhino.exe")}\" \"{typeof(NorvoDexPlugin).Assembly.Location}\" {(file == "" ? "" : $"\"{file}\"")}")
         {
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
@@ -72,15 +92,12 @@ public class StartTests
         };
         start.EnvironmentVariables["MONO_IOMAP"] = "all";
         using var process = Process.Start(start)!;
-        process.StandardInput.Write("br_NoSuchCommand\n_Exit\n");
+        process.StandardInput.Write(input);
         process.StandardInput.Close();
         var error = process.StandardError.ReadToEndAsync();
         var output = process.StandardOutput.ReadToEnd();
         Assert.True(process.WaitForExit(60000));
-
-        Assert.Equal(0, process.ExitCode);
-        Assert.Contains("Unknown command: br_NoSuchCommand", output);
-        Assert.DoesNotContain("[ERRO]", output + error.Result);
+        return (process.ExitCode, output + error.Result);
     }
 
     /// <summary>The T of every ServiceLocator.Get&lt;T&gt;/LazyGet&lt;T&gt; the plug-in calls: each call of a generic

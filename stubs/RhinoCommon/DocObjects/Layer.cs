@@ -70,6 +70,8 @@ namespace Rhino.DocObjects
             return true;
         }
 
+        internal IEnumerable<KeyValuePair<Guid, bool>> PerViewportVisibility => _perViewportVisible;
+
         public bool SetUserString(string key, string? value) => _userStrings.Set(key, value);
         public string? GetUserString(string key) => _userStrings.Get(key);
 

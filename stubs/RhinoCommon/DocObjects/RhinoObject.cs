@@ -91,6 +91,9 @@ namespace Rhino.DocObjects
             copy.IsInstanceDefinitionGeometry = IsInstanceDefinitionGeometry;
             copy.RuntimeSerialNumber = RuntimeSerialNumber;
             copy._selected = _selected;
+            // A detail's view lives in its viewport, not in its geometry.
+            if (copy is DetailViewObject detail)
+                detail.Viewport.CopyCameraFrom(((DetailViewObject)this).Viewport);
             return copy;
         }
 

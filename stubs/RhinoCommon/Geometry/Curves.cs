@@ -263,6 +263,13 @@ namespace Rhino.Geometry
             return pts;
         }
 
+        /// <summary>A full turn is a circle (as a circle read back from a file is).</summary>
+        public override bool TryGetCircle(out Circle circle)
+        {
+            circle = new Circle(Arc.Plane, Arc.Radius);
+            return Math.Abs(Math.Abs(Arc.Angle) - 2 * Math.PI) < 1e-12;
+        }
+
         protected override GeometryBase DuplicateShallowCore() => new ArcCurve(Arc);
 
         public override bool Transform(Transform xform)
