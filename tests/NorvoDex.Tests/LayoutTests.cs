@@ -53,6 +53,10 @@ public class LayoutTests
         Assert.StartsWith("2 Units, 2050 t, Cbm 800 m3,", Text(doc, "TABLE_TXT_CARGO_TOTAL_BODY_R1C1"));
         var fill = tables.Single(o => o.Attributes.Name == "TABLE_PORT_SUMMARY_FILL_r1_c1");
         Assert.Equal("Cargo::POL::Rotterdam", doc.Layers[fill.Attributes.LayerIndex].FullPath);
+        // Header and body text are centred on their column: the middle of the cell's fill.
+        var middle = tables.Single(o => o.Attributes.Name == "TABLE_PORT_SUMMARY_FILL_r1_c2").Geometry.GetBoundingBox(true).Center.X;
+        foreach (var name in new[] { "TABLE_TXT_PORT_SUMMARY_BODY_R1C2", "TABLE_TXT_PORT_SUMMARY_HDR_C2" })
+            Assert.Equal(middle, ((TextEntity)tables.Single(o => o.Attributes.Name == name).Geometry).Plane.Origin.X, 6);
     }
 
     [Fact]

@@ -225,9 +225,9 @@ public sealed class DocLayoutService : IDocLayoutService
             var title = col < request.HeaderTitles.Length ? request.HeaderTitles[col] : string.Empty;
             if (string.IsNullOrWhiteSpace(title)) continue;
 
-            // Both header and body text use MiddleCenter justification, with x offset only by
-            // PadX. The point lies near the column's left edge, not at its centre.
-            var x = origin.X + col * request.CellW + request.PadX;
+            // Both header and body text use MiddleCenter justification, so x is placed at the
+            // column's centre.
+            var x = origin.X + (col + 0.5) * request.CellW;
             var pt = new Point3d(x, yMid, 0);
 
             AddPageText(
@@ -376,7 +376,7 @@ public sealed class DocLayoutService : IDocLayoutService
                     }
                 }
 
-                var x = request.AnchorTablePoint.X + c * request.CellW + request.PadX;
+                var x = request.AnchorTablePoint.X + (c + 0.5) * request.CellW;
                 // PadY shifts text up from the row centre. With CellH 6 and PadY 2, r=0 sits at
                 // top-1.
                 var yMid = top - (r + 0.5) * request.CellH + request.PadY;
