@@ -109,6 +109,11 @@ public class CraneTests
     public void SingleCraneRiggingCarriesTheCargoWeight()
     {
         var (doc, cargoId) = NewShipWithCargo(_fixture);
+        // A crane block whose component type was left blank is passed over.
+        var unclassified = new ObjectAttributes();
+        unclassified.SetUserString("Id", "3");
+        unclassified.SetUserString("ComponentType", " ");
+        doc.Objects.AddInstanceObject(doc.InstanceDefinitions.Find("Crane1Jib")!.Index, Transform.Identity, unclassified);
         var builder = Get<ICraneRiggingBuilderService>();
         var input = new RiggingInput { RiggingType = RiggingType.SlingsOnly, SlingLengthToCargoMm = 8000, SlingLengthToleranceMm = 500 };
 

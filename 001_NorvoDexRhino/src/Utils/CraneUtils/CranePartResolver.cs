@@ -73,10 +73,13 @@ namespace NorvoDex.Rhino.Utils.CraneUtils
         private static bool TryResolveCraneComponentType(InstanceObject instance, out CraneComponentType componentType)
         {
             var typeValue = instance.GetString(nameof(CranePartInfo.ComponentType));
-            // A blank value throws rather than returning false, so one malformed block aborts the
-            // whole LoadPartsById scan.
+            // A blank value returns false, so one malformed block is skipped by the LoadPartsById
+            // scan.
             if (string.IsNullOrWhiteSpace(typeValue))
-                throw new InvalidDataException("Not valid  crane component");
+            {
+                componentType = default;
+                return false;
+            }
 
             componentType = EnumParser.Parse<CraneComponentType>(typeValue) ?? default;
             // The enum default is treated as unparsed, so it can never be a valid component type.
