@@ -135,12 +135,12 @@ public static class DefinitionGeometryProjector
                 return null;
             }
 
-            minX = bbox.Min.X;
-            minY = bbox.Min.Y;
-            minZ = bbox.Min.Z;
-            maxX = bbox.Max.X;
-            maxY = bbox.Max.Y;
-            maxZ = bbox.Max.Z;
+            minX = bbox.Min.X * scale;
+            minY = bbox.Min.Y * scale;
+            minZ = bbox.Min.Z * scale;
+            maxX = bbox.Max.X * scale;
+            maxY = bbox.Max.Y * scale;
+            maxZ = bbox.Max.Z * scale;
         }
 
         projection.MinXMm = minX;
