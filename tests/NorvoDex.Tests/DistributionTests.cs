@@ -90,6 +90,8 @@ public class DistributionTests
     {
         var a = AddCargo(0, 0, 0);
         var b = AddCargo(500, 3000, 0);
+        // A selected block that carries no cargo keys doesn't stand for the pick: the command asks.
+        _doc.Objects.FindId(_doc.Objects.AddInstanceObject(0, Transform.Translation(9000, 0, 0), new ObjectAttributes()))!.Select(true);
         Assert.Equal(Result.Success, Run(new MirrorOnXAxis(), a + " " + b));
         Assert.Equal(new Point3d(0, 3000, 0), Min(a));
         Assert.Equal(new Point3d(500, 0, 0), Min(b));

@@ -65,7 +65,7 @@ namespace NorvoDex.Rhino.Utils.SelectionUtils
             go.GeometryFilter = ObjectType.InstanceReference;
             go.SubObjectSelect = false;
             go.GroupSelect = true;
-            go.EnablePreSelect(true, true);
+            go.EnablePreSelect(false, true);
             // The prompt requires at least one pick, with no upper limit. Objects without any of
             // the keys are filtered out afterwards.
             go.DeselectAllBeforePostSelect = true;
@@ -105,6 +105,7 @@ namespace NorvoDex.Rhino.Utils.SelectionUtils
         {
             var go = new GetOption();
             go.SetCommandPrompt(prompt);
+            go.AcceptNothing(true);
 
             var opt = new OptionToggle(initialToggleOn, "OFF", "ON");
             go.AddOptionToggle("State", ref opt);
