@@ -53,8 +53,8 @@ namespace NorvoDex.Rhino.Workflows.CraneRigging.Steps
                 var worldEnd = line.To;
                 // Point3d is a struct, so Transform changes only these local copies. The stored
                 // sling lines keep their cargo-local coordinates.
-                _ = worldStart.Transform(cargoToWorld);
-                _ = worldEnd.Transform(cargoToWorld);
+                worldStart.Transform(cargoToWorld);
+                worldEnd.Transform(cargoToWorld);
                 var lineCurve = new LineCurve(worldStart, worldEnd);
                 _ = context.Doc.Objects.AddCurve(lineCurve, attributes);
             }
@@ -71,7 +71,7 @@ namespace NorvoDex.Rhino.Workflows.CraneRigging.Steps
                 var worldPoints = path.Select(point =>
                 {
                     var worldPoint = point;
-                    _ = worldPoint.Transform(cargoToWorld);
+                    worldPoint.Transform(cargoToWorld);
                     return worldPoint;
                 });
                 var polyline = new PolylineCurve(worldPoints);
