@@ -145,7 +145,7 @@ namespace NorvoDex.Rhino.Workflows.CraneRigging.Steps
                 }
 
                 var topPoint = blockTopPoint;
-                _ = topPoint.Transform(instanceTransform);
+                topPoint.Transform(instanceTransform);
                 // Top points are keyed by crane id and stored in world space. DrawJibToHookLine
                 // reads them under "HookTopPoints", so this step must run before it.
                 topPoints[craneId] = topPoint;
