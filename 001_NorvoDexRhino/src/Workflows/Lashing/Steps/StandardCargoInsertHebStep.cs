@@ -66,7 +66,7 @@ internal sealed class StandardCargoInsertHebStep : ICargoLashingWorkflowStep
         }
         else
         {
-            if (string.IsNullOrEmpty(selectedHebOption.BlockName) || string.IsNullOrEmpty(selectedHebOption.BlockFileName))
+            if (selectedHebOption is null || string.IsNullOrEmpty(selectedHebOption.BlockName) || string.IsNullOrEmpty(selectedHebOption.BlockFileName))
             {
                 return CargoLashingStepResult.Fail("Selected HEB option is missing configuration.");
             }
