@@ -118,12 +118,10 @@ public sealed class CreateUpdateCargoViewModel : ModelBase
         PrefillForm(Length, template.Length);
         PrefillForm(Width, template.Width);
         PrefillForm(Height, template.Height);
-        // Negative centre-of-gravity components are clamped to 0 when prefilling, so a stored COG
-        // of (-1.5, 2, 3) shows as 0, 2, 3 and is saved that way on the next update unless the
-        // user edits it.
-        PrefillForm(LocalCogX, Math.Max(template.LocalCog.X, 0));
-        PrefillForm(LocalCogY, Math.Max(template.LocalCog.Y, 0));
-        PrefillForm(LocalCogZ, Math.Max(template.LocalCog.Z, 0));
+        // Centre-of-gravity components are prefilled as stored, negative values included.
+        PrefillForm(LocalCogX, template.LocalCog.X);
+        PrefillForm(LocalCogY, template.LocalCog.Y);
+        PrefillForm(LocalCogZ, template.LocalCog.Z);
     }
 
     private void SyncOptionsInput()
