@@ -53,6 +53,14 @@ namespace NorvoDex.Plugin.UI.Views
             // Unloading drops the RenderInvalidated subscription so the view-model does not hold
             // this control alive.
             Unloaded += (_, _) => Detach();
+            // Loading again takes the subscription back, without doubling it on the first load.
+            Loaded += (_, _) =>
+            {
+                Detach();
+                if (_viewModel is not null)
+                    _viewModel.RenderInvalidated += Render;
+                Render();
+            };
         }
 
         private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
