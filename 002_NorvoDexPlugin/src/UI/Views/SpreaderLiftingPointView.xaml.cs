@@ -66,6 +66,14 @@ public partial class SpreaderLiftingPointView : UserControl
         InitializeComponent();
         DataContextChanged += OnDataContextChanged;
         Unloaded += (_, _) => Detach();
+        Loaded += (_, _) =>
+        {
+            // Detach first so a Loaded without a prior Unloaded does not subscribe twice.
+            Detach();
+            if (_viewModel != null)
+                _viewModel.RenderInvalidated += Render;
+            Render();
+        };
     }
 
     /// <summary>
