@@ -19,6 +19,11 @@ namespace NorvoDex.Core.Models.Cargo
         private string _blockName;
         private ObservableCollection<SpecialCargo> _cargos = new ObservableCollection<SpecialCargo>();
 
+        public SpecialCargoGroup()
+        {
+            AttachCargoHandlers(_cargos);
+        }
+
         public string BlockName
         {
             get => _blockName;
