@@ -49,6 +49,21 @@ public class HydrostaticTests
     }
 
     [Fact]
+    public void Gm_LightShipTrimmedByTheHead_DoesNotComplyWithTheAftDraftMinimum()
+    {
+        // Lightship and one 100 t box at x 95: 2150 t, draft 1.05 m; LCG (2050·50 + 100·95) / 2150
+        // = 52.09, trim 0.26 m by the head (under the 1 m limit), draft at AP 1.05 - 0.26 / 2 = 0.92
+        // m, under the 1 m minimum. Every other criterion passes.
+        var doc = ShipDocument(forwardCargoX: 95, aftCargoWeight: 0, forwardCargoWeight: 100);
+
+        var output = Run(new Gm(), doc, Result.Success);
+
+        var report = ReportStrings(doc, "Report_Hydrostatics");
+        Assert.Equal(("0.917", "not ok", "ok"), (report["draft at AP"], report["draft aft min check"], report["max trim check"]));
+        Assert.Contains("Loading Condition does NOT comply with all stated criteria", output);
+    }
+
+    [Fact]
     public void Gm_OneCraneLiftingACargo_CountsTheJibAndTheHookLoad()
     {
         // Crane 1 (pivot x 35, y 7, z 20 m; 30 m jib of 25 t hinged 2 m out, its CoG half way;
@@ -138,15 +153,17 @@ public class HydrostaticTests
         return output.ToString();
     }
 
-    private RhinoDoc ShipDocument(double forwardCargoX, double forwardCargoY = 0, string shipType = "SampleShip")
+    private RhinoDoc ShipDocument(double forwardCargoX, double forwardCargoY = 0, string shipType = "SampleShip",
+        double aftCargoWeight = 1025, double forwardCargoWeight = 1025)
     {
         var doc = _fixture.NewDocument();
         doc.Strings.SetString("Ship_Type", shipType);
         doc.Strings.SetString("Ship_MinPoint", "0,-10000,0");
         doc.Strings.SetString("Ship_MaxPoint", "100000,10000,30000");
         doc.Strings.SetString("Ship_DeckHeights", "0,8000");
-        AddCargo(doc, "A", 30, 0);
-        AddCargo(doc, "B", forwardCargoX, forwardCargoY);
+        if (aftCargoWeight > 0)
+            AddCargo(doc, "A", 30, 0, aftCargoWeight);
+        AddCargo(doc, "B", forwardCargoX, forwardCargoY, forwardCargoWeight);
 
         AddReportPage(doc);
         return doc;

@@ -174,7 +174,8 @@ public class HydrostaticCalculator : IHydrostaticCalculator
             "Area GZ 30 Check", "Area GZ 40 Check", "Area GZ 30-40 Check",
             "GZ 30 Check", "Max GZ Angle Check", "Intact GM Check",
             "Wind Phi0 Check", "Wind GZ Area Check", "Damstab Check",
-            "max draft at lpp_2 check", "max trim check", "min trim check"
+            "max draft at lpp_2 check", "max trim check", "min trim check",
+            "draft aft min check"
         };
 
         // A criterion passes only when its stored string is exactly "ok"; a missing key or the
