@@ -25,11 +25,7 @@ namespace Rhino.Geometry
 
         public double DistanceTo(Point3d other) => (this - other).Length;
 
-        public bool Transform(Transform xform)
-        {
-            this = xform * this;
-            return true;
-        }
+        public void Transform(Transform xform) => this = xform * this;
 
         public static Point3d operator +(Point3d a, Vector3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Point3d operator +(Point3d a, Point3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
@@ -88,11 +84,7 @@ namespace Rhino.Geometry
 
         public bool Reverse() { X = -X; Y = -Y; Z = -Z; return true; }
 
-        public bool Transform(Transform xform)
-        {
-            this = xform * this;
-            return true;
-        }
+        public void Transform(Transform xform) => this = xform * this;
 
         /// <summary>Rotates the vector by angleRadians about rotationAxis (right-hand rule).</summary>
         public bool Rotate(double angleRadians, Vector3d rotationAxis)

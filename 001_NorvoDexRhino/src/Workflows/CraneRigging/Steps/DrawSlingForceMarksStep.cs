@@ -81,13 +81,13 @@ namespace NorvoDex.Rhino.Workflows.CraneRigging.Steps
                 var localPoint = sling.LabelPointMm;
                 // After this call the point is in world space, despite its name. The dot is placed
                 // at the world position.
-                _ = localPoint.Transform(cargoToWorld);
+                localPoint.Transform(cargoToWorld);
 
                 var sheaveForce = sling.ForceOnCargoKn;
                 // The cargo transform includes translation, but the force is a Vector3d, so only
                 // rotation and scale act on it. For example, a pure 5 m shift leaves (0, 0, 12.3)
                 // kN unchanged.
-                _ = sheaveForce.Transform(cargoToWorld);
+                sheaveForce.Transform(cargoToWorld);
 
                 // Sling indices are shown as stored, while hook numbers below are shown 1-based.
                 // For example, HookIndex 0 is labelled "Hook 1".
@@ -126,7 +126,7 @@ namespace NorvoDex.Rhino.Workflows.CraneRigging.Steps
                 }
 
                 var hookForce = reaction.ReactionKn;
-                _ = hookForce.Transform(cargoToWorld);
+                hookForce.Transform(cargoToWorld);
                 // The main label shows only the world Z component. The full resultant, which
                 // includes horizontal parts, appears in the secondary text.
                 var mainText = $"HookLoad = {RoundNumber(hookForce.Z)} kN";
