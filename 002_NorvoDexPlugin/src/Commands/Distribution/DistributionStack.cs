@@ -46,7 +46,7 @@ public class DistributionStack : Command
             BlockSelectionUtils.AnyMassBlockKeys,
             SearchScope.InstanceOnly,
             out var masses,
-            out var hasCargoInSelection,
+            out var isPreSelected,
             "Please select cargo/cover");
 
         if (getSelectionResult != Result.Success)
@@ -56,7 +56,7 @@ public class DistributionStack : Command
         if (masses is null || masses.Count < 2)
             return Result.Cancel;
 
-        _cargoTransformationService.Value.DistributeStack(doc, masses, hasCargoInSelection);
+        _cargoTransformationService.Value.DistributeStack(doc, masses, isPreSelected);
 
         return Result.Success;
     }
