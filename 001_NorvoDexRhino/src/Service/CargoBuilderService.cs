@@ -38,7 +38,7 @@ namespace NorvoDex.Rhino.Service
             var linkedDefinitionCreated = false;
             var linkedDefinitionIndex = -1;
 
-            (bool Success, Guid InstanceId, string? ErrorMessage) result(string message)
+            (bool Success, Guid InstanceId, string? ErrorMessage) RollBackAndFail(string message)
             {
                 if (instanceId != Guid.Empty)
                 {
@@ -58,8 +58,7 @@ namespace NorvoDex.Rhino.Service
                 return (false, Guid.Empty, message);
             }
 
-            var doc1 = doc;
-            var inputValidation = ValidateCreateInputs(doc1, cargoDto);
+            var inputValidation = ValidateCreateInputs(doc, cargoDto);
             if (!inputValidation.Success)
             {
                 return (false, Guid.Empty, inputValidation.ErrorMessage);
@@ -76,7 +75,7 @@ namespace NorvoDex.Rhino.Service
             // 1. Resolve color preference and cargo context
             var colorPreference = cargoDto.ColorPreference;
 
-            var contextResult = BuildCargoContext(doc1, cargoDto);
+            var contextResult = BuildCargoContext(doc, cargoDto);
             if (!contextResult.Success)
             {
                 return (false, Guid.Empty, contextResult.ErrorMessage);
@@ -87,7 +86,7 @@ namespace NorvoDex.Rhino.Service
             // 2. Prepare geometry (box/pipe + cargo's attributes)
             var normalizedTarget = ToRequestedMillimeters(cargoDto);
 
-            var prep = PrepareGeometry(doc1, cargoDto, cargoContext, cargoDto.ForceScale, normalizedTarget.lengthMm, normalizedTarget.widthMm, normalizedTarget.heightMm, labelFields);
+            var prep = PrepareGeometry(doc, cargoDto, cargoContext, cargoDto.ForceScale, normalizedTarget.lengthMm, normalizedTarget.widthMm, normalizedTarget.heightMm, labelFields);
             if (!prep.Success)
             {
                 return (false, Guid.Empty, prep.ErrorMessage);
@@ -111,7 +110,7 @@ namespace NorvoDex.Rhino.Service
 
             // The undo record is opened only after geometry is prepared. Validation and
             // preparation failures return before it.
-            var historyRecord = doc1.BeginUndoRecord("Create Cargo");
+            var historyRecord = doc.BeginUndoRecord("Create Cargo");
             try
             {
                 // The base point is the origin because the prepared geometry is already translated
@@ -125,33 +124,33 @@ namespace NorvoDex.Rhino.Service
 
                 if (definitionIndex < 0)
                 {
-                    return result("Failed to create cargo block definition.");
+                    return RollBackAndFail("Failed to create cargo block definition.");
                 }
 
                 // This is checked after the definition is added, so the rollback also removes the
                 // definition.
                 if (!instanceTransform.IsValid)
                 {
-                    return result("Failed to resolve cargo instance transform.");
+                    return RollBackAndFail("Failed to resolve cargo instance transform.");
                 }
 
                 instanceId = doc.Objects.AddInstanceObject(definitionIndex, instanceTransform);
                 if (instanceId == Guid.Empty)
                 {
-                    return result("Failed to create cargo instance.");
+                    return RollBackAndFail("Failed to create cargo instance.");
                 }
 
                 var instance = doc.Objects.FindId(instanceId);
                 if (instance == null)
                 {
-                    return result("Cargo instance not found after creation.");
+                    return RollBackAndFail("Cargo instance not found after creation.");
                 }
 
                 // Always compute geometry dimensions (used for cg and group metadata even when a linked block provided geometry)
                 var instanceDefinition = doc.InstanceDefinitions[definitionIndex];
                 if (instanceDefinition == null)
                 {
-                    return result("Failed to retrieve cargo block definition.");
+                    return RollBackAndFail("Failed to retrieve cargo block definition.");
                 }
 
                 // With no matching Pol, Pod or Reference layer, a new cargo goes on the main cargo
@@ -163,7 +162,7 @@ namespace NorvoDex.Rhino.Service
                 double localLengthM = MathUtils.MillimetersToMeters(prep.Geometry.LengthMm);
                 double localWidthM = MathUtils.MillimetersToMeters(prep.Geometry.WidthMm);
                 double localHeightM = MathUtils.MillimetersToMeters(prep.Geometry.HeightMm);
-                UpdateGroupCargoData(doc1, instanceDefinition, targetLayerIndex, cargoDto, localLengthM, localWidthM, localHeightM);
+                UpdateGroupCargoData(doc, instanceDefinition, targetLayerIndex, cargoDto, localLengthM, localWidthM, localHeightM);
                 if (colorPreference.Equals(ColorBy.Type))
                 {
                     Logger.Warn("Reassign cargo layer manually for correct color!", true);
@@ -180,13 +179,13 @@ namespace NorvoDex.Rhino.Service
             catch (Exception ex)
             {
                 Logger.Error("Create cargo failed.", ex, true);
-                return result(ex.Message);
+                return RollBackAndFail(ex.Message);
             }
             finally
             {
                 // Runs on every return path, including rollbacks and exceptions, so the undo
                 // record is always closed.
-                doc1.EndUndoRecord(historyRecord);
+                doc.EndUndoRecord(historyRecord);
             }
         }
 
@@ -195,7 +194,7 @@ namespace NorvoDex.Rhino.Service
             int linkedDefinitionIndex = -1;
             var linkedDefinitionCreated = false;
 
-            (bool Success, string? ErrorMessage) result(string message)
+            (bool Success, string? ErrorMessage) RollBackAndFail(string message)
             {
                 if (linkedDefinitionCreated && linkedDefinitionIndex >= 0)
                 {
@@ -205,8 +204,7 @@ namespace NorvoDex.Rhino.Service
                 return (false, message);
             }
 
-            var doc1 = doc;
-            var inputValidation = ValidateUpdateInputs(doc1, cargoId, cargoDto);
+            var inputValidation = ValidateUpdateInputs(doc, cargoId, cargoDto);
             if (!inputValidation.Success)
             {
                 return (false, inputValidation.ErrorMessage);
@@ -217,7 +215,7 @@ namespace NorvoDex.Rhino.Service
             var labelFields = _projectSettingService.GetCargoLabelFields(doc);
 
             // Locate instance and definition
-            var instSel = doc1.Objects.FindId(cargoId) as InstanceObject;
+            var instSel = doc.Objects.FindId(cargoId) as InstanceObject;
             if (instSel == null)
             {
                 return (false, "Cargo instance not found.");
@@ -231,7 +229,7 @@ namespace NorvoDex.Rhino.Service
 
             Logger.Info($"Start update cargo {cargoDto.Items} ({cargoId})", true);
 
-            var originalLocation = BlockUtils.GetOriginalLocation(doc1, cargoId);
+            var originalLocation = BlockUtils.GetOriginalLocation(doc, cargoId);
             // When no source path is given, the original linked file is reused, so a linked cargo
             // keeps its link across edits.
             if (string.IsNullOrWhiteSpace(cargoDto.BlockSourcePath) && !string.IsNullOrWhiteSpace(originalLocation))
@@ -240,7 +238,7 @@ namespace NorvoDex.Rhino.Service
             }
 
             // Resolve cargo layers
-            var contextResult = BuildCargoContext(doc1, cargoDto);
+            var contextResult = BuildCargoContext(doc, cargoDto);
             if (!contextResult.Success)
             {
                 return (false, contextResult.ErrorMessage);
@@ -251,39 +249,39 @@ namespace NorvoDex.Rhino.Service
             // Targeted layer by preference - Not supported Color By
             int targetLayer = ResolveTargetLayerIndex(cargoDto.ColorPreference, cargoContext, instSel.Attributes.LayerIndex);
 
-            var historyRecord = doc1.BeginUndoRecord("Update Cargo");
+            var historyRecord = doc.BeginUndoRecord("Update Cargo");
             try
             {
                 // Rebuild geometry from block or box based on the new spec
                 Logger.Info($"Rebuild cargo {cargoId} geometries!", true);
                 var normalizedTargetMm = ToRequestedMillimeters(cargoDto);
 
-                var prep = PrepareGeometry(doc1, cargoDto, cargoContext, cargoDto.ForceScale, normalizedTargetMm.lengthMm, normalizedTargetMm.widthMm, normalizedTargetMm.heightMm, labelFields);
+                var prep = PrepareGeometry(doc, cargoDto, cargoContext, cargoDto.ForceScale, normalizedTargetMm.lengthMm, normalizedTargetMm.widthMm, normalizedTargetMm.heightMm, labelFields);
                 if (!prep.Success)
                 {
-                    return result(prep.ErrorMessage!);
+                    return RollBackAndFail(prep.ErrorMessage!);
                 }
 
                 linkedDefinitionIndex = prep.Geometry!.LinkedDefinitionIndex;
                 linkedDefinitionCreated = prep.Geometry.LinkedDefinitionCreated;
 
                 // Replace the block definition geometry
-                if (!doc1.InstanceDefinitions.ModifyGeometry(
+                if (!doc.InstanceDefinitions.ModifyGeometry(
                         instanceDefinition!.Index,
                         prep.Geometry.Geometry!,
                         prep.Geometry.Attributes))
                 {
-                    return result("Failed to update cargo block definition.");
+                    return RollBackAndFail("Failed to update cargo block definition.");
                 }
 
                 // Handle all instances and force repace
                 double localLengthM = MathUtils.MillimetersToMeters(prep.Geometry.LengthMm);
                 double localWidthM = MathUtils.MillimetersToMeters(prep.Geometry.WidthMm);
                 double localHeightM = MathUtils.MillimetersToMeters(prep.Geometry.HeightMm);
-                UpdateGroupCargoData(doc1, instanceDefinition, targetLayer, cargoDto, localLengthM, localWidthM, localHeightM);
+                UpdateGroupCargoData(doc, instanceDefinition, targetLayer, cargoDto, localLengthM, localWidthM, localHeightM);
                 if (isRedraw)
                 {
-                    doc1.Views.Redraw();
+                    doc.Views.Redraw();
                 }
 
                 Logger.Info($"Update cargo id {cargoId} successfully!", true);
@@ -292,11 +290,11 @@ namespace NorvoDex.Rhino.Service
             catch (Exception ex)
             {
                 Logger.Error("Update cargo failed.", ex, true);
-                return result(ex.Message);
+                return RollBackAndFail(ex.Message);
             }
             finally
             {
-                doc1.EndUndoRecord(historyRecord);
+                doc.EndUndoRecord(historyRecord);
             }
         }
 
