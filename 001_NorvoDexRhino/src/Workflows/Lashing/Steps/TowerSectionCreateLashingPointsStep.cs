@@ -343,11 +343,10 @@ namespace NorvoDex.Rhino.Workflows.Lashing.Steps
             }
 
             var angle = RhinoMath.ToRadians(angleDeg);
-            var scaledRadius = radius;
             // Both anchors sit at the same height on the circle plane, mirrored in its X. Example:
             // radius 100 at 45 degrees gives (70.7, 70.7) and (-70.7, 70.7) in plane coordinates.
-            var cosine = scaledRadius * Math.Cos(angle);
-            var sine = scaledRadius * Math.Sin(angle);
+            var cosine = radius * Math.Cos(angle);
+            var sine = radius * Math.Sin(angle);
 
             var first = plane.PointAt(cosine, sine, 0.0);
             var second = plane.PointAt(-cosine, sine, 0.0);
@@ -449,10 +448,9 @@ namespace NorvoDex.Rhino.Workflows.Lashing.Steps
 
                 if (rhinoObject is InstanceObject inst && inst.InstanceDefinition != null)
                 {
-                    var localObjectName = objectName;
                     // Only nested instances named exactly this are searched, and their circles are
                     // brought into the outer definition's coordinates by combining transforms.
-                    if (string.Equals(localObjectName, "MainCargoGeometry", StringComparison.Ordinal))
+                    if (string.Equals(objectName, "MainCargoGeometry", StringComparison.Ordinal))
                     {
                         var instanceXform = transform * inst.InstanceXform;
                         CollectCirclesFromBlockDefinition(inst.InstanceDefinition, instanceXform, circles);
