@@ -10,7 +10,7 @@ public class IMOWeatherException : Exception
 
 class IMOWeather
 {
-    private ArchivableDictionary r;
+    private ArchivableDictionary results;
     private HydrostaticShipDataDTO hydroTables;
     private GzCurveInterpolator gzCurve;
     private readonly BilinearInterpolator interpolator = new BilinearInterpolator();
@@ -35,7 +35,7 @@ class IMOWeather
 
     public IMOWeather(ArchivableDictionary result, HydrostaticShipDataDTO hydroTables, GzCurveInterpolator gzCurve)
     {
-        r = result;
+        results = result;
         this.hydroTables = hydroTables;
         this.gzCurve = gzCurve;
     }
@@ -43,26 +43,26 @@ class IMOWeather
     public void calculateWeatherCriterion1()
     {
         // The order matters: Lw1 reads the rounded Wind Area and Wind Lever, and Phi0 reads Lw1.
-        r.Set("Max Phi0", getMaxPhi0());
-        r.Set("Wind Area", Math.Round(getWindArea(), 1));
-        r.Set("Wind Lever", Math.Round(getWindLever(), 2));
-        r.Set("Lw1", CalculateLw1());
-        r.Set("Phi0", Math.Round(getPhi0(), 2));
+        results.Set("Max Phi0", getMaxPhi0());
+        results.Set("Wind Area", Math.Round(getWindArea(), 1));
+        results.Set("Wind Lever", Math.Round(getWindLever(), 2));
+        results.Set("Lw1", CalculateLw1());
+        results.Set("Phi0", Math.Round(getPhi0(), 2));
     }
 
     private double CalculateLw1()
     {
         // The mass is in tonnes, so dividing by 1000 and by 9.81 turns the wind force of 504 Pa
         // times area times lever into a lever in metres.
-        return 504 * r.GetDouble("Wind Area") * r.GetDouble("Wind Lever") / 1000 / 9.81 /
-               r.GetDouble("DISPLACEMENT Mass [t]");
+        return 504 * results.GetDouble("Wind Area") * results.GetDouble("Wind Lever") / 1000 / 9.81 /
+               results.GetDouble("DISPLACEMENT Mass [t]");
     }
 
     public void calculateWeatherCriterion2()
     {
-        var lw2 = r.GetDouble("Lw1") * 1.5;
-        r.Set("Lw2", lw2);
-        var phi0 = r.GetDouble("Phi0");
+        var lw2 = results.GetDouble("Lw1") * 1.5;
+        results.Set("Lw2", lw2);
+        var phi0 = results.GetDouble("Phi0");
         var phi1 = getPhi1();
         
         // Intersection finding using GzCurveInterpolator
@@ -92,7 +92,7 @@ class IMOWeather
         areaA -= gzCurve.CalculateArea(0, onLw2[0]);
         areaA *= Math.PI / 180.0;
 
-        r.Set("Area B / Area A", Math.Round(areaB / areaA, 2));
+        results.Set("Area B / Area A", Math.Round(areaB / areaA, 2));
     }
 
     private double getPhi1()
@@ -108,12 +108,12 @@ class IMOWeather
 
     private double GetR()
     {
-        return 0.73 + 0.6 * (this.r.GetDouble("DISPLACEMENT VCG [m]") - this.r.GetDouble("draft at lpp_2")) / this.r.GetDouble("draft at lpp_2");
+        return 0.73 + 0.6 * (results.GetDouble("DISPLACEMENT VCG [m]") - results.GetDouble("draft at lpp_2")) / results.GetDouble("draft at lpp_2");
     }
 
     private double GetS()
     {
-        var rollPeriod = r.GetDouble("roll period");
+        var rollPeriod = results.GetDouble("roll period");
         var index = interpolator.GetIndex(s_x, rollPeriod);
 
         return interpolator.Interpolate1d(s_y, index);
@@ -121,9 +121,9 @@ class IMOWeather
 
     private double getX2()
     {
-        var disp = r.GetDouble("DISPLACEMENT Mass [t]");
+        var disp = results.GetDouble("DISPLACEMENT Mass [t]");
         // cD = disp/(B·Lpp·T), a block ratio used as the X2 table argument.
-        var cD = disp / hydroTables.Beam / hydroTables.Lpp / r.GetDouble("draft at lpp_2");
+        var cD = disp / hydroTables.Beam / hydroTables.Lpp / results.GetDouble("draft at lpp_2");
         var index = interpolator.GetIndex(X2_x, cD);
         var result = interpolator.Interpolate1d(X2_y, index);
 
@@ -132,7 +132,7 @@ class IMOWeather
 
     private double getX1()
     {
-        var index = interpolator.GetIndex(X1_x, (hydroTables.Beam / r.GetDouble("draft at lpp_2")));
+        var index = interpolator.GetIndex(X1_x, (hydroTables.Beam / results.GetDouble("draft at lpp_2")));
 
         return interpolator.Interpolate1d(X1_y, index);
     }
@@ -155,7 +155,7 @@ class IMOWeather
 
     private double getPhi0()
     {
-        double lw1 = r.GetDouble("Lw1");
+        double lw1 = results.GetDouble("Lw1");
         // Intersection finding using GzCurveInterpolator
         var intersectionsPX = gzCurve.FindIntersectionWithYValue(lw1);
         
@@ -171,21 +171,21 @@ class IMOWeather
 
     private double getWindLever()
     {
-        var index = interpolator.GetIndex(hydroTables.WindAreaDrafts, r.GetDouble("draft at lpp_2"));
+        var index = interpolator.GetIndex(hydroTables.WindAreaDrafts, results.GetDouble("draft at lpp_2"));
         var windAreaZ = interpolator.Interpolate1d(hydroTables.WindAreaZ, index);
         var windArea = interpolator.Interpolate1d(hydroTables.WindAreas, index);
         // Combine hull and cargo wind area moments
         var productAreaZRand = windArea * windAreaZ;
-        var productAreaZCargo = r.GetDouble("Cargo Wind Area") * r.GetDouble("Cargo Wind Area Z");
+        var productAreaZCargo = results.GetDouble("Cargo Wind Area") * results.GetDouble("Cargo Wind Area Z");
 
         // The combined lever is the area-weighted mean height of hull and cargo wind areas; a
         // total area of zero divides by zero.
-        return (productAreaZRand + productAreaZCargo) / (windArea + r.GetDouble("Cargo Wind Area"));
+        return (productAreaZRand + productAreaZCargo) / (windArea + results.GetDouble("Cargo Wind Area"));
     }
 
     private double getWindArea()
     {
-        var index = interpolator.GetIndex(hydroTables.WindAreaDrafts, r.GetDouble("draft at lpp_2"));
-        return interpolator.Interpolate1d(hydroTables.WindAreas, index) + r.GetDouble("Cargo Wind Area");
+        var index = interpolator.GetIndex(hydroTables.WindAreaDrafts, results.GetDouble("draft at lpp_2"));
+        return interpolator.Interpolate1d(hydroTables.WindAreas, index) + results.GetDouble("Cargo Wind Area");
     }
 }
