@@ -37,7 +37,7 @@ namespace NorvoDex.Rhino.Service
             // Objects whose world bounding box is invalid, or whose reference no longer resolves,
             // are dropped before any counting, so the minimum of two applies to usable objects
             // only.
-            var spawnObjWithBBoxes = selections
+            var objectsWithBoxes = selections
                 .Select(item => new
                 {
                     Obj = item.Object(),
@@ -50,17 +50,17 @@ namespace NorvoDex.Rhino.Service
             // the leftmost becomes the anchor; otherwise the selection order picks the anchor.
             if (isPreSelected)
             {
-                spawnObjWithBBoxes = spawnObjWithBBoxes.OrderBy(item => item.BBox.Min.X).ToList();
+                objectsWithBoxes = objectsWithBoxes.OrderBy(item => item.BBox.Min.X).ToList();
             }
 
-            if (spawnObjWithBBoxes.Count < 2)
+            if (objectsWithBoxes.Count < 2)
             {
                 Logger.Warn("No valid objects to stack.");
                 return;
             }
 
             // The first item stays put; every later item is moved onto the growing stack above it.
-            var anchorBox = spawnObjWithBBoxes[0].BBox;
+            var anchorBox = objectsWithBoxes[0].BBox;
             var anchorHigh = anchorBox.Min.X;
 
             // Items are centred on the anchor in Y but aligned to its minimum X edge in X, so
@@ -68,9 +68,9 @@ namespace NorvoDex.Rhino.Service
             var anchorMidY = 0.5 * (anchorBox.Min.Y + anchorBox.Max.Y);
             var anchorMaxZ = anchorBox.Max.Z;
 
-            for (var n = 1; n < spawnObjWithBBoxes.Count; n++)
+            for (var n = 1; n < objectsWithBoxes.Count; n++)
             {
-                var item = spawnObjWithBBoxes[n];
+                var item = objectsWithBoxes[n];
                 var bbox = item.BBox;
 
                 var currentMinZ = bbox.Min.Z;
@@ -96,12 +96,12 @@ namespace NorvoDex.Rhino.Service
                 anchorMaxZ += currentHeight;
             }
 
-            Logger.Info($"Stacked {spawnObjWithBBoxes.Count} objects");
+            Logger.Info($"Stacked {objectsWithBoxes.Count} objects");
         }
 
         public void MirrorOnAxis(RhinoDoc doc, List<ObjRef> selections, bool isMirrorByXAxis)
         {
-            var spawnObjWithBBoxes = selections
+            var objectsWithBoxes = selections
                 .Select(itemObj => new
                 {
                     Obj = itemObj.Object(),
@@ -110,7 +110,7 @@ namespace NorvoDex.Rhino.Service
                 .Where(item => item.Obj != null && item.BBox.IsValid)
                 .ToList();
 
-            if (spawnObjWithBBoxes.Count < 2)
+            if (objectsWithBoxes.Count < 2)
             {
                 Logger.Warn("Need at least 2 valid objects!");
                 return;
@@ -118,16 +118,16 @@ namespace NorvoDex.Rhino.Service
 
             // X and Y extents are both taken up front because only one of them is used, depending
             // on the axis.
-            var overallMinX = spawnObjWithBBoxes.Min(item => item.BBox.Min.X);
-            var overallMaxX = spawnObjWithBBoxes.Max(item => item.BBox.Max.X);
-            var overallMinY = spawnObjWithBBoxes.Min(item => item.BBox.Min.Y);
-            var overallMaxY = spawnObjWithBBoxes.Max(item => item.BBox.Max.Y);
+            var overallMinX = objectsWithBoxes.Min(item => item.BBox.Min.X);
+            var overallMaxX = objectsWithBoxes.Max(item => item.BBox.Max.X);
+            var overallMinY = objectsWithBoxes.Min(item => item.BBox.Min.Y);
+            var overallMaxY = objectsWithBoxes.Max(item => item.BBox.Max.Y);
             
             if (isMirrorByXAxis)
             {
                 var centerY = 0.5 * (overallMinY + overallMaxY);
 
-                foreach (var item in spawnObjWithBBoxes)
+                foreach (var item in objectsWithBoxes)
                 {
                     var objCenterY = 0.5 * (item.BBox.Min.Y + item.BBox.Max.Y);
 
@@ -150,7 +150,7 @@ namespace NorvoDex.Rhino.Service
             {
                 var centerX = 0.5 * (overallMinX + overallMaxX);
                 
-                foreach (var item in spawnObjWithBBoxes)
+                foreach (var item in objectsWithBoxes)
                 {
                     var objCenterX = 0.5 * (item.BBox.Min.X + item.BBox.Max.X);
                     var d = 2.0 * centerX - objCenterX - objCenterX;
@@ -166,7 +166,7 @@ namespace NorvoDex.Rhino.Service
 
         public void Rotate90(RhinoDoc doc, List<ObjRef> selections)
         {
-            var spawnObjWithBBoxes = selections
+            var objectsWithBoxes = selections
                 .Select(itemObj => new
                 {
                     Obj = itemObj.Object(),
@@ -175,7 +175,7 @@ namespace NorvoDex.Rhino.Service
                 .Where(item => item.Obj != null && item.BBox.IsValid)
                 .ToList();
 
-            if (spawnObjWithBBoxes.Count < 1)
+            if (objectsWithBoxes.Count < 1)
             {
                 Logger.Warn("Need at least 1 valid objects!");
                 return;
@@ -183,11 +183,11 @@ namespace NorvoDex.Rhino.Service
 
             // All boxes are merged, so the whole selection turns as one block about a single
             // shared centre instead of each item spinning in place.
-            var bbox = spawnObjWithBBoxes[0].BBox;
+            var bbox = objectsWithBoxes[0].BBox;
 
-            for (var i = 1; i < spawnObjWithBBoxes.Count; i++)
+            for (var i = 1; i < objectsWithBoxes.Count; i++)
             {
-                bbox.Union(spawnObjWithBBoxes[i].BBox);
+                bbox.Union(objectsWithBoxes[i].BBox);
             }
 
             if (!bbox.IsValid)
@@ -199,7 +199,7 @@ namespace NorvoDex.Rhino.Service
             var center = bbox.Center;
             
             // 按 bbox.Center 旋转选中对象
-            foreach (var item in spawnObjWithBBoxes)
+            foreach (var item in objectsWithBoxes)
             {
                 // A negative angle about +Z turns the objects clockwise when seen from the top.
                 var rotateToXY = Transform.Rotation(

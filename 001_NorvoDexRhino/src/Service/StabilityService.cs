@@ -43,11 +43,11 @@ namespace NorvoDex.Rhino.Service
             var covers = doc.FindBlockMatchAllKeys(BlockSelectionUtils.CoverKeys);
             var cargos = doc.FindBlockMatchAllKeys(BlockSelectionUtils.CargoKeys);
 
-            var covers2 = GetCoverList(covers);
-            var cargos2 = GetCargoList(doc, cargos);
+            var coverDtos = GetCoverList(covers);
+            var cargoDtos = GetCargoList(doc, cargos);
             var tankStates = GetTankStateList(doc);
 
-            return new StabilityRequestDto(shipType, covers2, cargos2, tankStates);
+            return new StabilityRequestDto(shipType, coverDtos, cargoDtos, tankStates);
         }
         
         /// <inheritdoc/>
