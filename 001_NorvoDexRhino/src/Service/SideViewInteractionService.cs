@@ -5,7 +5,6 @@ using NorvoDex.Rhino.Utils;
 using Rhino.Display;
 using Rhino.Geometry;
 using Rhino.UI;
-using CreEventArgs = Rhino.UI.MouseCallbackEventArgs;
 
 namespace NorvoDex.Rhino.Service
 {
@@ -46,7 +45,7 @@ namespace NorvoDex.Rhino.Service
         #endregion
 
         #region Methods
-        private void OnMouseUp(CreEventArgs args)
+        private void OnMouseUp(MouseCallbackEventArgs args)
         {
             if (!IsEnabled || args.MouseButton != MouseButton.Left)
                 return;
@@ -97,7 +96,7 @@ namespace NorvoDex.Rhino.Service
             {
                 _owner = owner;
             }
-            protected override void OnMouseUp(CreEventArgs args)
+            protected override void OnMouseUp(MouseCallbackEventArgs args)
             {
                 _owner.OnMouseUp(args);
             }
