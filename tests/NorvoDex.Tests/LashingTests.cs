@@ -17,7 +17,7 @@ using Xunit;
 namespace NorvoDex.Tests;
 
 /// <summary>
-/// Lashing design (issue 11) and lashing report (issue 12) through br_LashingDesign, the services and
+/// Lashing design and lashing report through br_LashingDesign, the services and
 /// the report view model as the plug-in's container joins them, on a stand-in document holding a
 /// standard cargo and a tower section.
 /// </summary>
