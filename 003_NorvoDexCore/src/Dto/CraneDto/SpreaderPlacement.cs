@@ -12,8 +12,8 @@ public sealed class SpreaderPlacement
     public SpreaderRole Role { get; set; }
 
     /// <summary>
-    /// Builds an orthonormal frame from a yaw about Z applied after a tilt about Y. Invalid
-    /// geometry throws instead of giving NaN axes.
+    /// Builds an orthonormal frame from a yaw about Z followed by a tilt about the world Y axis.
+    /// Invalid geometry throws instead of giving NaN axes.
     /// </summary>
     public SpreaderPlacementFrame ResolveFrame()
     {
@@ -30,7 +30,7 @@ public sealed class SpreaderPlacement
         double sy = Math.Sin(yRadians);
         double cy = Math.Cos(yRadians);
 
-        // The columns of Rz·Ry. With both angles 0 the result is the world X, Y and Z axes.
+        // The columns of Ry·Rz. With both angles 0 the result is the world X, Y and Z axes.
         Vector3d xAxis = new(cz * cy, sz, -cz * sy);
         Vector3d yAxis = new(-sz * cy, cz, sz * sy);
         // This axis depends only on the Y tilt, because yaw about Z leaves Z unchanged.
