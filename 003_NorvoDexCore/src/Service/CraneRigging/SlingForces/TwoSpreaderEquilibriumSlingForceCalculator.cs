@@ -172,11 +172,11 @@ public sealed class TwoSpreaderEquilibriumSlingForceCalculator : ISlingForceCalc
 
         for (int i = 0; i < 4; i++)
         {
-            Line upwardLine = input.SlingLines[i];
-            // Sling lines are given running upward from the cargo. Reversing them puts From on the
-            // spreader and To on the cargo, so the spreader-side and cargo-side forces below use
+            Line spreaderToCargoLine = input.SlingLines[i];
+            // Sling lines are given running down from the spreader to the cargo. Reversing them puts
+            // From on the cargo and To on the spreader, so the spreader-side and cargo-side forces below use
             // To and From respectively.
-            var cargoLeavingLine = new Line(upwardLine.To, upwardLine.From);
+            var cargoLeavingLine = new Line(spreaderToCargoLine.To, spreaderToCargoLine.From);
             // A negative bilinear reaction is clamped to zero so a sling is never asked to push.
             // That load is then dropped, which the cargo-level equilibrium check would show as a
             // residual.
