@@ -334,7 +334,7 @@ namespace NorvoDex.Plugin.UI.ViewModels
 
             try
             {
-                // Run heavy work off UI thread
+                // Let the dispatcher run queued work first; the load itself stays on the UI thread.
                 await _uiDispatcherService.YieldBackgroundAsync();
 
                 var loaded = _cargoService.LoadCargos(_documentContext.Doc);
