@@ -12,7 +12,7 @@ using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.UI;
-using RhinoViewportPoint = System.Drawing.Point;
+using Point = System.Drawing.Point;
 
 namespace NorvoDex.Rhino.Service
 {
@@ -151,7 +151,7 @@ namespace NorvoDex.Rhino.Service
             }
         }
 
-        internal bool TryHandleMouseDown(RhinoView view, RhinoViewportPoint screenPoint)
+        internal bool TryHandleMouseDown(RhinoView view, Point screenPoint)
         {
             if (!IsActiveDocument(view))
             {
@@ -187,7 +187,7 @@ namespace NorvoDex.Rhino.Service
             return true;
         }
 
-        internal bool TryHandleMouseMove(RhinoView view, RhinoViewportPoint screenPoint)
+        internal bool TryHandleMouseMove(RhinoView view, Point screenPoint)
         {
             if (!IsActiveDocument(view))
             {
@@ -345,7 +345,7 @@ namespace NorvoDex.Rhino.Service
             }
         }
 
-        private bool TryBeginDrag(RhinoView view, RhinoViewportPoint screenPoint)
+        private bool TryBeginDrag(RhinoView view, Point screenPoint)
         {
             CraneInfo crane = _session.Crane;
             if (crane?.SwingBasePoint is not { IsValid: true } pivot)
@@ -399,7 +399,7 @@ namespace NorvoDex.Rhino.Service
             };
         }
 
-        private void UpdateDrag(RhinoView view, RhinoViewportPoint mouseScreenPoint)
+        private void UpdateDrag(RhinoView view, Point mouseScreenPoint)
         {
             CraneInfo crane = _session.Crane;
             CraneMoveContext context = _session.Context;
@@ -443,7 +443,7 @@ namespace NorvoDex.Rhino.Service
 
         private double CalculateLuffingDelta(
             RhinoView view,
-            RhinoViewportPoint screenPoint,
+            Point screenPoint,
             CraneInfo crane,
             double screenDistance)
         {
@@ -695,7 +695,7 @@ namespace NorvoDex.Rhino.Service
             doc.Objects.ModifyAttributes(rhinoObject, attributes, true);
         }
 
-        private bool TryPickCrane(RhinoView view, RhinoViewportPoint screenPoint, out CraneInfo pickedCrane)
+        private bool TryPickCrane(RhinoView view, Point screenPoint, out CraneInfo pickedCrane)
         {
             pickedCrane = null;
             IReadOnlyList<CraneInfo> cranes = _craneInfoService.LoadCranes(view.Document, checkValidCranes: false);
@@ -765,7 +765,7 @@ namespace NorvoDex.Rhino.Service
         }
 
         /// <summary>Euclidean screen distance from the viewport client projection of <paramref name="pivot"/> to the cursor.</summary>
-        private static double ScreenDistanceToPivot(RhinoViewport viewport, Point3d pivot, RhinoViewportPoint screenPoint)
+        private static double ScreenDistanceToPivot(RhinoViewport viewport, Point3d pivot, Point screenPoint)
         {
             Point2d pivotScreen = viewport.WorldToClient(pivot);
             if (!pivotScreen.IsValid)
