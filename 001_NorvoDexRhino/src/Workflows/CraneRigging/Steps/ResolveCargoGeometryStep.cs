@@ -106,16 +106,14 @@ namespace NorvoDex.Rhino.Workflows.CraneRigging.Steps
                     shackleOption?.WeightTons ?? 0.0);
             }
 
-            var cog = localCog;
-
             // The centre of gravity comes in metres and is stored in millimetres. For example,
             // 1.25 m becomes 1250 mm.
             context.SetState(
                 CraneRiggingContextKeys.CargoCog,
                 new Point3d(
-                    MathUtils.MetersToMillimeters(cog.X),
-                    MathUtils.MetersToMillimeters(cog.Y),
-                    MathUtils.MetersToMillimeters(cog.Z)));
+                    MathUtils.MetersToMillimeters(localCog.X),
+                    MathUtils.MetersToMillimeters(localCog.Y),
+                    MathUtils.MetersToMillimeters(localCog.Z)));
             context.SetState(CraneRiggingContextKeys.LiftingPoints, fourLp);
             context.SetState(CraneRiggingContextKeys.CargoBBox, bbox);
 

@@ -125,11 +125,10 @@ internal sealed class DualTwoSpreaderStandardModel
         // Hook points lie on the pair's line at the hook point X offset either side of spreader center.
         var hookConfig = CraneHookConfigProvider.Get();
         var hookOffsetX = hookConfig.HookPointOffsetXMm;
-        var hookPositionVec = yaw2Vec;
         // The hook points are symmetric about the spreader centre, ±HookPointOffsetXMm along the
         // pair's line.
-        var hookNear = new Point3d(spreaderCenter.X - hookOffsetX * hookPositionVec.X, spreaderCenter.Y - hookOffsetX * hookPositionVec.Y, 0.0);
-        var hookFar  = new Point3d(spreaderCenter.X + hookOffsetX * hookPositionVec.X,  spreaderCenter.Y + hookOffsetX * hookPositionVec.Y,  0.0);
+        var hookNear = new Point3d(spreaderCenter.X - hookOffsetX * yaw2Vec.X, spreaderCenter.Y - hookOffsetX * yaw2Vec.Y, 0.0);
+        var hookFar  = new Point3d(spreaderCenter.X + hookOffsetX * yaw2Vec.X,  spreaderCenter.Y + hookOffsetX * yaw2Vec.Y,  0.0);
 
         // Both hook points share one attachment Z.
         var hookAttachZ = SlingMath.SolveSharedAttachZ(
