@@ -102,7 +102,7 @@ namespace NorvoDex.Core.Service.CraneRigging.SlingsCalculator
                 0.0);
 
             // All four bottom slings share one attachment Z, the highest any of them needs, so the
-            // other slings come out no longer than the input length.
+            // other slings come out no shorter than the input length.
             double sharedBottomZ = SlingMath.SolveSharedAttachZ(
                 new[]
                 {

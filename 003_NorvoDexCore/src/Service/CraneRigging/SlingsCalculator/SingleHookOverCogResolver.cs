@@ -36,9 +36,9 @@ namespace NorvoDex.Core.Service.CraneRigging.SlingsCalculator
                 new Point3d(cargoCog.X, cargoCog.Y, 0.0),
                 context.Yaw);
 
-            // Every upper sling starts at the attachment Z, so the shared solve gives the lowest
-            // hook point Z that every sling can still reach. Slings with a shorter plan span come
-            // out below the input length.
+            // Every upper sling starts at the attachment Z, so the shared solve gives the highest
+            // hook point Z that any sling needs. Slings with a longer plan span come out above the
+            // input length, which the tolerance check then bounds.
             double sharedHookPointsZ = SlingMath.SolveSharedAttachZ(
                 new[]
                 {
