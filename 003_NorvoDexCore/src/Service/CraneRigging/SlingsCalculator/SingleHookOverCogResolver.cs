@@ -38,7 +38,7 @@ namespace NorvoDex.Core.Service.CraneRigging.SlingsCalculator
 
             // Every upper sling starts at the attachment Z, so the shared solve gives the highest
             // hook point Z that any sling needs. Slings with a longer plan span come out above the
-            // input length, which the tolerance check then bounds.
+            // input length, which the tolerance check bounds when slings correction is off.
             double sharedHookPointsZ = SlingMath.SolveSharedAttachZ(
                 new[]
                 {
